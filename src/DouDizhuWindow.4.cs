@@ -5,6 +5,7 @@ using System.Windows.Media.Animation;
 using System.Windows.Input;
 using System.Windows.Shapes;
 using System.Windows.Threading;
+using Path = System.Windows.Shapes.Path;
 
 namespace Norvetra;
 

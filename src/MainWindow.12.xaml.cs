@@ -18,7 +18,6 @@ using NPOI.HSSF.UserModel;
 using NPOI.SS.UserModel;
 using NPOI.XSSF.UserModel;
 using Microsoft.Web.WebView2.Core;
-using Norvetra.Services;
 using Forms = System.Windows.Forms;
 using UiClipboard = System.Windows.Clipboard;
 using UiKeyEventArgs = System.Windows.Input.KeyEventArgs;

@@ -14,8 +14,6 @@ using System.Windows.Threading;
 using Microsoft.Win32;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.Wpf;
-using Norvetra.Copy;
-using Norvetra.Vision;
 
 namespace Norvetra;
 
