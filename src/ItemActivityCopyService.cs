@@ -643,9 +643,8 @@ public static class ItemActivityCopyService
                 // Names that are only whitespace are never searched. An item like that can never
                 // match, because an empty trimmed name is skipped below.
                 var distinctNames = liveExplosives.Select(item => item.SkuName).Where(name => name.Trim().Length > 0).Distinct().ToList();
-                // The loop steps by 10 but only sends distinctNames[offset]. This means only the
-                // 1st, 11th, 21st and so on names are searched.
-                for (var offset = 0; offset < distinctNames.Count; offset += 10)
+                // One query per name: the search takes a single skuName.
+                for (var offset = 0; offset < distinctNames.Count; offset++)
                 {
                     token.ThrowIfCancellationRequested();
                     var query = new Dictionary<string, object>
