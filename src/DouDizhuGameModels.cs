@@ -74,9 +74,14 @@ public sealed class DdzTableView
 
 public sealed class DdzRequest
 {
+    [System.Text.Json.Serialization.JsonPropertyName("t")]
     public string Type { get; set; } = "";
     public string Name { get; set; } = "";
     public int Score { get; set; }
     public List<DdzCardDto> Cards { get; set; } = new();
     public string Text { get; set; } = "";
 }
+
+// Server → client lines; DdzClient reads "t", "text", "view" and "chat" case-sensitively, hence the lower-case names.
+public sealed record DdzServerPacket(string t, string text);
+public sealed record DdzTablePacket(string t, DdzTableView view, List<string> chat);

@@ -67,6 +67,14 @@ public sealed class DouDizhuServer : IDisposable
     public int PlayTimeoutMs { get; set; } = 30000;     // 出牌 30 秒
     public event Action? TableChanged;
 
+    /// <summary>Listens on every interface unless told otherwise, so LAN peers can join; the host itself joins over loopback (ConnectLocal).</summary>
+    public DouDizhuServer(int port, IPAddress? address = null)
+    {
+        Port = port;
+        listener = new TcpListener(address ?? IPAddress.Any, port);
+        hands = new() { new(), new(), new() };
+    }
+
     public void Start()
     {
         if (Started) return;

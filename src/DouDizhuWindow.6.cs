@@ -15,7 +15,7 @@ namespace Norvetra;
 public sealed partial class DouDizhuWindow : Window
 {
     // 游戏内专用的压立体感按钮：渐变填充 + 顶部高光 + 悬停变化（opacity）+ 按下下压
-    private static Button MakeGameButton(string text, string colorA, string colorB,
+    private Button MakeGameButton(string text, string colorA, string colorB,
         RoutedEventHandler click, double fontSize = 13.5, Thickness? padding = null)
     {
         // ColorConverter throws for a string it cannot parse, so colorA and colorB must be valid

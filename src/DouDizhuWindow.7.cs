@@ -76,7 +76,7 @@ public sealed partial class DouDizhuWindow : Window
         return operationButton;
     }
 
-    private static TextBlock HintText(string text)
+    private TextBlock HintText(string text)
     {
         return new TextBlock
         {
@@ -263,7 +263,7 @@ public sealed partial class DouDizhuWindow : Window
     internal string DragPickForTest()  // 模拟举起/下压涂色：取最大三张，左键按住横扫
     {
         var view = client?.View;
-        if (view is null || view.Phase == DdzPhase.NotStarted)
+        if (view is null || view.Phase == DdzPhase.Waiting)
         {
             return "skip";
         }

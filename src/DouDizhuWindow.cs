@@ -118,7 +118,7 @@ public sealed partial class DouDizhuWindow : Window
             selfPlayZone.Children.Add(zone);
         }
 
-        if (view.Phase is DdzPhase.Lobby or DdzPhase.Readying)
+        if (view.Phase is DdzPhase.Waiting or DdzPhase.Readying)
         {
             // Clearing the signature guarantees that the first frame after dealing rebuilds the
             // hand, even if it matches the last signature rendered.
@@ -126,7 +126,7 @@ public sealed partial class DouDizhuWindow : Window
             handPanel.Children.Clear();
             TextBlock hint = new()
             {
-                Text = view.Phase == DdzPhase.Lobby
+                Text = view.Phase == DdzPhase.Waiting
                     ? $"已加入 {CountSeated(view)}/3 人。人到齐后先「准备」，由房主点「开始」发牌；也可以点「补电脑玩家」凑一桌。"
                     : "人都到齐了！点下面的「准备」，全员准备好后由房主点「开始」发牌。",
                 Foreground = IceText,
@@ -443,7 +443,7 @@ public sealed partial class DouDizhuWindow : Window
     private void RefreshHandForWidth()
     {
         DdzTableView? view = client?.View;
-        if (view is not null && view.Phase != DdzPhase.Lobby)
+        if (view is not null && view.Phase != DdzPhase.Waiting)
         {
             RenderHand(HandOf(view));
         }
@@ -470,7 +470,7 @@ public sealed partial class DouDizhuWindow : Window
             Panel.SetZIndex(v.Card, picked ? 100 : 0);
         }
         DdzTableView? vq = client?.View;
-        if (vq is not null && vq.Phase != DdzPhase.Lobby)
+        if (vq is not null && vq.Phase != DdzPhase.Waiting)
         {
             BuildActions(vq);   // 按钮内容依赖 selected.Count
             // SetCardPicked moves only one card and skips RenderHand. Updating the signature here
