@@ -334,7 +334,7 @@ public static partial class SelfTest
         var notSupported = ActivityCopyService.ParseActivityList("{\"code\":1,\"msg\":\"不支持的活动类型\"}", 22, "新客立减");
         Case(results, "店铺活动复制", "门店不支持的类型不算错误", notSupported.Ok && notSupported.Unsupported && notSupported.Items.Count == 0);
         var failed = ActivityCopyService.ParseActivityList("{\"code\":1,\"msg\":\"参数不对\"}", 2, "店铺满减");
-        Case(results, "店铺活动复制", "真错误会带原因", !failed.Ok && !failed.Unsupported && failed.Reason.Contains("参数不对"));
+        Case(results, "店铺活动复制", "真错误会带原因", !failed.Ok && !failed.Unsupported && failed.Error.Contains("参数不对"));
         // 空响应必须当作失败而不是「没有活动」
         Case(results, "店铺活动复制", "空响应按错误处理", !ActivityCopyService.ParseActivityList("", 2, "店铺满减").Ok);
         Case(results, "店铺活动复制", "已结束活动不复制", !new StoreActivity { StatusText = "已结束" }.IsLive
@@ -344,11 +344,11 @@ public static partial class SelfTest
         var window = ActivityCopyService.DefaultWindow(30);
         // The check converts to local time, so it depends on the machine's time zone and can fail
         // if run across midnight.
-        var startLocal = DateTimeOffset.FromUnixTimeSeconds(window.Start).ToLocalTime();
+        var startLocal = DateTimeOffset.FromUnixTimeSeconds(window.StartTime).ToLocalTime();
         Case(results, "店铺活动复制", "活动时间从当天 0 点起算",
             startLocal.Hour == 0 && startLocal.Minute == 0 && startLocal.Date == DateTime.Today);
         Case(results, "店铺活动复制", "活动默认 30 天且收在 23:59:59",
-            window.End - window.Start == 30L * 86400 - 1);
+            window.EndTime - window.StartTime == 30L * 86400 - 1);
 
         // 优惠定义只留 {discount,poi_charge,online_pay}，is_settle 与活动号都不带
         var policy = ActivityCopyService.BuildPolicy(new StoreActivity
@@ -360,12 +360,12 @@ public static partial class SelfTest
             policy == "{\"discount\":3,\"poi_charge\":3,\"online_pay\":1}");
 
         // 保存报文：满减必须带门店和模板号
-        var save = ActivityCopyService.BuildSaveBody("123", "2", act, window.Start, window.End);
+        var save = ActivityCopyService.BuildSaveBody("123", "2", act, window.StartTime, window.EndTime);
         // The body is form-encoded: the policy JSON appears percent-encoded (%7B), never as raw
         // JSON.
         Case(results, "店铺活动复制", "满减保存报文带门店与模板号",
             save.Contains("wmPoiId=123") && save.Contains("wmActPolicyId=2")
-            && save.Contains("startTime=" + window.Start) && save.Contains("isAgree=1"));
+            && save.Contains("startTime=" + window.StartTime) && save.Contains("isAgree=1"));
         Case(results, "店铺活动复制", "满减规则按 URL 编码提交",
             save.Contains("poiPolicy=%7B") && !save.Contains("\"policy_detail\":"));
 
@@ -377,7 +377,7 @@ public static partial class SelfTest
         };
         // The delivery-fee type also sends period and weeksTime, encoded so that ':' becomes %3A
         // and ',' becomes %2C.
-        var deliverySave = ActivityCopyService.BuildSaveBody("123", "1186", delivery, window.Start, window.End);
+        var deliverySave = ActivityCopyService.BuildSaveBody("123", "1186", delivery, window.StartTime, window.EndTime);
         Case(results, "店铺活动复制", "减配送费带类型与生效时段",
             deliverySave.Contains("type=25")
             && deliverySave.Contains("period=00%3A00-23%3A59") && deliverySave.Contains("weeksTime=1%2C2%2C3%2C4%2C5%2C6%2C7"));
@@ -417,7 +417,7 @@ public static partial class SelfTest
         // separately from its parsing.
         Case(results, "店铺活动复制", "已结束的新客立减不复制", ended.Ok && ended.Items.Count == 1 && !ended.Items[0].IsLive);
         // 保存报文：模板号必须带对、结算方式照搬
-        var newcustomerSave = ActivityCopyService.BuildSaveBody("34850803", "1179", newAct, window.Start, window.End);
+        var newcustomerSave = ActivityCopyService.BuildSaveBody("34850803", "1179", newAct, window.StartTime, window.EndTime);
         // The new-customer save sends isSettle from the source and omits autoDelayDays and
         // weeksTime, which belong to other activity types.
         Case(results, "店铺活动复制", "新客立减保存报文带模板号与结算方式",

@@ -27,7 +27,7 @@ public static partial class SelfTest
         // live, but 1793548800 (one second past the end) must not.
         Case(results, "商品活动复制", "进行中折扣商品可复制", de.IsLive(1790000000L) && !de.IsLive(1793548800L), "");
         Case(results, "商品活动复制", "规则签名区分一口价与折扣率", new DiscountItem { SettingType = 1, ActPrice = 25.33M }.RuleSignature() != new DiscountItem { SettingType = 0, Discount = 8.5M }.RuleSignature(), "");
-        Case(results, "商品活动复制", "折扣错误带原因", !ItemActivityCopyService.ParseDiscountList("{\"code\":1,\"message\":\"参数错误\"}").ok, "");
+        Case(results, "商品活动复制", "折扣错误带原因", !ItemActivityCopyService.ParseDiscountList("{\"code\":1,\"message\":\"参数错误\"}").Ok, "");
 
         // 超值单品列表。
         var (xOk, _, xRows, xTotal, xOrderLimit) = ItemActivityCopyService.ParseExplosiveList(
@@ -121,9 +121,9 @@ public static partial class SelfTest
         Case(results, "饿了么活动复制", "活动默认 30 天且收在 23:59:59", tryOpenEnd - tryOpenStart == 30 * 86400L - 1, "");
         // 建单回执：成功带活动号，失败带出平台原因。
         var ok2 = ElemeActivityCopyService.ReadResult("{\"data\":{\"code\":0,\"data\":{\"activityId\":123}}}");
-        Case(results, "饿了么活动复制", "建活动成功取回活动号", ok2.ok && ok2.jobId == "123", "");
+        Case(results, "饿了么活动复制", "建活动成功取回活动号", ok2.Ok && ok2.ActivityId == "123", "");
         var bad2 = ElemeActivityCopyService.ReadResult("{\"data\":{\"code\":-1,\"data\":null,\"message\":\"活动时间冲突\"}}");
-        Case(results, "饿了么活动复制", "平台报错带原因", !bad2.ok && bad2.reason.Contains("活动时间冲突"), "");
+        Case(results, "饿了么活动复制", "平台报错带原因", !bad2.Ok && bad2.Message.Contains("活动时间冲突"), "");
         Case(results, "饿了么活动复制", "结构不对的详情抛错", ThrowsBadDetail(), "");
         // 按类型的详情路由：饿了么把每种活动做成了独立接口，配送费的字段
         // 不是整店满减的子集，所以不是同一条路走到底。
@@ -226,16 +226,15 @@ public static partial class SelfTest
             new(name, store, "9.9", "10", "上架", updatedAt, "美团", "",
                 spec, "", "", "", "", "", "", "", "");
 
-        var stores = new List<Store> { new() { Key = "A", Name = "甲店", Order = 1 } };
+        var stores = new List<Store> { new(1, "甲店", "A", "美团", "", "", "", "", "", "", "", "", null, false) };
         var products = new List<Product>
         {
             MakeProduct("甲店", "同名商品", "", "2026-09-23T10:00:00"),
             MakeProduct("甲店", "同名商品", "", "2026-09-23T09:00:00"), // 同名同规格，但是另一条
             MakeProduct("甲店", "普通商品", "", "2026-09-23T08:00:00"),
         };
-        // The local state gets a saved-at time, while the incoming state keeps the default.
         // Per-product UpdatedAt is what the cases below compare.
-        var local = new AppState(stores, products, []) { LastSavedAt = new DateTime(2026, 9, 23, 12, 0, 0, DateTimeKind.Utc).ToString("s") };
+        var local = new AppState(stores, products, []);
 
         var incomingProducts = new List<Product>
         {
@@ -243,7 +242,7 @@ public static partial class SelfTest
             MakeProduct("甲店", "同名商品", "", "2026-09-23T09:00:00"),
             MakeProduct("甲店", "普通商品", "", "2026-09-23T07:00:00"), // 较旧，不应覆盖本机那条
         };
-        var incoming = new AppState(new List<Store> { new() { Key = "A", Name = "甲店", Order = 1 } }, incomingProducts, []);
+        var incoming = new AppState(new List<Store> { new(1, "甲店", "A", "美团", "", "", "", "", "", "", "", "", null, false) }, incomingProducts, []);
 
         var merged = SecureDataStore.Merge(local, incoming);
         // Three rows in and three out on each side. A merge keyed only on name and spec would
@@ -255,12 +254,12 @@ public static partial class SelfTest
 
         // 只在备份里有、本机没有的门店和商品要被补上，否则从备份恢复还是缺数据。
         var enlarged = SecureDataStore.Merge(local, new AppState(
-            new List<Store> { new() { Key = "B", Name = "乙店", Order = 9 } },
+            new List<Store> { new(9, "乙店", "B", "美团", "", "", "", "", "", "", "", "", null, false) },
             new List<Product> { MakeProduct("乙店", "新商品", "", "2026-09-23T12:00:00") }, []));
-        // The incoming store carries Order 9, yet after merging the orders must run 1, 2, … by
-        // position. The merge renumbers instead of keeping the backup's order.
+        // The incoming store carries Sequence 9, yet after merging the sequences run down from the
+        // count by position (SequenceAt). The merge renumbers instead of keeping the backup's order.
         Case(results, "备份合并", "备份独有的门店会加进来", enlarged.Stores.Count == 2
-            && enlarged.Stores.Select((item, index) => item.Order == index + 1).All(ok => ok));
+            && enlarged.Stores.Select((item, index) => item.Sequence == SecureDataStore.SequenceAt(index, enlarged.Stores.Count)).All(ok => ok));
         Case(results, "备份合并", "备份独有的商品会加进来", enlarged.Products.Count == 4, $"合并后 {enlarged.Products.Count} 条");
         // The key is store|platform|…|name|spec. The segment between the platform and the name is
         // empty for this product, and the double bar has to stay so keys built elsewhere still

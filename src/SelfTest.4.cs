@@ -220,12 +220,12 @@ public static partial class SelfTest
         // An ID that does not parse as a number stays a quoted string rather than failing or
         // becoming 0.
         Case(results, "一键 IM 开关", "非数字门店 ID 保持字符串形态", readAlpha.Contains("\"abc123\""), readAlpha);
-        string offBody = ImSwitchService.BuildUpdateBody("34925394", ImSwitchService.StatusClosed);
+        string offBody = ImSwitchService.BuildUpdateBody("34925394", ImSwitchService.StatusOff);
         Case(results, "一键 IM 开关", "写接口「关闭」请求体：status=0 + 数字 ID",
             offBody.Contains("\"poiId\":34925394") && offBody.Contains("\"status\":0"), offBody);
-        string onBody = ImSwitchService.BuildUpdateBody("34925394", ImSwitchService.StatusOpened);
+        string onBody = ImSwitchService.BuildUpdateBody("34925394", ImSwitchService.StatusOn);
         Case(results, "一键 IM 开关", "写接口「开启」请求体：status=1", onBody.Contains("\"status\":1"), onBody);
-        Case(results, "一键 IM 开关", "开关取值常量：0=关闭、1=开启", ImSwitchService.StatusClosed == 0 && ImSwitchService.StatusOpened == 1);
+        Case(results, "一键 IM 开关", "开关取值常量：0=关闭、1=开启", ImSwitchService.StatusOff == 0 && ImSwitchService.StatusOn == 1);
 
         // 读接口响应解析：code=0 成功（兼容字符串 "0"）、imStatus 兼容 0/1 与字符串
         (bool readOk, int readStatus, string readName, string readMsg) = ImSwitchService.ParseReadStatus(

@@ -94,7 +94,7 @@ public static partial class SelfTest
         return method is null ? "<缺少方法>" : (string)method.Invoke(null, new object[] { note })!;
     }
 
-    internal static List<DdzCard> Cards(params (int rank, int suit)[] cards)
+    internal static List<DdzCard> Combo(params (int rank, int suit)[] cards)
     {
         return cards.Select(item => new DdzCard(item.rank, item.suit)).ToList();
     }
@@ -103,7 +103,7 @@ public static partial class SelfTest
     /// Polls every 20 ms until the deadline. Exceptions from the condition are logged and count as
     /// false.
     /// </summary>
-    internal static bool WaitUntil(Func<bool> condition, int timeoutMs)
+    internal static bool WaitFor(Func<bool> condition, int timeoutMs)
     {
         var deadline = Environment.TickCount64 + timeoutMs;
         while (Environment.TickCount64 < deadline)

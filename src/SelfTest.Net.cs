@@ -39,10 +39,10 @@ public static partial class SelfTest
             clients.Add(server.ConnectLocal("甲"));
             clients.Add(DdzClient.Connect("127.0.0.1", port, "乙"));
             clients.Add(DdzClient.Connect("127.0.0.1", port, "丙"));
-            // Joined means every client sees the waiting phase, at least one seat is connected,
-            // and the ready count equals the connected count.
+            // Joined means every client sees the ready phase, at least one seat is online, and
+            // nobody is ready yet: players press 准备 themselves.
             bool joined = WaitFor(() =>
-                clients.All(item => item.View is { Phase: "waiting" } && item.View.Seats.Count(seat => seat.Ready) == item.View.Seats.Count(seat => seat.Connected) && item.View.Seats.Count(seat => seat.Connected) >= 1), 6000);
+                clients.All(item => item.View is { Phase: DdzPhase.Readying } && item.View.Seats.Count(seat => seat.Ready) == 0 && item.View.Seats.Count(seat => seat.Online) >= 1), 6000);
             Case(results, "斗地主联机", "三端加入后进入准备阶段", joined);
             var host = clients.FirstOrDefault(item => item.View is { } view && view.YourSeat == view.HostSeat);
             Case(results, "斗地主联机", "房主座位由服务端指定", host != null);
@@ -60,11 +60,11 @@ public static partial class SelfTest
             Case(results, "斗地主联机", "没全准备时房主开始被拒", startDenied != null, startDenied ?? "");
 
             foreach (var item in clients) item.Ready();
-            // This passes as soon as any one client reaches playing or finished. It does not
-            // require all three views to agree.
-            Case(results, "斗地主联机", "三家都显示已准备", WaitFor(() => clients.Count >= 1 && clients.Count(item => item.View is { Phase: "playing" or "finished" }) >= 1, 4000));
+            // This passes as soon as any one client shows all three seats ready; the round waits
+            // for the host's Start.
+            Case(results, "斗地主联机", "三家都显示已准备", WaitFor(() => clients.Count >= 1 && clients.Count(item => item.View is { Phase: DdzPhase.Readying } view && view.Seats.All(seat => seat.Ready)) >= 1, 4000));
             host?.Start();
-            Case(results, "斗地主联机", "全员准备后房主开始发牌", WaitFor(() => clients.Count >= 1 && clients.Count(item => item.View?.Phase == "playing") >= 1, 4000));
+            Case(results, "斗地主联机", "全员准备后房主开始发牌", WaitFor(() => clients.Count >= 1 && clients.Count(item => item.View?.Phase is DdzPhase.Bidding or DdzPhase.Playing) >= 1, 4000));
             // The host is passed so the script can act as the room owner. Its timeout is in
             // milliseconds.
             Case(results, "斗地主联机", "脚本对局能打到结算", ScriptedPlay(server, clients, host, random, actedRevisions, ref lastSentAt, 25_000));
@@ -88,11 +88,11 @@ public static partial class SelfTest
             }
             Case(results, "斗地主联机", "第 4 人加入被拒（房间已满）", fullError != null, fullError ?? "");
 
-            // 结算后回房：三家点准备，再开一局。
+            // 结算后回房：三家点准备，再开一局。牌桌停在结算，等房主开始。
             foreach (var item in clients) item.Ready();
-            Case(results, "斗地主联机", "结算后重新准备（三家全亮已准备）", WaitFor(() => clients.Count >= 1 && clients.Count(item => item.View is { Phase: "waiting" } or { Phase: "playing" } && clients.All(other => other.View == null || other.View.Seats.Any(seat => seat.Name == other.Name && seat.Ready))) >= 1, 4000));
+            Case(results, "斗地主联机", "结算后重新准备（三家全亮已准备）", WaitFor(() => clients.Count >= 1 && clients.Count(item => item.View is { Phase: DdzPhase.Finished } && clients.All(other => other.View == null || other.View.Seats[other.View.YourSeat].Ready)) >= 1, 4000));
             host?.Start();
-            Case(results, "斗地主联机", "结算后重新准备再开一局", WaitFor(() => clients.Count >= 1 && clients.Count(item => item.View?.Phase == "playing" && item.View.RoundNo >= 2) >= 1, 4000));
+            Case(results, "斗地主联机", "结算后重新准备再开一局", WaitFor(() => clients.Count >= 1 && clients.Count(item => item.View?.Phase is DdzPhase.Bidding or DdzPhase.Playing) >= 1, 4000));
 
             // 掉线托管 + 同名回来接管。
             var dropped = clients[1];
@@ -103,12 +103,12 @@ public static partial class SelfTest
             // connections.
             clients.RemoveAt(1);
             dropped.Dispose();
-            Case(results, "斗地主联机", "对局中掉线由美宝托管占位", WaitFor(() => clients.Count >= 1 && clients.Count(item => item.View?.Phase == "playing" && item.View.Seats[oldSeat].Connected == false) >= 1, 4000));
+            Case(results, "斗地主联机", "对局中掉线由美宝托管占位", WaitFor(() => clients.Count >= 1 && clients.Count(item => item.View?.Phase is DdzPhase.Bidding or DdzPhase.Playing && !item.View.Seats[oldSeat].Online) >= 1, 4000));
             // Reconnecting under the same name is what lets the server hand back the original
             // seat.
             DdzClient back = DdzClient.Connect("127.0.0.1", port, "乙");
             clients.Add(back);
-            Case(results, "斗地主联机", "同名重连回到原座位", WaitFor(() => clients.Count >= 1 && clients.Count(item => item.View?.Phase == "playing" && item.View.YourSeat == oldSeat && item.View.Seats[oldSeat].Connected) >= 1, 4000));
+            Case(results, "斗地主联机", "同名重连回到原座位", WaitFor(() => clients.Count >= 1 && clients.Count(item => item.View?.Phase is DdzPhase.Bidding or DdzPhase.Playing && item.View.YourSeat == oldSeat && item.View.Seats[oldSeat].Online) >= 1, 4000));
             Case(results, "斗地主联机", "带托管与重连的对局也能结算", ScriptedPlay(server, clients, host, random, actedRevisions, ref lastSentAt, 25_000));
 
             // 补电脑玩家：凑不够人时可请美宝补位开局。
@@ -122,17 +122,19 @@ public static partial class SelfTest
                 try { item.Dispose(); } catch (Exception innerException) { AppLog.WriteIgnored(innerException); }
             }
             clients.RemoveRange(1, clients.Count - 1);
-            bool alone = WaitFor(() => clients.Count >= 1 && clients.Count(item => item.View is { Phase: "waiting" }) >= 1, 4000);
+            bool alone = WaitFor(() => clients.Count >= 1 && clients.Count(item => item.View is { Phase: DdzPhase.Waiting }) >= 1, 4000);
             // The host can only ask for bots once the room has dropped back to the waiting phase
             // with a single human.
             clients[0].AskBots();
-            // Filled means exactly three seats, two of them bots.
-            bool filled = alone && WaitFor(() => clients.Count >= 1 && clients.Count(item => item.View?.Seats.Count == 3 && item.View.Seats.Count(seat => seat.IsBot) == 2) >= 1, 4000);
+            // Filled means exactly three seats, two of them bots. The view has no bot flag; the
+            // server names its bots 电脑N.
+            static bool IsBot(DdzSeatView seat) => seat.Name.StartsWith("电脑", StringComparison.Ordinal);
+            bool filled = alone && WaitFor(() => clients.Count >= 1 && clients.Count(item => item.View?.Seats.Count == 3 && item.View.Seats.Count(IsBot) == 2) >= 1, 4000);
             Case(results, "斗地主联机", "补电脑玩家凑够三人", filled);
-            Case(results, "斗地主联机", "补电脑后进入准备阶段（电脑自动准备）", WaitFor(() => clients.Count >= 1 && clients.Count(item => item.View?.Phase == "waiting" && item.View.Seats.Where(seat => seat.IsBot).All(seat => seat.Ready)) >= 1, 4000));
+            Case(results, "斗地主联机", "补电脑后进入准备阶段（电脑自动准备）", WaitFor(() => clients.Count >= 1 && clients.Count(item => item.View?.Phase == DdzPhase.Readying && item.View.Seats.Where(IsBot).All(seat => seat.Ready)) >= 1, 4000));
             clients[0].Ready();
             clients[0].Start();
-            Case(results, "斗地主联机", "和电脑玩家也能开局", WaitFor(() => clients.Count >= 1 && clients.Count(item => item.View?.Phase == "playing") >= 1, 4000));
+            Case(results, "斗地主联机", "和电脑玩家也能开局", WaitFor(() => clients.Count >= 1 && clients.Count(item => item.View?.Phase is DdzPhase.Bidding or DdzPhase.Playing) >= 1, 4000));
             Case(results, "斗地主联机", "和电脑玩家能打到结算", ScriptedPlay(server, clients, host, random, actedRevisions, ref lastSentAt, 30_000));
         }
         catch (Exception ex)
@@ -148,6 +150,53 @@ public static partial class SelfTest
             foreach (var item in clients) { try { item.Dispose(); } catch (Exception innerException) { AppLog.WriteIgnored(innerException); } }
             try { server.Dispose(); } catch (Exception innerException) { AppLog.WriteIgnored(innerException); }
         }
+    }
+
+    /// <summary>
+    /// Plays for every client in the list until a view shows the round finished or timeoutMs
+    /// passes. A client moves only on its own turn and answers each view once: actedRevisions
+    /// holds the Revision it last answered, and the same view is answered again only when nothing
+    /// new has come back two seconds after the last move (lastSentAt). The first bid of a deal is a
+    /// random 1–3 and later bids pass, so a deal is not passed round forever; plays follow
+    /// DouDizhuRules.AutoPlay, and no beating play means pass. When the table waits in the ready
+    /// phase with everyone ready, the host presses Start as the room owner. The server is reached
+    /// only through the clients, as players reach it.
+    /// </summary>
+    private static bool ScriptedPlay(DouDizhuServer server, List<DdzClient> clients, DdzClient? host, Random random,
+        Dictionary<DdzClient, int> actedRevisions, ref DateTime lastSentAt, int timeoutMs)
+    {
+        var deadline = Environment.TickCount64 + timeoutMs;
+        while (Environment.TickCount64 < deadline)
+        {
+            if (clients.Any(item => item.View?.Phase == DdzPhase.Finished)) return true;
+            foreach (var client in clients)
+            {
+                var view = client.View;
+                int revision = client.Revision;
+                if (view == null || !client.Connected) continue;
+                bool ownTurn = view.Phase is DdzPhase.Bidding or DdzPhase.Playing && view.CurrentSeat == view.YourSeat;
+                bool ownerTurn = client == host && view.Phase == DdzPhase.Readying && view.Seats.All(seat => seat.Ready);
+                if (!ownTurn && !ownerTurn) continue;
+                if (actedRevisions.TryGetValue(client, out var acted) && acted == revision
+                    && DateTime.UtcNow - lastSentAt < TimeSpan.FromSeconds(2)) continue;
+
+                if (ownerTurn) client.Start();
+                else if (view.Phase == DdzPhase.Bidding) client.Bid(view.HighestBid == 0 ? random.Next(1, 4) : 0);
+                else
+                {
+                    var hand = view.Seats[view.YourSeat].Hand?.Select(card => card.ToCard()).ToList() ?? new List<DdzCard>();
+                    var move = DouDizhuRules.AutoPlay(hand, view.CurrentCombo(), random);
+                    if (move.Count == 0) client.Pass();
+                    else client.Play(move);
+                }
+                actedRevisions[client] = revision;
+                lastSentAt = DateTime.UtcNow;
+            }
+
+            Thread.Sleep(20);
+        }
+
+        return clients.Any(item => item.View?.Phase == DdzPhase.Finished);
     }
 
     // 登录态按账号加密导出：同一账号算出同一把密钥、能解回来，换账号就解不开。
@@ -342,5 +391,34 @@ public static partial class SelfTest
         };
         Case(results, "门店ID校正", "名称不一致时不改门店",
             CopyService.FindSingleMeituanStoreByName("35218884", "示例小铺", mismatchedName) == null);
+    }
+
+    // 字段解析：平台 JSON 的字段容错读取（候选字段名依次尝试，类型宽容）。
+    private static void ParseCases(List<CaseResult> results)
+    {
+        using var doc = JsonDocument.Parse(
+            "{\"name\":\"\",\"title\":\"猫粮 2kg\",\"id\":1500,\"weight\":15.0,\"onSale\":true,\"none\":null,"
+            + "\"stock\":\"12\",\"price\":{\"value\":0,\"amount\":\"9.90\"},\"oldPrice\":0,\"list\":[],\"skus\":[{\"id\":1}],"
+            + "\"pics\":[{\"url\":\"https://img.example.com/a.jpg\"},\"https://img.example.com/a.jpg\",\"short\",\"https://img.example.com/b.jpg\"]}");
+        var root = doc.RootElement;
+        // An empty string counts as missing, so the next name supplies the value; a number is not
+        // read as text.
+        Case(results, "字段解析", "文本字段按候选名依次取、空串算缺失",
+            CrossCopyHelpers.Text(root, "name", "title") == "猫粮 2kg" && CrossCopyHelpers.Text(root, "id") == "");
+        Case(results, "字段解析", "原样文本：数字保留原文、布尔转文本、null 跳过",
+            CrossCopyHelpers.RawText(root, "id") == "1500" && CrossCopyHelpers.RawText(root, "weight") == "15.0"
+            && CrossCopyHelpers.RawText(root, "onSale") == "true" && CrossCopyHelpers.RawText(root, "none", "title") == "猫粮 2kg");
+        Case(results, "字段解析", "数字字段认数字与数字文本、缺失为 0",
+            CrossCopyHelpers.Number(root, "id") == 1500 && CrossCopyHelpers.Number(root, "stock") == 12
+            && CrossCopyHelpers.Number(root, "missing") == 0);
+        // oldPrice is a bare 0, which counts as missing; price wraps its value one level down,
+        // where value 0 is skipped and amount is read.
+        Case(results, "字段解析", "包了一层的价格往里取、0 算缺失",
+            CrossCopyHelpers.NumberDeep(root, "oldPrice", "price") == 9.9);
+        Case(results, "字段解析", "图片：对象取 url、去重、过短的丢掉",
+            CrossCopyHelpers.Images(root, "pics").SequenceEqual(new[] { "https://img.example.com/a.jpg", "https://img.example.com/b.jpg" }));
+        Case(results, "字段解析", "数组字段跳过空数组、取第一个有内容的",
+            CrossCopyHelpers.FirstArray(root, "list", "skus") is { } skus && skus.GetArrayLength() == 1
+            && CrossCopyHelpers.FirstArray(root, "list", "title") == null);
     }
 }
