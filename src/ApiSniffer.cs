@@ -202,7 +202,7 @@ public static class ApiSniffer
 
             // General log housekeeping runs here as well, so every journal rotation also triggers
             // it.
-            StorageHousekeeping.TrimLogs(logBudgetBytes: 20L * 1024 * 1024, protectRecentBytes: 200L * 1024 * 1024);
+            StorageHousekeeping.TrimLogs(20L * 1024 * 1024, 200L * 1024 * 1024);
         }
         catch { }
     }

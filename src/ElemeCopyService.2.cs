@@ -75,7 +75,7 @@ public sealed class ElemeCopyService
     /// </summary>
     private readonly Dictionary<string, Dictionary<long, PropRule>> propRules =
         new(StringComparer.Ordinal);
-    private readonly Dictionary<string, (string Id, string Name, string Parent)> platformCategoryCache =
+    private readonly Dictionary<string, (string Id, string Path, string Leaf)> platformCategoryCache =
         new(StringComparer.Ordinal);
     private readonly object cacheGate = new();
     private readonly SemaphoreSlim fallbackGate = new(1, 1);
@@ -177,9 +177,9 @@ public sealed class ElemeCopyService
 
     // ------------------------------------------------------------------ 读取
 
-    public async Task<bool> ReadShopAsync(MerchantBrowserView view, bool isSource)
+    public async Task<bool> ReadShopAsync(MerchantBrowserView view, bool isSource = false)
     {
-        var (ok, body, error) = await view.MtopAsync(ShopInfoApi, "{}", ensureReady: false);
+        var (ok, body, error) = await view.MtopAsync(ShopInfoApi, "{}");
         if (!ok || !IsSuccess(body))
         {
             LastError = "读取门店信息失败：" + error + MessageOf(body);
@@ -665,7 +665,7 @@ public sealed class ElemeCopyService
     // ------------------------------------------------------------------ 平台类目（cateId）
 
     /// <summary>用商品标题走饿了么「类目推荐」接口换平台类目 id，并返回完整路径文本。</summary>
-    public async Task<(string Id, string Name, string FullName)> ResolvePlatformCategoryAsync(
+    public async Task<(string Id, string Path, string Leaf)> ResolvePlatformCategoryAsync(
         string title, Action<string>? log = null)
     {
         if (string.IsNullOrWhiteSpace(title)) return ("", "", "");
@@ -677,7 +677,7 @@ public sealed class ElemeCopyService
         var quoted = JsonSerializer.Serialize(title);
         // 先只传关键词，再带 resultType=1 试一次。
         string[] bodies = { "{\"key\":" + quoted + "}", "{\"resultType\":1,\"key\":" + quoted + "}" };
-        (string Id, string Name, string FullName) found = ("", "", "");
+        (string Id, string Path, string Leaf) found = ("", "", "");
         foreach (var body in bodies)
         {
             var (ok, response, err) = await target.MtopAsync(
@@ -729,7 +729,7 @@ public sealed class ElemeCopyService
     }
 
     /// <summary>类目推荐未命中时退到「目标门店已有商品的平台类目」。</summary>
-    public async Task<(string Id, string Name)> GetFallbackPlatformCategoryAsync(Action<string>? log = null)
+    public async Task<(string Id, string Path)> GetFallbackPlatformCategoryAsync(Action<string>? log = null)
     {
         // This first check runs outside the gate on purpose, so after the first build callers
         // return without waiting; the second check inside BuildFallbackPlatformCategoryAsync stops
@@ -807,7 +807,7 @@ public sealed class ElemeCopyService
     }
 
     /// <summary>按标题挑目标门店里最匹配的类目（宠物类目加分，可限定只要宠物类目）。</summary>
-    public async Task<(string Id, string Name)> PickStoreCategoryAsync(string title, bool petOnly,
+    public async Task<(string Id, string Path)> PickStoreCategoryAsync(string title, bool petOnly,
         Action<string>? log = null)
     {
         var pool = await ReadStoreCategoriesAsync();
@@ -829,7 +829,7 @@ public sealed class ElemeCopyService
         return best;
     }
 
-    private static (string Id, string Name, string FullName) ParseRecommend(string body)
+    private static (string Id, string Path, string Leaf) ParseRecommend(string body)
     {
         try
         {
@@ -855,11 +855,11 @@ public sealed class ElemeCopyService
     }
 
     /// <summary>从 [[类目对象...], ...] 里挑层级最深的一条路径，返回其末级类目与完整路径。</summary>
-    private static (string Id, string Name, string FullName)? FindLeafCategory(JsonElement element)
+    private static (string Id, string Path, string Leaf)? FindLeafCategory(JsonElement element)
     {
         if (element.ValueKind != JsonValueKind.Array) return null;
         var bestDepth = 0;
-        (string Id, string Name, string FullName)? best = null;
+        (string Id, string Path, string Leaf)? best = null;
         foreach (var level in element.EnumerateArray())
         {
             if (level.ValueKind != JsonValueKind.Array) continue;
@@ -881,7 +881,7 @@ public sealed class ElemeCopyService
             if (leaf.Item1.Length > 0 && depth > bestDepth)
             {
                 bestDepth = depth;
-                best = (leaf.Item1, leaf.Item2, string.Join('/', names));
+                best = (leaf.Item1, string.Join('/', names), leaf.Item2);
             }
         }
         return best;

@@ -172,7 +172,7 @@ public static class ElemeMtop
     /// success=false 时 error 解释是哪一步断的。
     /// token 可能已过期 —— 整体重来一次：重抓 token、重构 URL、整次再调。
     /// </summary>
-    public static async Task<(bool success, string text, string error)> CallAsync(CoreWebView2 core, string api, string dataJson, bool post = false, bool jsonp = false, int attempts = 4)
+    public static async Task<(bool ok, string body, string error)> CallAsync(CoreWebView2 core, string api, string dataJson, bool post = false, bool jsonp = false, int attempts = 4)
     {
         string lastError = "";
         // 登录用户：OUTER_AUTH_LOGIN Cookie，作为 x-ele-eb-token 头带上。

@@ -268,13 +268,13 @@ public partial class MainWindow : Window
             targetStore = prepared2.Store;
 
             ElemeCopyService service = new(sourceView, targetView);
-            if (!await service.ReadShopAsync(sourceView, source: true))
+            if (!await service.ReadShopAsync(sourceView, isSource: true))
             {
                 FailCopyBeforeRun(sourceStore, targetStore, service.LastError);
                 return;
             }
 
-            if (!await service.ReadShopAsync(targetView, source: false))
+            if (!await service.ReadShopAsync(targetView, isSource: false))
             {
                 FailCopyBeforeRun(sourceStore, targetStore, service.LastError);
                 return;
@@ -623,8 +623,8 @@ public partial class MainWindow : Window
                 LogCopy("正在校验已打开的美团源门店身份…");
                 // In both branches PrepareAsync receives the Meituan-side store id: the source id
                 // here, the target id in the other branch.
-                if (!await service.PrepareAsync(sourceStore.Id, reserveTargetIdentity: true,
-                    progressCallback: message => LogCopy(message)))
+                if (!await service.PrepareAsync(sourceStore.Id, pagesPrepared: true,
+                    log: message => LogCopy(message)))
                 {
                     FailCopyBeforeRun(sourceStore, targetStore, service.LastError);
                     return;
@@ -642,8 +642,8 @@ public partial class MainWindow : Window
                 ElemeToMeituanCopyService service = new(sourceView, targetView);
                 service.SkipTargetDuplicates = CopyFilterDuplicate.IsChecked == true;
                 LogCopy("正在校验已打开的饿了么源门店身份…");
-                if (!await service.PrepareAsync(targetStore.Id, reserveTargetIdentity: true,
-                    progressCallback: message => LogCopy(message)))
+                if (!await service.PrepareAsync(targetStore.Id, pagesPrepared: true,
+                    log: message => LogCopy(message)))
                 {
                     FailCopyBeforeRun(sourceStore, targetStore, service.LastError);
                     return;

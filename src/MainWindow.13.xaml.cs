@@ -333,7 +333,7 @@ public partial class MainWindow : Window
 
             var shop = new ElemeCopyService(view, view);
             // The Eleme scan needs the seller and store ids that come from reading the shop first.
-            if (!await shop.ReadShopAsync(view, authenticated: true))
+            if (!await shop.ReadShopAsync(view, isSource: true))
                 return new CrossSyncStoreScan(store, view, [], "", "", "读取饿了么店铺信息失败：" + shop.LastError);
             var scan2 = await StockService.ScanElemeAsync(core, shop.SourceSellerId, shop.SourceStoreId);
             return scan2.Ok

@@ -314,7 +314,7 @@ public partial class MainWindow : Window
         window.StopRequested = () =>
         {
             imSwitchCancelRequested = true;
-            window.AddMessage($"已请求停止：当前门店处理完后结束，未处理的跳过。{Environment.NewLine}");
+            window.Append("已请求停止：当前门店处理完后结束，未处理的跳过。");
         };
         // Automated (filtered) runs keep the progress window hidden but still use it to record
         // results through CompleteTask.

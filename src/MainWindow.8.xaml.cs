@@ -157,7 +157,7 @@ public partial class MainWindow
         ShowProgressOverlay($"正在采集「{store.Name}」的商品", $"来源：{store.Platform}　门店 ID {store.Id}", "capture", "停止采集", view);
         // Until this returns, progress arrives through the CaptureProgress callback. The grid is
         // rebuilt from the merged products only after the capture ends.
-        var result = await view.CaptureProductsAsync(normalize: false);
+        var result = await view.CaptureProductsAsync(autoOpen: false);
         AppLog.Write($"采集结束：{store.Name}｜{result}");
         CaptureStatusText.Text = result;
         RefreshCaptureView();

@@ -908,27 +908,26 @@ public sealed class MeituanToElemeCopyService
                 break;
             }
 
-        // Any positive status means not listed, and the item is written with OpenLevel "-2".
+        // Any positive status means not listed, and the item is written with StatusValue "-2".
         bool isListed = CrossCopyHelpers.Number(root, "sellStatus") <= 0 &&
                         CrossCopyHelpers.Number(root, "isStopSell") <= 0 &&
                         sell <= 0;
 
         var fields = new ElemeCopyService.ElemeCreateFields(
             Title: title,
-            Price: CrossCopyHelpers.Money2(minPrice <= 0 ? 1 : minPrice),
-            Stock: stock < 0 ? "0" : ((long)Math.Round(stock)).ToString(),
-            MinStock: "0",
-            CateId: customCategoryId.Length > 0 ? customCategoryId : null,
+            PriceRaw: CrossCopyHelpers.Money2(minPrice <= 0 ? 1 : minPrice),
+            QuantityRaw: stock < 0 ? "0" : ((long)Math.Round(stock)).ToString(),
+            CateId: "",
+            CustomCategoryId: customCategoryId,
             BarCode: upc,
             Description: description,
-            OpenLevel: isListed ? "0" : "-2",
+            StatusValue: isListed ? "0" : "-2",
             ImageUrls: images,
-            Weight: weight.ToString(System.Globalization.CultureInfo.InvariantCulture),
-            Spec: spec,
+            WeightRaw: weight.ToString(System.Globalization.CultureInfo.InvariantCulture),
+            SpecRaw: spec,
             ShelfNo: sourceAttributeCode,
-            IToken: "",
-            Attributes: sourceAttributes.Count > 0 ? sourceAttributes : null,
-            CategorySource: sourceCategoryName);
+            SourceAttributes: sourceAttributes.Count > 0 ? sourceAttributes : null,
+            SourceCategoryName: sourceCategoryName);
 
         return new MappedItem(title, fields, customCategoryId, sourceIsPet, sourceCategoryName);
     }

@@ -13,6 +13,10 @@ namespace Norvetra;
 
 public sealed partial class MerchantBrowserView : UserControl
 {
+    /// <summary>One route of ProbeAsync: its report is appended to the whole probe's report.</summary>
+    private async Task RunProbeAsync(string route, int seconds, StringBuilder report)
+        => report.Append(await ProbeRouteReport(route, seconds));
+
     private async Task<string> ProbeRouteReport(string route, int seconds)
     {
         var baseUrl = platform == "饿了么" ? "https://nr.ele.me/" : "https://shangoue.meituan.com/";

@@ -101,6 +101,12 @@ public sealed partial class MerchantBrowserView : System.Windows.Controls.UserCo
 
     public string StatusText => statusText.Text;
 
+    /// <summary>The browser profile this view keeps open (housekeeping must not delete it).</summary>
+    public string? ActiveProfileKey => ProfileKey;
+
+    /// <summary>Releases the WebView2 and its timers; the same as Shutdown. Call on the view's thread.</summary>
+    public void ReleaseBrowserResources() => Shutdown();
+
     public void Shutdown()
     {
         // Exchange makes Shutdown run only once. Later calls return immediately.
@@ -331,8 +337,7 @@ public sealed partial class MerchantBrowserView : System.Windows.Controls.UserCo
             report.AppendLine("categories.head=" + categories.body[..Math.Min(categories.body.Length, 700)]);
 
             var data = "{\"merchantProductPageQuery\":" + System.Text.Json.JsonSerializer.Serialize(inner) + "}";
-            // This is the only probe call that passes clearSession: true.
-            var probe = await ElemeMtop.CallAsync(core, "mtop.ele.newretail.product.pagesquery", data, post: true, clearSession: true, attempts: 4);
+            var probe = await ElemeMtop.CallAsync(core, "mtop.ele.newretail.product.pagesquery", data, post: true, attempts: 4);
             report.AppendLine($"list.ok={probe.ok}|err={probe.error}|len={probe.body.Length}");
             report.AppendLine("list.head=" + probe.body[..Math.Min(probe.body.Length, 900)]);
             try
@@ -454,7 +459,7 @@ public sealed partial class MerchantBrowserView : System.Windows.Controls.UserCo
         return "";
     }
 
-    public async Task<bool> NavigateReadyAsync(string url, int maxSeconds = 90, bool force = false, CancellationToken cancel = default, Action<int>? waited = null, IReadOnlyList<string>? altMarkers = null)
+    public async Task<bool> NavigateReadyAsync(string url, int maxSeconds = 90, bool forceReload = false, CancellationToken cancel = default, Action<int>? waited = null, IReadOnlyList<string>? altMarkers = null)
     {
         var ready = await WaitForCoreAsync();
         if (!ready) return false;
@@ -465,7 +470,7 @@ public sealed partial class MerchantBrowserView : System.Windows.Controls.UserCo
         try
         {
             var current = browser.Source?.AbsoluteUri ?? "";
-            if (force || !string.Equals(current, url, StringComparison.OrdinalIgnoreCase))
+            if (forceReload || !string.Equals(current, url, StringComparison.OrdinalIgnoreCase))
                 core.Navigate(url);
         }
         catch (Exception ex) { AppLog.WriteIgnored(ex); }
@@ -536,14 +541,14 @@ public sealed partial class MerchantBrowserView : System.Windows.Controls.UserCo
         return !IsShutdown && TryCore() != null;
     }
 
-    public async Task<(bool ok, string body, string error)> MtopAsync(string api, string dataJson, bool post = true, int attempts = 3)
+    public async Task<(bool ok, string body, string error)> MtopAsync(string api, string dataJson, bool post = true, int retries = 3)
     {
         // The call runs through OnCoreThreadAsync so that WebView2 is used from its own thread.
         return await OnCoreThreadAsync(async () =>
         {
             var ready = await WaitForCoreAsync();
             if (!ready) return (false, "", "no-core");
-            return await ElemeMtop.CallAsync(browser.CoreWebView2, api, dataJson, post, clearSession: false, attempts: attempts);
+            return await ElemeMtop.CallAsync(browser.CoreWebView2, api, dataJson, post, attempts: retries);
         });
     }
 

@@ -254,6 +254,31 @@ public sealed partial class MerchantBrowserView : UserControl
         return new JsonScanResult(hits, keys);
     }
 
+    /// <summary>
+    /// Scans one response body off the UI thread (CaptureResponseAsync runs it in Task.Run) and
+    /// queues what it found; MarkOpenPointsReady applies the queue on the UI thread, since the
+    /// captured fields belong to it. Keys are collected only for the NORVETRA_SMOKE_CAPTURE dump.
+    /// </summary>
+    private JsonScanResult ExtractCapturedShopData(string text)
+    {
+        var scan = ScanJson(text, Environment.GetEnvironmentVariable("NORVETRA_SMOKE_CAPTURE") == "1");
+        if (scan.Hits.HasAny) openPoints.Enqueue(scan.Hits);
+        return scan;
+    }
+
+    /// <summary>
+    /// Applies the queued response hits, then moves the capture on: 饿了么 through
+    /// ProceedElemeCapture, the other platforms through TryCompleteCapture. UI thread only.
+    /// </summary>
+    private void MarkOpenPointsReady()
+    {
+        // The response uri is not kept with the hits, so ApplyHits records no diagnostic source
+        // for them.
+        while (openPoints.TryDequeue(out var hits)) ApplyHits(hits, "");
+        if (platform == "饿了么") ProceedElemeCapture();
+        else TryCompleteCapture();
+    }
+
     private static void WalkJson(JsonElement element, int depth, JsonHits hits, bool inList)
     {
         // Depth is capped at 15 to bound recursion on deeply nested bodies. Anything deeper is

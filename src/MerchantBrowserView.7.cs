@@ -18,7 +18,7 @@ public sealed partial class MerchantBrowserView : UserControl
     /// Runs for every WebView2 response while shop data is still awaited; async void, so the outer
     /// catch is what keeps a failure from reaching the UI thread.
     /// </summary>
-    private async void CaptureResponseAsync(CoreWebView2WebResourceResponseReceivedEventArgs e)
+    private async void CaptureResponseAsync(object? sender, CoreWebView2WebResourceResponseReceivedEventArgs e)
     {
         // Once capture has completed, or before a platform target has been discovered, responses
         // are ignored without reading their bodies.

@@ -99,7 +99,7 @@ public sealed partial class MerchantBrowserView : System.Windows.Controls.UserCo
             var create = """{"req":""" + JsonSerializer.Serialize($$"""{"customCategory":{"customCategoryName":"{{name}}","depth":1},"sellerId":{{sellerId}},"storeId":{{storeId}},"bizType":2}""") + "}";
             // Create and delete are retried up to 2 times, so a retried create may leave more than
             // one test category behind.
-            var (cr, crb, cre) = await ElemeMtop.CallAsync(core, "mtop.ele.newretail.customcategory.create", create, retries: 2);
+            var (cr, crb, cre) = await ElemeMtop.CallAsync(core, "mtop.ele.newretail.customcategory.create", create, attempts: 2);
             report.AppendLine("create.ret=" + RetJson(crb));
             report.AppendLine("create.body=" + ProbeClip(crb, 900));
             var (q1, q1b, q1e) = await ElemeMtop.CallAsync(core, "mtop.ele.newretail.customcategory.querylist", catBody);
@@ -125,7 +125,7 @@ public sealed partial class MerchantBrowserView : System.Windows.Controls.UserCo
             if (createdId.Length > 0)
             {
                 var del = """{"req":""" + JsonSerializer.Serialize($$"""{"customCategory":{"customCategoryId":{{createdId}}},"sellerId":{{sellerId}},"storeId":{{storeId}},"bizType":2}""") + "}";
-                var (dl, dlb, dle) = await ElemeMtop.CallAsync(core, "mtop.ele.newretail.customcategory.delete", del, retries: 2);
+                var (dl, dlb, dle) = await ElemeMtop.CallAsync(core, "mtop.ele.newretail.customcategory.delete", del, attempts: 2);
                 report.AppendLine($"delete.ret=" + RetJson(dlb) + "|body=" + ProbeClip(dlb, 500));
                 var (q2, q2b, q2e) = await ElemeMtop.CallAsync(core, "mtop.ele.newretail.customcategory.querylist", catBody);
                 // The check is a plain substring test on the raw response body. Any other category
@@ -182,7 +182,7 @@ public sealed partial class MerchantBrowserView : System.Windows.Controls.UserCo
             {
                 // This update sends status -1 for each matching item.
                 var q = "{\"itemEditDTO\":" + JsonSerializer.Serialize($$"""{"itemId":"{{id}}","sellerId":"{{sellerId}}","storeId":"{{storeId}}","fromChannel":"ITEM_EDIT","status":-1}""") + "}";
-                var (ok, body, _) = await ElemeMtop.CallAsync(core, "mtop.ele.newretail.channel.item.update", q, retries: 2);
+                var (ok, body, _) = await ElemeMtop.CallAsync(core, "mtop.ele.newretail.channel.item.update", q, attempts: 2);
                 report.AppendLine($"[del {id}] ret={RetJson(body)}");
             }
             // 二次确认
@@ -260,7 +260,7 @@ public sealed partial class MerchantBrowserView : System.Windows.Controls.UserCo
                     // When wrapped, the inner payload is sent as a JSON string value, not as a
                     // nested object.
                     var payload = wrap ? "{\"itemAddDTO\":" + System.Text.Json.JsonSerializer.Serialize(inner) + "}" : inner;
-                    var (ok, body, err) = await ElemeMtop.CallAsync(core, apiOverride, payload, retries: 2);
+                    var (ok, body, err) = await ElemeMtop.CallAsync(core, apiOverride, payload, attempts: 2);
                     report.AppendLine($"[{name}] ok={ok}|msg={ExtractProbeError(body)}|transport={err}|len={payload.Length}");
                     report.AppendLine("  ret=" + ProbeClip(RetJson(body), 900));
                     report.AppendLine("  body=" + ProbeClip(body, 1400));
@@ -279,12 +279,12 @@ public sealed partial class MerchantBrowserView : System.Windows.Controls.UserCo
         if (probeMode == "copyitem" && sourceRaw.Length > 0)
         {
             var inner = BuildCopyPayload(sourceRaw, sellerId, storeId,
-                drop: Environment.GetEnvironmentVariable("NORVETRA_CREATE_PROBE_DROP") ?? "",
-                set: Environment.GetEnvironmentVariable("NORVETRA_CREATE_PROBE_SET") ?? "");
+                dropList: Environment.GetEnvironmentVariable("NORVETRA_CREATE_PROBE_DROP") ?? "",
+                setJson: Environment.GetEnvironmentVariable("NORVETRA_CREATE_PROBE_SET") ?? "");
             var payload = "{\"itemAddDTO\":" + System.Text.Json.JsonSerializer.Serialize(inner) + "}";
             report.AppendLine("copyPayload=" + ProbeClip(payload, 9000));
             var apiOverride = Environment.GetEnvironmentVariable("NORVETRA_CREATE_PROBE_API") ?? "mtop.ele.newretail.channel.item.create";
-            var (ok, body, err) = await ElemeMtop.CallAsync(core, apiOverride, payload, retries: 2);
+            var (ok, body, err) = await ElemeMtop.CallAsync(core, apiOverride, payload, attempts: 2);
             report.AppendLine($"copyCreate.ok={ok}|err={err}");
             report.AppendLine("copyCreate.body=" + ProbeClip(body, 3000));
         }
@@ -740,7 +740,7 @@ public sealed partial class MerchantBrowserView : System.Windows.Controls.UserCo
                 report.AppendLine("payload=" + ProbeClip(p, 2000));
                 // This default API differs from the one used by the matrix and copyitem modes.
                 var apiOverride = Environment.GetEnvironmentVariable("NORVETRA_CREATE_PROBE_API") ?? "mtop.ele.newretail.item.create";
-                var (ok, body, err) = await ElemeMtop.CallAsync(core, apiOverride, p, retries: 2);
+                var (ok, body, err) = await ElemeMtop.CallAsync(core, apiOverride, p, attempts: 2);
                 report.AppendLine($"create.ok={ok}|err={err}");
                 report.AppendLine("create.body=" + ProbeClip(body, 2500));
             }

@@ -66,8 +66,8 @@ public sealed partial class MerchantBrowserView : UserControl
     public MerchantBrowserView(
         Store store,
         Action<bool, string>? sessionStateChanged = null,
-        Action<IReadOnlyList<Product>, Store>? productsCaptured = null)
-        : this(store.Platform, string.IsNullOrWhiteSpace(store.ProfileKey) ? $"{store.Platform}-{store.Id}" : store.ProfileKey, store, null, sessionStateChanged, productsCaptured)
+        Action<IReadOnlyList<Product>, Store>? onProductsCaptured = null)
+        : this(store.Platform, string.IsNullOrWhiteSpace(store.ProfileKey) ? $"{store.Platform}-{store.Id}" : store.ProfileKey, store, null, sessionStateChanged, onProductsCaptured)
     {
     }
 

@@ -96,7 +96,7 @@ public static class StockService
 })()";
 
     // 门店后台被登录网关拦住时返回的是网页，不是这些接口的数据
-    public static string Clip(string? text, int max) => string.IsNullOrEmpty(text) ? "" : (text.Length > max ? text.Substring(0, max) : text);
+    public static string Clip(string? text, int max = 200) => string.IsNullOrEmpty(text) ? "" : (text.Length > max ? text.Substring(0, max) : text);
 
     /// <summary>
     /// Leading whitespace is ignored, so a body that starts with a blank line and then "&lt;" still
@@ -773,7 +773,7 @@ $@"(async () => {{
 
         for (int current = 1; current <= maxPages; current++)
         {
-            var response = await ElemeMtop.CallAsync(core, ElemeItemQueryApi, ElemeProductCapture.BuildItemQueryData(sellerId, storeId, current, 50), true, false, 4);
+            (bool ok, string raw, string message) response = await ElemeMtop.CallAsync(core, ElemeItemQueryApi, ElemeProductCapture.BuildItemQueryData(sellerId, storeId, current, 50), true, false, 4);
             if (!response.ok)
             {
                 return new StockScan(false, "接口调用失败：" + response.message, rows, total, "");
@@ -882,7 +882,7 @@ $@"(async () => {{
         // stay.
         var data = "{\"itemEditDTO\":" + JsonSerializer.Serialize(dtoJson) + "}";
         // The count argument passed here is 2, where the scan's query passes 4.
-        var response = await ElemeMtop.CallAsync(core, ElemeItemUpdateApi, data, true, false, 2);
+        (bool ok, string raw, string message) response = await ElemeMtop.CallAsync(core, ElemeItemUpdateApi, data, true, false, 2);
         if (!response.ok)
         {
             return (false, "接口调用失败：" + response.message, response.raw);
