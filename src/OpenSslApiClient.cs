@@ -17,7 +17,7 @@ public sealed class OpenSslApiClient
     /// </summary>
     private static readonly SemaphoreSlim RequestGate = new(4, 4);
 
-    public const string Endpoint = "https://api.service.example";
+    public static string Endpoint => Environment.GetEnvironmentVariable("NORVETRA_API_ENDPOINT") is { Length: > 0 } local ? local.TrimEnd('/') : "https://api.service.example";
     public Task<string> PostJsonAsync(string path, object payload) => RunAsync("post", Endpoint + path, JsonSerializer.Serialize(payload), null, TimeSpan.FromSeconds(30));
     public Task<string> GetAsync(string path) => RunAsync("get", Endpoint + path, null, null, TimeSpan.FromSeconds(30));
     public Task<string> GetAuthorizedAsync(string path, string token) => RunAsync("authget", Endpoint + path, token, null, TimeSpan.FromSeconds(30));
