@@ -27,14 +27,15 @@ const dataFile = option('--data', '');
 const CODE_TTL_MS = 5 * 60 * 1000;
 const CODE_RESEND_MS = 60 * 1000;
 // accounts[phone] = {salt, hash, active, expiresAt, loginLimit}; codes[phone] = {code, purpose, sentAt}
-// tokens[token] = {phone, device}; devices[phone] = [{id, deviceId, deviceName, token, createdAt, lastSeenAt}]
+// tokens[token] = {phone}; devices[phone] = [{id, deviceId, deviceName, token, createdAt, lastSeenAt}]
 // revoked[token] = why it ended; stores[phone] = {items: {key: {store, tick}}, tombstones: {key: time}}
 // logins[phone] = {key: {key, platform, id, name, updatedAt, data}}
 let state = { accounts: {}, codes: {}, tokens: {}, devices: {}, revoked: {}, stores: {}, logins: {} };
 if (dataFile && fs.existsSync(dataFile)) state = JSON.parse(fs.readFileSync(dataFile, 'utf8'));
 const save = () => { if (dataFile) fs.writeFileSync(dataFile, JSON.stringify(state)); };
 
-const now = () => new Date().toISOString().replace(/\.\d{3}Z$/, 'Z');
+const iso = ms => new Date(ms).toISOString().replace(/\.\d{3}Z$/, 'Z'); // UTC "yyyy-MM-ddTHH:mm:ssZ", as the app writes
+const now = () => iso(Date.now());
 const time = text => { const value = Date.parse(text); return Number.isNaN(value) ? 0 : value; };
 const hashPassword = (password, salt) => crypto.scryptSync(password, salt, 32).toString('hex');
 
@@ -196,8 +197,10 @@ function storesOf(phone) { return (state.stores[phone] ??= { items: {}, tombston
 function loginsOf(phone) { return (state.logins[phone] ??= {}); }
 
 function serveUpdate(pathname, response) {
-  const file = path.join(updatesDir, path.basename(decodeURIComponent(pathname)));
-  if (!updatesDir || !fs.existsSync(file) || !fs.statSync(file).isFile()) {
+  let name = '';
+  try { name = path.basename(decodeURIComponent(pathname)); } catch { /* a malformed escape names no file */ }
+  const file = path.join(updatesDir, name);
+  if (!updatesDir || !name || !fs.existsSync(file) || !fs.statSync(file).isFile()) {
     response.writeHead(404, { 'content-type': 'text/plain; charset=utf-8' });
     return response.end('not found');
   }
@@ -218,6 +221,7 @@ const server = http.createServer((request, response) => {
       const route = routes[`${request.method} ${address.pathname}`] || refuse(404, '没有这个接口');
       const text = Buffer.concat(chunks).toString('utf8');
       const body = text ? JSON.parse(text) : {};
+      if (typeof body !== 'object' || body === null) refuse(400, '请求内容应是 JSON 对象');
       answer = { success: true, ...route({ request, body, query: address.searchParams }) };
       save();
     } catch (error) {
@@ -236,7 +240,9 @@ readline.createInterface({ input: process.stdin }).on('line', line => {
   if (command !== 'activate') return console.log('commands: activate PHONE [DAYS] [LIMIT]');
   const account = state.accounts[phone];
   if (!account) return console.log(`no account ${phone}`);
-  Object.assign(account, { active: true, expiresAt: new Date(Date.now() + Number(days) * 86400000).toISOString().replace(/\.\d{3}Z$/, 'Z'), loginLimit: Number(limit) });
+  const dayCount = Number(days) > 0 ? Number(days) : 365;
+  const expiresAt = iso(Date.now() + dayCount * 86400000);
+  Object.assign(account, { active: true, expiresAt, loginLimit: Number(limit) >= 1 ? Math.floor(Number(limit)) : 2 });
   save();
   console.log(`activated ${phone} until ${account.expiresAt}, ${account.loginLimit} computers`);
 });
