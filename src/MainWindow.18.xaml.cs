@@ -251,10 +251,8 @@ public partial class MainWindow
     /// A scan counts as successful only when Error is empty, so Error must be set to "" on success
     /// and never left null.
     /// </summary>
-    private sealed record CrossSyncStoreScan(Store Store, MerchantBrowserView View, List<StockRow> Rows, string SellerId, string StoreId, string Error)
+    private sealed record CrossSyncStoreScan(Store Store, MerchantBrowserView View, List<StockRow> Rows, string SellerId, string StoreId, string Error = "")
     {
         public bool Ok => Error.Length == 0;
     }
-
-    private sealed partial record CrossSyncRunResult(int StockOk, int StockFailed, int StatusOk, int StatusFailed, int StatusSkipped, List<string> Errors);
 }

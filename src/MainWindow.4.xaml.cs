@@ -152,7 +152,7 @@ public partial class MainWindow
     private string stockElemeSeller = "";
     private string stockElemeStore = "";
     private string stockKeyword = "";
-    private List<(StockRow, long, long)> lastStockApplied = new();
+    private List<(StockRow row, long before, long after)> lastStockApplied = new();
     private readonly StockStoreShelf stockStoreShelf = new();
     private string stockLiveKey = "";
 

@@ -547,7 +547,7 @@ public partial class MainWindow : Window
         TextBlock title = new()
         {
             Text = platform + " · 正在录入",
-            VerticalAlignment = VerticalAlignment.Center
+            VerticalAlignment = System.Windows.VerticalAlignment.Center
         };
         TabItem? tab = null;
         bool cancelled = false;

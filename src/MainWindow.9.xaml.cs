@@ -286,7 +286,7 @@ public partial class MainWindow
         MerchantTabs.SelectedItem = session.Tab;
         // Yielding at background priority lets the tab switch render before waiting for the
         // browser core, up to the value passed here.
-        await Dispatcher.Yield(System.Windows.Threading.DispatcherPriority.Background);
+        await System.Windows.Threading.Dispatcher.Yield(System.Windows.Threading.DispatcherPriority.Background);
         return await session.View.WaitForCoreAsync(40);
     }
 
