@@ -499,7 +499,7 @@ public partial class MainWindow
         LogCopy($"{role}后台页面没有就绪（当前页面：{(address.Length == 0 ? "空白页" : address)}），正在确认登录状态…");
         // Automatic recovery stays off here. Only a login that is still valid leads to a second
         // open attempt.
-        if (!await EnsureStoreSessionAsync(store, view, console: true, autoRecover: false))
+        if (!await EnsureStoreSessionAsync(store, view, restoreIfNeeded: false))
         {
             LogCopy($"{role}「{store.Name}」登录已失效：请在门店管理里打开这家门店登录一次（登录后会自动同步到账号），再回来复制。");
             return false;
@@ -532,7 +532,7 @@ public partial class MainWindow
         }
         token.ThrowIfCancellationRequested();
         LogCopy($"{role}后台页面没有就绪，正在确认登录状态…");
-        if (!await EnsureStoreSessionAsync(store, view, console: true, autoRecover: false))
+        if (!await EnsureStoreSessionAsync(store, view, restoreIfNeeded: false))
         {
             LogCopy($"{role}「{store.Name}」登录已失效：请在门店管理里打开这家门店登录一次（登录后会自动同步到账号），再回来复制。");
             return false;
@@ -670,7 +670,7 @@ public partial class MainWindow
         LogCopy($"{role}平台接口提示登录已失效（{error}），正在尝试用账号里的登录态自动恢复…");
         // Automatic recovery is allowed only at this point, after the ID checks have ruled out a
         // wrong store ID.
-        if (!await EnsureStoreSessionAsync(store, view, console: true, autoRecover: true))
+        if (!await EnsureStoreSessionAsync(store, view, restoreIfNeeded: true))
         {
             LogCopy($"{role}「{store.Name}」无法自动恢复登录：请在门店管理里打开这家门店，重新登录一次后再复制。");
             return null;

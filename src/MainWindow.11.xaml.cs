@@ -28,7 +28,7 @@ public partial class MainWindow : Window
             return new MeituanStoreIdRepairResult(MeituanStoreIdRepairStatus.NoIdentity, null);
         }
 
-        var candidates = CopyService.FindMeituanStoreCandidatesByName(store.Id, store.Name, identity.Pois);
+        List<(string PoiId, string PoiName)> candidates = CopyService.FindMeituanStoreCandidatesByName(store.Id, store.Name, identity.Pois);
         if (candidates.Count == 0)
         {
             LogCopy($"{role}「{store.Name}」本地门店 ID {store.Id} 被平台拒绝，但账号里没有其他同名门店；账号当前可访问：{identity.PoisLabel}。");
@@ -175,7 +175,7 @@ public partial class MainWindow : Window
         MarkSessionVerified(StoreSessionSync.KeyFor(repairedStore.Platform, repairedStore.Id));
         SessionSkipClear(StoreSessionSync.KeyFor(repairedStore.Platform, repairedStore.Id));
         LogCopy($"已自动校正「{oldStore.Name}」的门店 ID：{oldStore.Id} → {repairedStore.Id}，后续复制和云同步都会使用新 ID。");
-        UploadStoreSessionAsync(repairedStore, view, keepOpenMessage: true);
+        UploadStoreSessionAsync(repairedStore, view, quiet: true);
     }
 
     private async Task StartFullCopyAsync(IReadOnlyList<CopyJobItem>? overrideItems = null)
@@ -284,8 +284,8 @@ public partial class MainWindow : Window
             var sourceIdentity = await service.ReadSourceIdentityAsync();
             var targetIdentity = await service.ReadTargetIdentityAsync();
             var problemMessage =
-                DescribeIdentityProblem("源门店", sourceStore, sourceIdentity, enforceCookie: true, sourceStore.Platform == "美团")
-                ?? DescribeIdentityProblem("目标门店", targetStore, targetIdentity, enforceCookie: true, targetStore.Platform == "美团");
+                DescribeIdentityProblem("源门店", sourceStore, sourceIdentity, pageReady: true, sourceStore.Platform == "美团")
+                ?? DescribeIdentityProblem("目标门店", targetStore, targetIdentity, pageReady: true, targetStore.Platform == "美团");
             if (problemMessage is not null)
             {
                 CopyIdentityText.Text = problemMessage;
@@ -366,7 +366,7 @@ public partial class MainWindow : Window
                 }
                 foreach (var failure in sync.Failed)
                 {
-                    LogCopy($"分类「{failure.Name}」创建失败：{failure.Message}，相关商品会归入兜底分类。");
+                    LogCopy($"分类「{failure.Source}」创建失败：{failure.Reason}，相关商品会归入兜底分类。");
                 }
                 // 用最新的目标分类覆盖映射（含新建的）。
                 if (sync.Tags.Count > 0)
@@ -601,7 +601,7 @@ public partial class MainWindow : Window
             LogCopy($"店铺活动：成功 {report.Succeeded} 个，跳过 {report.Skipped} 个，失败 {report.Failed} 个。");
             foreach (var failure in report.Failures)
             {
-                LogCopy($"店铺活动失败：{failure.Name}｜{failure.Reason}");
+                LogCopy($"店铺活动失败：{failure.ShopName}｜{failure.Error}");
             }
             // Item activities run only after shop activities have finished. An exception in the
             // shop pass skips the item pass, because both share this try block.
@@ -617,7 +617,7 @@ public partial class MainWindow : Window
             LogCopy($"商品活动：成功 {itemReport.Succeeded} 个，跳过 {itemReport.Skipped} 个，失败 {itemReport.Failed} 个。");
             foreach (var failure in itemReport.Failures)
             {
-                LogCopy($"商品活动失败：{failure.Name}｜{failure.Reason}");
+                LogCopy($"商品活动失败：{failure.Reason}｜{failure.Serial}");
             }
         }
         catch (OperationCanceledException)

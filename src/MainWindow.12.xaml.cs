@@ -112,9 +112,9 @@ public partial class MainWindow : Window
 
             MerchantBrowserView targetView = prepared2.View;
             targetStore = prepared2.Store;
-            // respectToggle is true here, but the full Eleme copy passes false when it chains
+            // force is true here, but the full Eleme copy passes false when it chains
             // promotions after the products.
-            await RunShopActivityCopyAsync(sourceStore, targetStore, dryRun, sourceView, targetView, copyCancellation.Token, respectToggle: true);
+            await RunShopActivityCopyAsync(sourceStore, targetStore, dryRun, sourceView, targetView, copyCancellation.Token, force: true);
             CopyProgressBar.Value = CopyProgressBar.Maximum;
             CopyProgressText.Text = "店铺活动复制完成（详细结果见右侧操作日志）";
             copyNotifyTarget = $"「{sourceStore.Name}」→「{targetStore.Name}」";
@@ -510,7 +510,7 @@ public partial class MainWindow : Window
 
             // Promotions run after the products and the report, using the same sessions and token.
             // Stopping during products cancels this step too.
-            await RunShopActivityCopyAsync(sourceStore, targetStore, dryRun, sourceView, targetView, copyCancellation.Token, respectToggle: false);
+            await RunShopActivityCopyAsync(sourceStore, targetStore, dryRun, sourceView, targetView, copyCancellation.Token, force: false);
 
             if (report.Failures.Count == 0)
             {

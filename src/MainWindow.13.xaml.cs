@@ -316,7 +316,7 @@ public partial class MainWindow : Window
         {
             // Interactive login is allowed while reading, but the security check stays
             // non-interactive.
-            await EnsureStoreSessionAsync(store, view, interactiveLogin: true, interactiveSecurity: false);
+            await EnsureStoreSessionAsync(store, view, restoreIfNeeded: true, openPreview: true);
             if (cancelled()) return new CrossSyncStoreScan(store, view, [], "", "", "已停止");
 
             if (store.Platform == "美团")

@@ -72,7 +72,7 @@ public partial class MainWindow
         var dryRun = StockDryRunCheck.IsChecked == true;
         // The session is prepared before the confirmation box appears, so time spent on the dialog
         // does not count against page readiness.
-        if (!dryRun) await EnsureStoreSessionAsync(store, browser, reload: true);
+        if (!dryRun) await EnsureStoreSessionAsync(store, browser, restoreIfNeeded: true);
         // 真的要改库存就先问一次，避免误触（界面自测显式跳过确认）。
         if (!dryRun && !skipConfirm && Environment.GetEnvironmentVariable("NORVETRA_SMOKE_STOCKUI") != "1" &&
             Environment.GetEnvironmentVariable("NORVETRA_SMOKE_SKIP_CONFIRM") != "1"

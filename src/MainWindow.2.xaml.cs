@@ -329,6 +329,87 @@ public partial class MainWindow : Window
         double totalSeconds = 0;
         var queue = new Queue<Store>(targets);
         AppLog.Write($"一键 IM 开关开始：{statusText}｜{targets.Count} 家美团门店｜{concurrencyLimit} 路并发");
+
+        // One worker takes stores from the shared queue until it is empty or a stop is requested.
+        // Workers all run on the UI thread, so the queue and the counters need no lock.
+        async Task Worker()
+        {
+            while (queue.Count > 0)
+            {
+                if (imSwitchCancelRequested)
+                {
+                    skipped += queue.Count;
+                    queue.Clear();
+                    return;
+                }
+                var store = queue.Dequeue();
+                var startedAt = DateTime.Now;
+                bool ok = false, switched = false;
+                int before = -1;
+                string message;
+                MerchantBrowserView? session = null;
+                try
+                {
+                    if (HasOpenStoreTab(store))
+                    {
+                        skipped++;
+                        message = "门店窗口正在使用，已跳过";
+                    }
+                    else
+                    {
+                        // Without a local login state the account's copy is tried first.
+                        if (!File.Exists(CookieFileOf(store)))
+                        {
+                            restoreAttempts++;
+                            AppLog.Write($"一键 IM 开关：「{store.Name}」本机没有登录态，第 {restoreAttempts} 次从账号补齐");
+                            await RestoreStoreSessionInBackgroundAsync(store);
+                        }
+                        session = EnsureBackgroundSession(store);
+                        var core = await WarmUpBackgroundAsync(session, store.Name, 20, 2) ? session.Core : null;
+                        bool workbench = core is not null && await ImSwitchService.EnsureWorkbenchAsync(core);
+                        var read = core is null
+                            ? (Ok: false, Status: -1, Scope: "", Message: "门店会话没有启动，请先打开这家门店登录一次")
+                            : await ReadImSwitchWithRetryAsync(core, store.Id, workbench);
+                        before = read.Status;
+                        if (!read.Ok)
+                        {
+                            failed++;
+                            message = "读取开关失败：" + read.Message;
+                        }
+                        else if (read.Status == status)
+                        {
+                            already++;
+                            ok = true;
+                            message = "本就是" + statusText;
+                        }
+                        else
+                        {
+                            var set = await ImSwitchService.SetStatusAsync(core!, store.Id, status);
+                            ok = set.Ok;
+                            switched = set.Ok;
+                            if (set.Ok) changed++; else failed++;
+                            message = set.Ok ? "已" + statusText : "修改失败：" + set.Message;
+                        }
+                    }
+                }
+                catch (Exception ex)
+                {
+                    failed++;
+                    message = "异常：" + ex.Message;
+                    AppLog.Write("一键 IM 开关处理门店失败：" + store.Name, ex);
+                }
+                finally
+                {
+                    if (session is not null) ReleaseBackgroundSession(store, store.Platform + ":" + store.Id, session);
+                }
+                double seconds = (DateTime.Now - startedAt).TotalSeconds;
+                results.Add(new ImSwitchStoreResult(store, ok, before, switched, message, seconds));
+                completed++;
+                totalSeconds += seconds;
+                window.ReportTask(completed, targets.Count, changed + already, failed, $"{store.Name}（{store.Id}）：{message}");
+            }
+        }
+
         try
         {
             // N 个工人共享队列（四路/六路，按机器核数）：一家失败不影响其他家；

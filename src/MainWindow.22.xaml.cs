@@ -24,6 +24,8 @@ namespace Norvetra
         private async Task RunSelfTestAsync()
         {
             var report = new List<string>();
+            // Each line rewrites %TEMP%\norvetra-selftest.txt, so the file holds the report so far.
+            void Log(string line) => WriteTempReport(report, "norvetra-selftest.txt", line);
             try
             {
                 ShowStockPage();

@@ -526,7 +526,7 @@ public partial class MainWindow : Window
             LoginHint.Text = "需要先更新到 v" + pending.Version + " 才能登录使用，正在重新开始更新……";
             // While updateRequired is set, every click on Login starts an update retry instead of
             // logging in.
-            CheckForUpdatesAsync(manual: false, startupGate: true, retry: true);
+            CheckForUpdatesAsync(showCurrentMessage: false, startWithUpdate: true, silentRetry: true);
             return;
         }
 

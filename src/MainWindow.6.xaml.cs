@@ -78,7 +78,7 @@ public partial class MainWindow : Window
                 }
                 else
                 {
-                    await LoadCloudStoresAsync(deferForegroundTask: false, showMessage: false);
+                    await LoadCloudStoresAsync(force: false, showMessage: false);
                 }
             }
         }

@@ -120,7 +120,7 @@ namespace Norvetra
             // The call is not awaited. The tab is registered and shown right away while the
             // session loads in the background. This session load always runs with quiet false,
             // even during a batch open.
-            EnsureStoreSessionAsync(store, view, ensureLoaded: true, quiet: false);
+            EnsureStoreSessionAsync(store, view, restoreIfNeeded: true, openPreview: false);
             merchantTabs[key] = merchantTab;
             MerchantTabs.Items.Add(merchantTab);
             NoteMerchantTabUsed(key);

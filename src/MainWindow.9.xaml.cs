@@ -140,7 +140,7 @@ public partial class MainWindow
             var session = EnsureBackgroundSession(source);
             // If the background session cannot warm up, the store is opened in the foreground so
             // the user can log in, and nothing is captured.
-            if (!await WarmUpBackgroundAsync(session, source.Name, minWarmSeconds: 30, setupGraceSeconds: 3))
+            if (!await WarmUpBackgroundAsync(session, source.Name, secondsPerAttempt: 30, attempts: 3))
             {
                 var failReason = $"「{source.Name}」的{source.Platform}后台会话没有启动成功：已为你打开这家门店，请先登录商家后台，再点一次「加载源门店商品」。";
                 LogCopy(failReason);
@@ -509,7 +509,7 @@ public partial class MainWindow
             var session = EnsureBackgroundSession(store);
             // The warm-up result is not checked here; a session that did not start shows up as a
             // page-not-ready identity problem instead.
-            await WarmUpBackgroundAsync(session, store.Name, minWarmSeconds: 30, setupGraceSeconds: 3);
+            await WarmUpBackgroundAsync(session, store.Name, secondsPerAttempt: 30, attempts: 3);
             var ready = await CopyService.OpenWorkbenchAsync(session, store.Id);
             var service = new CopyService(session, session);
             var identity = await service.ReadSourceIdentityAsync();

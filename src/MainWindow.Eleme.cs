@@ -8,7 +8,7 @@ public partial class MainWindow
     private async void KickDevice(Window window, DeviceInfo captured)
     {
         if (MessageBox.Show(window, "确定让「" + captured.DeviceName + "」下线吗？那台电脑下次需要重新登录。", "美宝", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes) return;
-        var (ok, message) = await accountService.KickDeviceAsync(token, captured.Id);
+        var (ok, message) = await accountService.KickDeviceAsync(currentToken, captured.Id);
         if (!ok)
         {
             MessageBox.Show(window, message ?? "下线失败。", "美宝", MessageBoxButton.OK, MessageBoxImage.Warning);

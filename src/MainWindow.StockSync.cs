@@ -29,14 +29,14 @@ public partial class MainWindow
     /// <summary>手动刷新门店列表（走云端拉取）。</summary>
     private async void StockSyncStores_Click(object sender, RoutedEventArgs e)
     {
-        await SyncMeituanStoresAsync(manual: true);
+        await SyncStockStoresAsync(manual: true);
     }
 
     /// <summary>
     /// 从云端拉取门店并刷新库存页的门店列表。
     /// 手动刷新时显示进度并记日志；手动刷新后仍没有门店时，等一下再读一次。
     /// </summary>
-    private async Task SyncMeituanStoresAsync(bool manual)
+    private async Task SyncStockStoresAsync(bool manual)
     {
         // 同一时间只跑一次。
         if (stockSyncBusy) { return; }

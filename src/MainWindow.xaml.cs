@@ -25,12 +25,12 @@ public partial class MainWindow : Window
     {
         // These handlers fire and forget. Each async method reports its own errors, so no
         // exception comes back to the click handler.
-        _ = SetTargetStoreShelfStatusAsync(forSale: true);
+        _ = SetTargetStoreShelfStatusAsync(onSale: true);
     }
 
     private void CopyTargetAllOffSale_Click(object sender, RoutedEventArgs e)
     {
-        _ = SetTargetStoreShelfStatusAsync(forSale: false);
+        _ = SetTargetStoreShelfStatusAsync(onSale: false);
     }
 
     private void CopyTargetClearProducts_Click(object sender, RoutedEventArgs e)
