@@ -46,7 +46,7 @@ public static class ApiSniffer
 
     // 记录时脱敏：请求报文里的密码/令牌类字段替换为 ***，免得落盘或贴到知识库里泄露。
     private static readonly Regex SecretPattern = new(
-        @"(?i)(""?(?:password|passwd|pwd|token|access_token|refresh_token|secret|cookie|authorization|set-cookie|sessionid)""?\s*[:=]\s*)(""[^""]*""|[^,;\s}]+)",
+        @"(?i)(""?(?:password|passwd|pwd|token|access_token|refresh_token|secret|cookie|authorization|set-cookie|sessionid)""?\s*[:=]\s*(?:(?:Bearer|Basic)\s+)?)(""[^""]*""|[^,;\s}]+)",
         RegexOptions.Compiled);
 
     /// <summary>
