@@ -46,15 +46,8 @@ public class PalletUploadTests
         Assert.Equal([new("0012345", "猫粮", 12), new("A-77", "狗粮", PalletBatchService.MaxStock)], items);
         Assert.Equal("识别数据 4 行，有效商品 2 个；跳过 1 个没有编号的行；跳过 1 个数量无效的行", summary);
 
-        // the platform's template: a 商品录入 sheet whose data starts on row 5
-        var template = Path.Combine(folder, PalletBatchService.TemplateFileName);
-        using (var workbook = new HSSFWorkbook())
-        {
-            workbook.CreateSheet("说明");
-            workbook.CreateSheet("商品录入").CreateRow(3).CreateCell(3).SetCellValue("编号");
-            using var file = File.Create(template);
-            workbook.Write(file, false);
-        }
+        // the template the program ships and releases to the data folder
+        var template = PalletBatchService.EnsureTemplateFile();
         var output = Path.Combine(folder, "美团批量修改.xls");
         Assert.Equal(2, PalletBatchService.FillTemplate(template, items, output));
 
