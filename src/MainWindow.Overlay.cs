@@ -149,8 +149,8 @@ public partial class MainWindow
         => elapsed.TotalHours >= 1 ? elapsed.ToString(@"h\:mm\:ss") : elapsed.ToString(@"m\:ss");
 
     /// <summary>
-    /// Builds the layer once and lays it over the whole window content (a Grid root gets it spanning
-    /// every row and column; any other root is wrapped in a Grid first).
+    /// Builds the layer once and lays it over the whole window content (MainWindow.xaml's root Grid,
+    /// spanning every row and column).
     /// </summary>
     private void EnsureProgressOverlay()
     {
@@ -218,17 +218,9 @@ public partial class MainWindow
             Children = { card },
         };
         Panel.SetZIndex(progressOverlay, 1000);
-        if (Content is Grid root)
-        {
-            Grid.SetRowSpan(progressOverlay, Math.Max(1, root.RowDefinitions.Count));
-            Grid.SetColumnSpan(progressOverlay, Math.Max(1, root.ColumnDefinitions.Count));
-            root.Children.Add(progressOverlay);
-            return;
-        }
-        var content = Content as UIElement;
-        var host = new Grid();
-        Content = host;
-        if (content is not null) host.Children.Add(content);
-        host.Children.Add(progressOverlay);
+        var root = (Grid)Content;
+        Grid.SetRowSpan(progressOverlay, Math.Max(1, root.RowDefinitions.Count));
+        Grid.SetColumnSpan(progressOverlay, Math.Max(1, root.ColumnDefinitions.Count));
+        root.Children.Add(progressOverlay);
     }
 }

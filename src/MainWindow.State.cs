@@ -11,7 +11,6 @@ public partial class MainWindow
     private static readonly string[] BuiltInChangelog =
     {
         "美团、饿了么门店统一管理：录入并登录一次，以后直接打开商家后台；登录态随账号同步到其它电脑。",
-        "店铺复制支持美团 ⇄ 饿了么互相复制，分类自动补齐；库存管理输入货架号 + 数量即可改库存。",
     };
 
     /// <summary>The audit list keeps the newest entries only, the same number a backup merge keeps.</summary>

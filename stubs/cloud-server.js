@@ -4,10 +4,9 @@
 // the account calls with a plain stand-in sign-in: accounts, SMS codes printed on this output
 // instead of sent, tokens, devices and a login limit. GET /updates/* serves files from a folder.
 //
-//   node stubs/cloud-server.js [--port N] [--updates DIR] [--data FILE]
-//     --port     port on 127.0.0.1 (default: env CLOUD_STUB_PORT, else 8787; 0 picks a free one)
+//   node stubs/cloud-server.js [--port N] [--updates DIR]
+//     --port     port on 127.0.0.1 (default 8787; 0 picks a free one)
 //     --updates  folder served under /updates/ (version.json and the packages it names)
-//     --data     JSON file that keeps the state across restarts (default: memory only)
 // The first line printed is "listening http://127.0.0.1:PORT". Commands on stdin:
 //     activate PHONE [DAYS] [LIMIT]   open a registered account for DAYS days (365), LIMIT computers (2)
 // Node's own modules only.
@@ -20,9 +19,8 @@ const readline = require('readline');
 
 const args = process.argv.slice(2);
 const option = (name, fallback) => (args.includes(name) ? args[args.indexOf(name) + 1] : fallback);
-const port = Number(option('--port', process.env.CLOUD_STUB_PORT ?? 8787));
+const port = Number(option('--port', 8787));
 const updatesDir = option('--updates', '');
-const dataFile = option('--data', '');
 
 const CODE_TTL_MS = 5 * 60 * 1000;
 const CODE_RESEND_MS = 60 * 1000;
@@ -30,9 +28,7 @@ const CODE_RESEND_MS = 60 * 1000;
 // tokens[token] = {phone}; devices[phone] = [{id, deviceId, deviceName, token, createdAt, lastSeenAt}]
 // revoked[token] = why it ended; stores[phone] = {items: {key: {store, tick}}, tombstones: {key: time}}
 // logins[phone] = {key: {key, platform, id, name, updatedAt, data}}
-let state = { accounts: {}, codes: {}, tokens: {}, devices: {}, revoked: {}, stores: {}, logins: {} };
-if (dataFile && fs.existsSync(dataFile)) state = JSON.parse(fs.readFileSync(dataFile, 'utf8'));
-const save = () => { if (dataFile) fs.writeFileSync(dataFile, JSON.stringify(state)); };
+const state = { accounts: {}, codes: {}, tokens: {}, devices: {}, revoked: {}, stores: {}, logins: {} };
 
 const iso = ms => new Date(ms).toISOString().replace(/\.\d{3}Z$/, 'Z'); // UTC "yyyy-MM-ddTHH:mm:ssZ", as the app writes
 const now = () => iso(Date.now());
@@ -223,7 +219,6 @@ const server = http.createServer((request, response) => {
       const body = text ? JSON.parse(text) : {};
       if (typeof body !== 'object' || body === null) refuse(400, '请求内容应是 JSON 对象');
       answer = { success: true, ...route({ request, body, query: address.searchParams }) };
-      save();
     } catch (error) {
       status = error instanceof Refusal ? error.status : error instanceof SyntaxError ? 400 : 500;
       answer = { success: false, error: status === 500 ? '服务器内部错误' : error.message, ...(error.extra || {}) };
@@ -243,7 +238,6 @@ readline.createInterface({ input: process.stdin }).on('line', line => {
   const dayCount = Number(days) > 0 ? Number(days) : 365;
   const expiresAt = iso(Date.now() + dayCount * 86400000);
   Object.assign(account, { active: true, expiresAt, loginLimit: Number(limit) >= 1 ? Math.floor(Number(limit)) : 2 });
-  save();
   console.log(`activated ${phone} until ${account.expiresAt}, ${account.loginLimit} computers`);
 });
 

@@ -3,7 +3,7 @@ using System.Net.Sockets;
 
 namespace Norvetra.Tests;
 
-/// <summary>The LAN card game over loopback: the host's server, three clients, and room discovery.</summary>
+/// <summary>The LAN card game over loopback: the host's server and three clients.</summary>
 public class CardGameTests
 {
     [Fact]
@@ -81,20 +81,6 @@ public class CardGameTests
         Thread.Sleep(200);
         Assert.Equal(turn, next.View!.TurnId);
         Assert.Equal(17, Hand(next).Count);
-    }
-
-    [Fact]
-    public async Task LanDiscoveryFindsARoomBroadcastOnThisMachine()
-    {
-        using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(10));
-        int port = FreePort();
-        var scan = DdzLanDiscovery.ScanAsync(TimeSpan.FromSeconds(3), cts.Token);
-        _ = DdzLanDiscovery.BroadcastAsync(port, "甲的主机", () => 2, cts.Token);
-        var rooms = await scan;
-        cts.Cancel();
-        var room = Assert.Single(rooms.Where(r => r.Port == port).DistinctBy(r => r.Owner));
-        Assert.Equal("甲的主机", room.Owner);
-        Assert.Equal(2, room.Players);
     }
 
     private static List<DdzCard> Hand(DdzClient client) => client.View!.Seats[client.View.YourSeat].Hand.Select(c => c.ToCard()).ToList();

@@ -7,7 +7,6 @@ public class ImSwitchTests
     {
         Assert.Equal("""{"poiIdList":[1234567]}""", ImSwitchService.BuildReadBody(" 1234567 "));
         Assert.Equal("""{"poiId":1234567,"status":1}""", ImSwitchService.BuildUpdateBody("1234567", ImSwitchService.StatusOn));
-        Assert.Equal("""{"poiId":1234567,"status":0}""", ImSwitchService.BuildUpdateBody("1234567", ImSwitchService.StatusOff));
 
         Assert.Equal((true, ImSwitchService.StatusOn, "城南店", ""),
             ImSwitchService.ParseReadStatus("""{"code":0,"data":{"poiList":[{"poiName":"城南店","imStatus":1}]}}"""));

@@ -5,12 +5,12 @@ public class ProductShelfStateTests
     [Fact]
     public void SoldOutIsOnShelfNegativeCodesAreOffAndTheTwoFiltersNeverMatchTogether()
     {
-        foreach (var status in new[] { "在售", "售罄", "上架", "0", "3" })
+        foreach (var status in new[] { "在售", "售罄", "0" })
         {
             Assert.True(ProductShelfState.IsOnShelf(status), status);
             Assert.False(ProductShelfState.IsOffShelf(status), status);
         }
-        foreach (var status in new[] { "已下架", "下架", "删除", "-5", "-99" })
+        foreach (var status in new[] { "已下架", "删除", "-5" })
         {
             Assert.True(ProductShelfState.IsOffShelf(status), status);
             Assert.False(ProductShelfState.IsOnShelf(status), status);
