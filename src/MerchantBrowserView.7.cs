@@ -46,6 +46,7 @@ public sealed partial class MerchantBrowserView : UserControl
                 {
                     AppendDebug($"ELE resp len={text.Length} uri={uri}");
                     if (!loginDetected && ElemePayloadHasShop(text)) MarkLoginDetected();
+                    if (loginDetected) await Dispatcher.InvokeAsync(() => ApplyElemeShopUser(text));
                     // Runs again on later matching responses after login, not only on the one that
                     // first detected it.
                     if (loginDetected) await Dispatcher.InvokeAsync(MarkOpenPointsReady);
