@@ -19,6 +19,9 @@ public class AccountTests(CloudStandIn cloud)
         Assert.False(early.Success);
         Assert.Contains("开通", early.Error);
         cloud.Activate(phone);
+        var wrong = await accounts.LoginAsync(phone, "not-the-password");
+        Assert.False(wrong.Success);
+        Assert.Contains("密码", wrong.Error);
         var elsewhere = await CloudStandIn.LoginElsewhereAsync(phone, "secret-pass-1");
 
         var login = await accounts.LoginAsync(phone, "secret-pass-1");
