@@ -15,12 +15,13 @@ const fs = require('fs');
 const [mode, url, dest] = process.argv.slice(2);
 const API_TIMEOUT_MS = 25000; // OpenSslApiClient gives up after 30 s; this reports first, with a reason
 
-function readStdin() {
+// The whole of stdin or of a response body, as UTF-8 text.
+function readText(stream) {
   return new Promise((resolve, reject) => {
     const chunks = [];
-    process.stdin.on('data', chunk => chunks.push(chunk));
-    process.stdin.on('end', () => resolve(Buffer.concat(chunks).toString('utf8')));
-    process.stdin.on('error', reject);
+    stream.on('data', chunk => chunks.push(chunk));
+    stream.on('end', () => resolve(Buffer.concat(chunks).toString('utf8')));
+    stream.on('error', reject);
   });
 }
 
@@ -49,15 +50,6 @@ function send(method, target, headers, body, redirects = 0) {
   });
 }
 
-function readBody(response) {
-  return new Promise((resolve, reject) => {
-    const chunks = [];
-    response.on('data', chunk => chunks.push(chunk));
-    response.on('end', () => resolve(Buffer.concat(chunks).toString('utf8')));
-    response.on('error', reject);
-  });
-}
-
 async function download(response) {
   if (response.statusCode < 200 || response.statusCode >= 300) {
     response.resume();
@@ -76,7 +68,7 @@ async function main() {
   if (!['post', 'get', 'authget', 'authpost', 'download'].includes(mode) || !url || (mode === 'download' && !dest)) {
     throw new Error('用法：network-agent.js post|get|authget|authpost|download URL [DEST]');
   }
-  const input = await readStdin();
+  const input = await readText(process.stdin);
   const headers = { accept: 'application/json, */*', 'user-agent': 'Norvetra' };
   let method = 'GET';
   let body;
@@ -96,7 +88,7 @@ async function main() {
   }
   const response = await send(method, url, headers, body);
   if (mode === 'download') return download(response);
-  const text = await readBody(response);
+  const text = await readText(response);
   const status = response.statusCode;
   process.stdout.write(JSON.stringify({ success: status >= 200 && status < 300, status, body: text }));
 }
