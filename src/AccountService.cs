@@ -88,15 +88,9 @@ public sealed class AccountService
         {
             var reply = CloudReply.Read(await client.GetAuthorizedAsync("/api/account/devices", token));
             if (!reply.Success) return DeviceListResult.Failed(reply.Error("读取设备列表失败"));
-            var items = new List<DeviceInfo>();
-            if (reply.Field("items") is { ValueKind: System.Text.Json.JsonValueKind.Array } list)
-            {
-                foreach (var item in list.EnumerateArray())
-                {
-                    var row = new CloudReply(true, 0, item);
-                    items.Add(new DeviceInfo(row.Text("id") ?? "", row.Text("deviceName") ?? "", row.Text("lastSeenAt") ?? "", row.Text("createdAt") ?? "", row.Flag("current")));
-                }
-            }
+            var items = reply.Rows("items")
+                .Select(row => new DeviceInfo(row.Text("id") ?? "", row.Text("deviceName") ?? "", row.Text("lastSeenAt") ?? "", row.Text("createdAt") ?? "", row.Flag("current")))
+                .ToList();
             return new DeviceListResult(true, items, reply.Number("loginLimit"), null);
         }
         catch (Exception ex)

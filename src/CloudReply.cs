@@ -38,6 +38,10 @@ internal readonly record struct CloudReply(bool Success, int Status, JsonElement
     public JsonElement? Field(string name) =>
         Body.ValueKind == JsonValueKind.Object && Body.TryGetProperty(name, out var value) ? value : null;
 
+    /// <summary>The entries of an array field, each read with the same Text/Number/Flag; none when the field is not an array.</summary>
+    public IEnumerable<CloudReply> Rows(string name) =>
+        Field(name) is { ValueKind: JsonValueKind.Array } list ? list.EnumerateArray().Select(item => new CloudReply(true, 0, item)) : [];
+
     /// <summary>The server's message, else the caller's words with the HTTP status.</summary>
     public string Error(string fallback) => Text("error") ?? (Status > 0 ? $"{fallback}（HTTP {Status}）" : fallback);
 }

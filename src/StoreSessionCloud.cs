@@ -28,16 +28,9 @@ public sealed class StoreSessionCloud
         {
             var reply = CloudReply.Read(await client.GetAuthorizedAsync("/api/store-sessions", token));
             if (!reply.Success) return (false, new List<CloudSessionInfo>());
-            var items = new List<CloudSessionInfo>();
-            if (reply.Field("items") is { ValueKind: JsonValueKind.Array } list)
-            {
-                foreach (var item in list.EnumerateArray())
-                {
-                    var row = new CloudReply(true, 0, item);
-                    items.Add(new CloudSessionInfo(row.Text("key") ?? "", row.Text("platform") ?? "", row.Text("id") ?? "", row.Text("name") ?? "", row.Text("updatedAt") ?? "", row.Number("size")));
-                }
-            }
-            return (true, items);
+            return (true, reply.Rows("items")
+                .Select(row => new CloudSessionInfo(row.Text("key") ?? "", row.Text("platform") ?? "", row.Text("id") ?? "", row.Text("name") ?? "", row.Text("updatedAt") ?? "", row.Number("size")))
+                .ToList());
         }
         catch (Exception ex)
         {
