@@ -119,10 +119,9 @@ public static class CloudSyncPlanner
         var plan = new CloudSyncPlan(new List<Store>(), new Dictionary<string, string>(StringComparer.Ordinal));
         foreach (var store in stores)
         {
-            var key = StoreSessionSync.KeyFor(store.Platform, store.Id);
-            if (meta.Hashes.TryGetValue(key, out var hash) && hash == Hash(store)) continue;
+            if (Unchanged(store, meta)) continue;
             plan.Items.Add(store);
-            plan.Ticks[key] = stamp;
+            plan.Ticks[StoreSessionSync.KeyFor(store.Platform, store.Id)] = stamp;
         }
         return plan;
     }
@@ -139,8 +138,7 @@ public static class CloudSyncPlanner
 
     /// <summary>True while a store differs from its last upload or a tombstone waits to be sent.</summary>
     public static bool HasChanges(List<Store> stores, StoreCloudMeta meta) =>
-        meta.Deleted.Count > 0
-        || stores.Any(store => !meta.Hashes.TryGetValue(StoreSessionSync.KeyFor(store.Platform, store.Id), out var hash) || hash != Hash(store));
+        meta.Deleted.Count > 0 || stores.Any(store => !Unchanged(store, meta));
 
     /// <summary>Removes only the tombstones that were sent.</summary>
     public static void ClearUploadedDeletions(StoreCloudMeta meta, IEnumerable<string> keys)
@@ -154,6 +152,10 @@ public static class CloudSyncPlanner
     /// </summary>
     public static string Fingerprint(IEnumerable<Store> stores) =>
         HashText(string.Join("\n", stores.Select(Hash).Order(StringComparer.Ordinal)));
+
+    /// <summary>The store is as it was when last uploaded.</summary>
+    private static bool Unchanged(Store store, StoreCloudMeta meta) =>
+        meta.Hashes.TryGetValue(StoreSessionSync.KeyFor(store.Platform, store.Id), out var hash) && hash == Hash(store);
 
     private static string Hash(Store store) => HashText(JsonSerializer.Serialize(store with { Sequence = 0, LastRefreshed = null }));
 
