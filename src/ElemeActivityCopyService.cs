@@ -389,8 +389,8 @@ public static class ElemeActivityCopyService
     private static string Shorten(string text) => text.Length > 200 ? text.Substring(0, 200) : text;
 
     /// <summary>本类的接口调用形式：json=true 即以 JSON data POST（MtopAsync 的 post），结果读作 Ok/Body/Message。</summary>
-    private static async Task<(bool Ok, string Body, string Message)> MtopAsync(this MerchantBrowserView view, string api, string dataJson, bool json, int retry)
-        => await view.MtopAsync(api, dataJson, post: json, retries: retry);
+    private static Task<(bool Ok, string Body, string Message)> MtopAsync(this MerchantBrowserView view, string api, string dataJson, bool json, int retry)
+        => view.MtopAsync(api, dataJson, post: json, retries: retry);
 
     /// <summary>
     /// 活动实际绑了多少家门店（verify 接口 totalShopSize）；读不到返回 -1。

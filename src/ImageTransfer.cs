@@ -50,8 +50,11 @@ public static class ImageTransfer
     }
 
     private static bool IsOnHost(string url, string hosts)
-        => Uri.TryCreate(url.StartsWith("//", StringComparison.Ordinal) ? "https:" + url : url, UriKind.Absolute, out var uri)
+        => Uri.TryCreate(WithScheme(url), UriKind.Absolute, out var uri)
            && System.Text.RegularExpressions.Regex.IsMatch(uri.Host, "(^|\\.)(" + hosts + ")$", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+
+    /// <summary>A protocol-relative address (//host/…) as https.</summary>
+    private static string WithScheme(string url) => url.StartsWith("//", StringComparison.Ordinal) ? "https:" + url : url;
 
     private static async Task<string> UploadOneAsync(MerchantBrowserView view, string url, int variant, string hosts)
     {
@@ -60,7 +63,7 @@ public static class ImageTransfer
         string mime;
         try
         {
-            using var response = await Download.GetAsync(url.StartsWith("//", StringComparison.Ordinal) ? "https:" + url : url);
+            using var response = await Download.GetAsync(WithScheme(url));
             if (!response.IsSuccessStatusCode) { AppLog.WriteDebug($"图片转存：下载失败 {(int)response.StatusCode}｜{url}"); return ""; }
             bytes = await response.Content.ReadAsByteArrayAsync();
             mime = response.Content.Headers.ContentType?.MediaType ?? "image/jpeg";
@@ -79,7 +82,7 @@ public static class ImageTransfer
             var root = doc.RootElement;
             var found = CrossCopyHelpers.Text(root, "url");
             if (root.TryGetProperty("ok", out var ok) && ok.ValueKind == JsonValueKind.True && found.Length > 0)
-                return found.StartsWith("//", StringComparison.Ordinal) ? "https:" + found : found;
+                return WithScheme(found);
             AppLog.WriteDebug($"图片转存失败：{CrossCopyHelpers.Text(root, "error")}｜{url}");
             return "";
         }

@@ -123,6 +123,7 @@ $@"(() => {{
         catch (Exception ex) { return new ProductPageResult(false, 0, new List<Product>(), "解析失败：" + ex.Message); }
     }
 
+    /// <summary>Unlike CrossCopyHelpers.FirstArray an empty array counts: an empty list is still a product page.</summary>
     private static JsonElement? FirstPresentArray(JsonElement element, params string[] names)
     {
         foreach (var name in names)
@@ -163,8 +164,8 @@ $@"(() => {{
         var offShelf = CrossCopyHelpers.Number(item, "sellStatus") > 0 || CrossCopyHelpers.Number(item, "isStopSell") > 0;
         var status = offShelf ? "已下架" : stock <= 0 ? "售罄" : "在售";
         var priceText = minPrice <= 0 ? ""
-            : Math.Abs(minPrice - maxPrice) < 0.005 ? minPrice.ToString("0.00", CultureInfo.InvariantCulture)
-            : $"{minPrice.ToString("0.00", CultureInfo.InvariantCulture)}~{maxPrice.ToString("0.00", CultureInfo.InvariantCulture)}";
+            : Math.Abs(minPrice - maxPrice) < 0.005 ? CrossCopyHelpers.Money2(minPrice)
+            : $"{CrossCopyHelpers.Money2(minPrice)}~{CrossCopyHelpers.Money2(maxPrice)}";
         var stockText = Math.Abs(stock - Math.Round(stock)) < 0.0005 ? ((long)Math.Round(stock)).ToString(CultureInfo.InvariantCulture) : stock.ToString("0.##", CultureInfo.InvariantCulture);
         // The store category (店内分类) is the first tag; the platform category is categoryName.
         var tagName = "";
