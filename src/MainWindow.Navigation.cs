@@ -6,19 +6,16 @@ namespace Norvetra;
 /// <summary>内容区的页面切换、门店窗口标签与浏览器配置目录。</summary>
 public partial class MainWindow
 {
+    /// <summary>The content pages; one of them, or the store-window tabs, is shown at a time.</summary>
+    private FrameworkElement[] ContentPages => [StoresPage, ProductsPage, CapturePage, CopyPage, StockPage, SnifferPage];
+
     /// <summary>
     /// Shows one content page in place of the others and of the store-window tabs, sets the header
-    /// and marks the sidebar item the title belongs to. The sniffer page gets its panel here too, so
-    /// every way onto that page finds it filled.
+    /// and marks the sidebar item the title belongs to.
     /// </summary>
     private void ShowPage(FrameworkElement page, string title)
     {
-        if (page == SnifferPage && snifferPanel == null)
-        {
-            snifferPanel = new ApiSnifferPanel();
-            SnifferHost.Children.Add(snifferPanel);
-        }
-        foreach (var item in new FrameworkElement[] { StoresPage, ProductsPage, CapturePage, CopyPage, StockPage, SnifferPage })
+        foreach (var item in ContentPages)
         {
             item.Visibility = item == page ? Visibility.Visible : Visibility.Collapsed;
         }
@@ -59,7 +56,7 @@ public partial class MainWindow
     /// <summary>Switches the content area to the open store windows; the caller selects the tab.</summary>
     private void ShowMerchantTabs()
     {
-        foreach (var page in new FrameworkElement[] { StoresPage, ProductsPage, CapturePage, CopyPage, StockPage, SnifferPage })
+        foreach (var page in ContentPages)
         {
             page.Visibility = Visibility.Collapsed;
         }
