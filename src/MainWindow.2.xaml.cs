@@ -863,11 +863,9 @@ public partial class MainWindow : Window
     /// <summary>本机门店登录态的 Cookie 文件路径。</summary>
     private static string CookieFileOf(Store store)
     {
-        // The path follows the WebView2 user-data layout under the store's profile key. It exists
+        // The path follows the WebView2 user-data layout under the store's profile folder. It exists
         // only once that profile has stored cookies.
-        string key = ProfileKeyOf(store);
-        return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-            "Norvetra", "StoreProfiles", key, "EBWebView", "Default", "Network", "Cookies");
+        return Path.Combine(ProfileRootOf(store), "EBWebView", "Default", "Network", "Cookies");
     }
 
     private void ManageDevices_Click(object sender, RoutedEventArgs e)

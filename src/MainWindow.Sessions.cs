@@ -189,7 +189,7 @@ public partial class MainWindow
     {
         // The account copy is fetched first, so no browser starts for a store the account has none of.
         if (await DownloadSessionPayloadAsync(store) is not { } payload) return false;
-        var (view, _) = AcquireBackgroundSession(store);
+        var view = EnsureBackgroundSession(store);
         try
         {
             if (!await WarmUpBackgroundAsync(view, store.Name, 20, 2)) return false;
@@ -206,12 +206,11 @@ public partial class MainWindow
     }
 
     /// <summary>
-    /// Backs up the store's current login to the account, from the given view or its open window,
-    /// else through a hidden session. Unless quiet, the status bar tells the outcome.
+    /// Backs up the store's current login to the account, from the given view or else as
+    /// UploadStoreSessionInBackgroundAsync does. Unless quiet, the status bar tells the outcome.
     /// </summary>
     private async Task<bool> UploadStoreSessionAsync(Store store, MerchantBrowserView? view = null, bool quiet = false)
     {
-        view ??= ViewFor(store);
         bool ok = view is null
             ? await UploadStoreSessionInBackgroundAsync(store)
             : await UploadSessionFromViewAsync(store, view);
@@ -228,7 +227,7 @@ public partial class MainWindow
     {
         // An open window already holds the live session; a second browser on the profile is avoided.
         if (ViewFor(store) is { } open) return await UploadSessionFromViewAsync(store, open);
-        var (view, _) = AcquireBackgroundSession(store);
+        var view = EnsureBackgroundSession(store);
         try
         {
             if (!await WarmUpBackgroundAsync(view, store.Name, 20, 2)) return false;
@@ -279,7 +278,7 @@ public partial class MainWindow
             }
             if (bidirectional)
             {
-                var candidates = PickSessionBackupCandidates(stores.ToList(), cloudKeys, store => File.Exists(CookieFileOf(store)),
+                var candidates = PickSessionBackupCandidates(stores, cloudKeys, store => File.Exists(CookieFileOf(store)),
                     HasOpenStoreTab, SessionSkipActive, SessionSyncBatch);
                 foreach (var store in candidates)
                 {
@@ -290,7 +289,7 @@ public partial class MainWindow
                     if (await UploadStoreSessionInBackgroundAsync(store))
                     {
                         uploaded++;
-                        sessionBackupCloud.Add(new CloudSessionInfo(storeKey, store.Platform, store.Id, store.Name, DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ"), 0));
+                        sessionBackupCloud.Add(new CloudSessionInfo(storeKey, store.Platform, store.Id, store.Name, CloudStamp(), 0));
                     }
                     else
                     {
