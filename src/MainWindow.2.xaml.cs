@@ -357,14 +357,15 @@ public partial class MainWindow : Window
                     }
                     else
                     {
-                        // Without a local login state the account's copy is tried first.
+                        session = EnsureBackgroundSession(store);
+                        // Without a local login state the account's copy is tried first, in the
+                        // session just taken (the restore shares it instead of starting its own).
                         if (!File.Exists(CookieFileOf(store)))
                         {
                             restoreAttempts++;
                             AppLog.Write($"一键 IM 开关：「{store.Name}」本机没有登录态，第 {restoreAttempts} 次从账号补齐");
                             await RestoreStoreSessionInBackgroundAsync(store);
                         }
-                        session = EnsureBackgroundSession(store);
                         var core = await WarmUpBackgroundAsync(session, store.Name, 20, 2) ? session.Core : null;
                         bool workbench = core is not null && await ImSwitchService.EnsureWorkbenchAsync(core);
                         var read = core is null
