@@ -11,10 +11,16 @@ public partial class MainWindow
 
     /// <summary>
     /// Shows one content page in place of the others and of the store-window tabs, sets the header
-    /// and marks the sidebar item the title belongs to.
+    /// and marks the sidebar item the title belongs to. The sniffer page gets its panel here too, so
+    /// every way onto that page finds it filled (the self-check's "ShowPage 兜底").
     /// </summary>
     private void ShowPage(FrameworkElement page, string title)
     {
+        if (page == SnifferPage && snifferPanel == null)
+        {
+            snifferPanel = new ApiSnifferPanel();
+            SnifferHost.Children.Add(snifferPanel);
+        }
         foreach (var item in ContentPages)
         {
             item.Visibility = item == page ? Visibility.Visible : Visibility.Collapsed;
