@@ -666,10 +666,11 @@ public sealed class DouDizhuServer : IDisposable
 
     public void Dispose()
     {
-        try { cts?.Cancel(); } catch (Exception ex) { AppLog.WriteIgnored(ex); }
-        try { listener?.Stop(); } catch (Exception ex) { AppLog.WriteIgnored(ex); }
+        // the snapshot comes first: a cancelled reader removes its player from the list when no hand is running
         List<Player> snapshot;
         lock (gate) snapshot = players.ToList();
+        try { cts?.Cancel(); } catch (Exception ex) { AppLog.WriteIgnored(ex); }
+        try { listener?.Stop(); } catch (Exception ex) { AppLog.WriteIgnored(ex); }
         foreach (Player player in snapshot)
         {
             try { player.Stream?.Close(); } catch (Exception ex) { AppLog.WriteIgnored(ex); }

@@ -7,8 +7,11 @@
 //   node stubs/cloud-server.js [--port N] [--updates DIR]
 //     --port     port on 127.0.0.1 (default 8787; 0 picks a free one)
 //     --updates  folder served under /updates/ (version.json and the packages it names)
-// The first line printed is "listening http://127.0.0.1:PORT". Commands on stdin:
+// The first line printed is "listening http://127.0.0.1:PORT".
+// The service period stays in force: accounts registered here stay unopened (login answers 账号尚未开通).
+// Only the tests open their own accounts, through one line on stdin (tests/Norvetra.Tests/CloudStandIn.cs):
 //     activate PHONE [DAYS] [LIMIT]   open a registered account for DAYS days (365), LIMIT computers (2)
+// No other way opens an account.
 // Node's own modules only.
 'use strict';
 const http = require('http');
@@ -95,7 +98,7 @@ const routes = {
     const salt = crypto.randomBytes(16).toString('hex');
     state.accounts[phone] = { salt, hash: hashPassword(password, salt), active: false, expiresAt: null, loginLimit: 0 };
     state.devices[phone] = [];
-    console.log(`registered ${phone}: waiting for "activate ${phone}"`);
+    console.log(`registered ${phone} (not opened)`);
     return {};
   },
   'POST /api/auth/reset-password': ({ body }) => {
@@ -232,7 +235,7 @@ const server = http.createServer((request, response) => {
 
 readline.createInterface({ input: process.stdin }).on('line', line => {
   const [command, phone, days = '365', limit = '2'] = line.trim().split(/\s+/);
-  if (command !== 'activate') return console.log('commands: activate PHONE [DAYS] [LIMIT]');
+  if (command !== 'activate') return console.log('unknown command');
   const account = state.accounts[phone];
   if (!account) return console.log(`no account ${phone}`);
   const dayCount = Number(days) > 0 ? Number(days) : 365;

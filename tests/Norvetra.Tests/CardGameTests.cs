@@ -83,6 +83,14 @@ public class CardGameTests
         Assert.Equal(17, Hand(next).Count);
     }
 
+    [Fact]
+    public void TheHostLeavingBetweenHandsClosesEveryGuestsConnection()
+    {
+        using var room = Room.Open();
+        room.Server.Dispose();
+        Assert.True(Wait(() => room.Players.All(c => !c.Connected)));
+    }
+
     private static List<DdzCard> Hand(DdzClient client) => client.View!.Seats[client.View.YourSeat].Hand.Select(c => c.ToCard()).ToList();
 
     private static bool Wait(Func<bool> condition, int timeoutMs = 5000)
