@@ -105,9 +105,10 @@ public static class CloudSyncRoundTripSmoke
             report.Insert(0, $"美宝云端往返实测  v{CrashReporter.VersionText}  {DateTime.Now:yyyy-MM-dd HH:mm:ss}");
             try
             {
-                // A bare file name has no directory part, so the null-forgiving operator here does
-                // not hold for it.
-                Directory.CreateDirectory(Path.GetDirectoryName(outputPath)!);
+                // A bare file name has no directory part, so the directory is created only when
+                // there is one.
+                var outputDir = Path.GetDirectoryName(outputPath);
+                if (!string.IsNullOrEmpty(outputDir)) Directory.CreateDirectory(outputDir);
                 File.WriteAllText(outputPath, string.Join(Environment.NewLine, report), new System.Text.UTF8Encoding(false));
             }
             catch
