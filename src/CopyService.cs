@@ -863,7 +863,7 @@ public sealed class CopyService
         {
             for (var position = 0; position < items.Count; position++)
             {
-                while (!token.IsCancellationRequested)
+                while (!token.IsCancellationRequested && Volatile.Read(ref moduleAbort) == 0)
                 {
                     int pending;
                     lock (readGate) pending = pendingReads.Count;
@@ -873,10 +873,14 @@ public sealed class CopyService
                     if (pending < 6) break; // 同时预读 6 个足以盖住写入耗时
                     await Task.Delay(40);
                 }
-                if (token.IsCancellationRequested) return;
+                if (token.IsCancellationRequested || Volatile.Read(ref moduleAbort) != 0) return;
                 // The task is deliberately not awaited here. The worker that claims this position
                 // awaits the same task through ReadPositionAsync.
-                _ = ReadPositionAsync(position);
+                lock (readGate)
+                {
+                    if (position <= Volatile.Read(ref nextPosition)) continue;
+                    _ = ReadPositionAsync(position);
+                }
             }
         }
 
@@ -915,6 +919,7 @@ public sealed class CopyService
                     // list is trimmed when it is read.
                     if (!ShouldSkipDuplicate(item.Name.Trim()))
                     {
+                        lock (readGate) pendingReads.Remove(position);
                         lock (stateGate) result.Skipped++;
                         Tick(item.Name, "跳过", "目标门店已存在同款商品，已跳过（不重复创建）");
                         // The skipped item has already been reported with its own Tick, so
@@ -1768,6 +1773,7 @@ public sealed class CopyService
         "        addTagName(tag && (tag.name || tag.tagName));\n" +
         "      }\n" +
         "      const targetNames = {};\n" +
+        "      let firstTargetTag = null;\n" +
         "      if (Object.keys(byName).length === 0) {\n" +
         "        try {\n" +
         "          const v2mod = req(7066) || {};\n" +
@@ -1778,6 +1784,7 @@ public sealed class CopyService
         "            for (const tag of ((tagBody && tagBody.tagList) || [])) {\n" +
         "              const name = String(tag.name || '').trim();\n" +
         "              if (name) byName[name] = String(tag.id);\n" +
+        "              if (name && !firstTargetTag) firstTargetTag = { id: String(tag.id), name: name };\n" +
         "              for (const child of (tag.subTags || [])) {\n" +
         "                const childName = String(child.name || '').trim();\n" +
         "                if (childName && byName[childName] === undefined) byName[childName] = String(child.id);\n" +
@@ -1786,8 +1793,10 @@ public sealed class CopyService
         "          }\n" +
         "        } catch (e) { v2Notes.push('目标分类读取失败'); }\n" +
         "      }\n" +
-        "      const fallbackId = String(args.fallbackTagId || '');\n" +
-        "      const fallbackName = String(args.fallbackTagName || '');\n" +
+        "      const firstKey = Object.keys(byName)[0] || '';\n" +
+        "      const firstTarget = firstTargetTag || (firstKey ? { id: byName[firstKey], name: '' } : null);\n" +
+        "      const fallbackId = String(args.fallbackTagId || (firstTarget ? firstTarget.id : ''));\n" +
+        "      const fallbackName = String(args.fallbackTagName || (firstTarget ? firstTarget.name : ''));\n" +
         "      const remappedTags = [];\n" +
         "      const usedTagIds = {};\n" +
         "      const unmatchedTags = [];\n" +
