@@ -114,8 +114,10 @@ public static class DdzLanDiscovery
                 }
                 catch (OperationCanceledException) { break; }
                 catch (Exception ex) { AppLog.WriteIgnored(ex); break; }
-                // Malformed JSON throws here and is not caught inside this loop.
-                var info = JsonSerializer.Deserialize<BroadcastInfo>(result.Buffer, Json);
+                // Malformed JSON is logged and the datagram is skipped.
+                BroadcastInfo? info = null;
+                try { info = JsonSerializer.Deserialize<BroadcastInfo>(result.Buffer, Json); }
+                catch (JsonException ex) { AppLog.WriteIgnored(ex); }
                 if (info is not null && !string.IsNullOrWhiteSpace(info.Owner))
                 {
                     var address = result.RemoteEndPoint.Address.ToString();

@@ -27,6 +27,9 @@ public class LanDiscoveryTests
         int port = ((IPEndPoint)listener.LocalEndpoint).Port;
         listener.Stop();
         var scan = DdzLanDiscovery.ScanAsync(TimeSpan.FromSeconds(3), cts.Token);
+        // Another program's datagram on the discovery port is skipped, and the scan goes on.
+        using (var stray = new UdpClient())
+            stray.Send("hello"u8.ToArray(), new IPEndPoint(IPAddress.Loopback, DdzLanDiscovery.DiscoveryPort));
         _ = DdzLanDiscovery.BroadcastAsync(port, "甲的主机", () => 2, cts.Token);
         var rooms = await scan;
         cts.Cancel();
