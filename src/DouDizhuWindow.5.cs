@@ -528,12 +528,11 @@ public sealed partial class DouDizhuWindow : Window
       try
       {
         DdzClient connected = DdzClient.Connect(host, port, name);
-        this.roomTitle = $"已加入 {host}:{port} 的房间";
         this.Post((System.Action) (() =>
         {
-          // A connection that finishes after the window began closing is disposed here. Otherwise
-          // its socket would be left open with no owner.
-          if (this.closing)
+          // A connection that finishes after the window began closing, or after another client was
+          // already attached, is disposed here. Otherwise its socket would be left open with no owner.
+          if (this.closing || this.client != null)
           {
             try
             {
@@ -545,7 +544,10 @@ public sealed partial class DouDizhuWindow : Window
             }
           }
           else
+          {
+            this.roomTitle = $"已加入 {host}:{port} 的房间";
             this.AttachClient(connected);
+          }
         }));
       }
       catch (Exception ex)
