@@ -743,10 +743,10 @@ public sealed class ElemeCopyService
     private async Task<(string Id, string Name)> BuildFallbackPlatformCategoryAsync(Action<string>? log)
     {
         if (fallbackCategory is not null) return fallbackCategory.Value;
-        // The fallback is set to an empty pair before the read, so even when nothing is found
+        // The fallback is stored only after the read, as an empty pair when nothing is found, so
         // later callers get ("","") straight from the cache and the target items are not read
         // again.
-        fallbackCategory = ("", "");
+        (string Id, string Name) found = ("", "");
         // Only the first 3 pages (up to 300 items) are read, and the first item with a non-zero
         // cateId is used.
         var existing = await ReadItemsAsync(target, TargetSellerId, TargetStoreId, null, maxPages: 3);
@@ -759,16 +759,17 @@ public sealed class ElemeCopyService
                 var cateName = ElemeMtop.Text(doc.RootElement, "cateName");
                 if (cateId.Length > 0 && cateId != "0")
                 {
-                    fallbackCategory = (cateId, cateName);
+                    found = (cateId, cateName);
                     log?.Invoke($"类目推荐未命中，改用目标门店已有商品的平台类目「{cateName}」（{cateId}）。");
                     break;
                 }
             }
             catch (Exception ex) { AppLog.WriteIgnored(ex); }
         }
-        if (fallbackCategory.Value.Id.Length == 0)
+        if (found.Id.Length == 0)
             log?.Invoke("目标门店没有可参考的商品，无法自动确定饿了么平台类目。");
-        return fallbackCategory.Value;
+        fallbackCategory = found;
+        return found;
     }
 
     /// <summary>读取目标门店已有商品用到的平台类目（cateId+cateName）列表。</summary>
@@ -1048,7 +1049,7 @@ public sealed class ElemeCopyService
         if (!element.TryGetProperty(name, out var v)) return fallback;
         return v.ValueKind switch
         {
-            JsonValueKind.String => double.TryParse(v.GetString(), out var d) ? d.ToString("0.####", CultureInfo.InvariantCulture) : fallback,
+            JsonValueKind.String => double.TryParse(v.GetString(), NumberStyles.Float, CultureInfo.InvariantCulture, out var d) ? d.ToString("0.####", CultureInfo.InvariantCulture) : fallback,
             JsonValueKind.Number => v.GetRawText(),
             _ => fallback,
         };
