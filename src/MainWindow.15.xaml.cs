@@ -77,6 +77,7 @@ public partial class MainWindow
         if (!dryRun && !skipConfirm && Environment.GetEnvironmentVariable("NORVETRA_SMOKE_STOCKUI") != "1" &&
             Environment.GetEnvironmentVariable("NORVETRA_SMOKE_SKIP_CONFIRM") != "1"
             && !await ConfirmStockPlanAsync(plan)) { StockHint("已取消本次库存修改，没有任何写入。"); StockLog("用户取消了本次执行"); return; }
+        if (stockBusy) { StockHint("正在执行，请稍候…"); return; }
         stockBusy = true;
         SetStockBusyButtons(false);
         // pageRecovered allows only one automatic page recovery per batch. After that, an
@@ -97,7 +98,7 @@ public partial class MainWindow
             foreach (var item in plan)
             {
                 var row = item.row; var next = item.next;
-                if (dryRun) { success++; UpdateStockRow(row, next, "试运行", $"计划 {row.Stock} → {next}"); continue; }
+                if (dryRun) { success++; UpdateStockRow(row, next, "试运行", $"计划 {row.Stock} → {next}"); RestoreWorkingStock(row); continue; }
                 (bool ok, string message, string raw) result;
                 if (store.Platform == "美团")
                     result = await StockService.SaveMeituanStockAsync(core, store.Id, row.SkuId, next);
@@ -122,6 +123,7 @@ public partial class MainWindow
                 {
                     failed++;
                     UpdateStockRow(row, next, "失败", note);
+                    RestoreWorkingStock(row);
                     StockLog($"货架号 {row.ShelfNo}：写入失败（{note}）");
                     // 写入页「不可用」是整页状态：自动恢复过一次仍不可用就立即停。
                     if (store.Platform == "美团" && StockService.IsMeituanPageUnavailable(result.message))
@@ -200,7 +202,8 @@ public partial class MainWindow
             Filter = "CSV 文件|*.csv"
         };
         if (dialog.ShowDialog() != true) return;
-        ExportStockResults(dialog.FileName);
+        try { ExportStockResults(dialog.FileName); }
+        catch (Exception ex) { AppLog.Write("导出库存结果失败", ex); StockHint("导出失败：" + ex.Message); return; }
         MessageBox.Show("导出完成。", "evbedor");
     }
 
@@ -240,6 +243,15 @@ public partial class MainWindow
     }
 
     private static bool SameText(string? left, string? right) => string.Equals(left ?? "", right ?? "", StringComparison.Ordinal);
+
+    // A dry run or a failed write leaves the platform's stock as it was, so the working row goes
+    // back to the plan's "before" value and the next batch computes from that.
+    private void RestoreWorkingStock(StockRow row)
+    {
+        var key = StockRowKey(row);
+        for (var i = 0; i < stockRows.Count; i++)
+            if (StockRowKey(stockRows[i]) == key) stockRows[i] = stockRows[i] with { Stock = row.Stock };
+    }
 
     /// <summary>
     /// Mode 1 subtracts and mode 0 adds. Any other value, including 2, sets the amount directly.
@@ -317,7 +329,8 @@ public partial class MainWindow
         var lines = new List<string> { "时间,门店,平台,货架号,商品名称,规格,原库存,新库存" };
         foreach (var item in all)
             lines.Add(Csv(item.At.ToString("yyyy-MM-dd HH:mm:ss"), item.StoreName, item.Platform, item.ShelfNo, item.ProductName, item.Spec, item.Before.ToString(), item.After.ToString()));
-        File.WriteAllLines(dialog.FileName, lines, new System.Text.UTF8Encoding(true));
+        try { File.WriteAllLines(dialog.FileName, lines, new System.Text.UTF8Encoding(true)); }
+        catch (Exception ex) { AppLog.Write("导出库存变动历史失败", ex); StockHint("导出失败：" + ex.Message); return; }
         StockLog($"已导出 {all.Count} 条库存变动历史到 {dialog.FileName}");
         MessageBox.Show(this, "导出完成。", "evbedor");
     }
