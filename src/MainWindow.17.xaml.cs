@@ -152,7 +152,8 @@ public partial class MainWindow : Window
             switch (argv[i])
             {
                 case "--igk" when i + 1 < argv.Length:
-                    ApplyWorkflowCoreAutoUiRequest(igk => Dispatcher.Invoke(() => SetWorkflowIgkForDispatch(igk)), 0, "command-line");
+                    var commandLineIgk = argv[i + 1];
+                    ApplyWorkflowCoreAutoUiRequest(_ => Dispatcher.Invoke(() => SetWorkflowIgkForDispatch(commandLineIgk)), 0, "command-line");
                     // Steps past the argument that follows `--igk` so the loop doesn't read it as
                     // a switch.
                     i++;
