@@ -16,10 +16,10 @@ public partial class MainWindow : Window
 {
     private async Task RunOcrSmokeAsync(string paths)
     {
-        // Lines are collected only in memory; nothing here writes the report out, apart from the
-        // optional word dump and screenshot.
+        // Each line goes through WriteOcrReport, which rewrites norvetra-ocr.txt in the temp folder
+        // with the report so far, besides the optional word dump and screenshot.
         var report = new List<string>();
-        void Log(string line) => report.Add(line);
+        void Log(string line) => WriteOcrReport(report, line);
 
         try
         {
