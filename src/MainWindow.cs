@@ -273,7 +273,7 @@ public partial class MainWindow : Window
                 }
                 var stopped = copyBulkCancelRequested ? "（已按停止中断，剩余商品没有处理）" : "";
                 LogCopy($"目标门店清空完成：{targetStore.Platform} · {targetStore.Name}｜移入回收站成功 {moved} / 失败 {moveFailed}；彻底删除成功 {cleared} / 失败 {clearFailed}{stopped}");
-                if (moveFailed == 0 && clearFailed == 0)
+                if (moveFailed == 0 && clearFailed == 0 && !copyBulkCancelRequested)
                     FinishCopyBulk(window, $"已清空 {total} 个商品", $"「{targetStore.Name}」的 {total} 个商品已删除，可以关闭本窗口回到复制页，直接开始复制。");
                 else
                     FinishCopyBulk(window, $"移入回收站 {moved}　彻底删除 {cleared}",
