@@ -277,7 +277,9 @@ public sealed class MeituanToElemeCopyService
                     await Task.Delay(40);
                 }
                 if (token.IsCancellationRequested) return;
-                _ = GetReadTask(p);
+                // Positions a worker has already claimed are left to that worker.
+                lock (readGate)
+                    if (p > Volatile.Read(ref nextPosition)) _ = GetReadTask(p);
             }
         }
 
