@@ -59,7 +59,7 @@ public sealed partial class MerchantBrowserView : UserControl
         var prepared = script.Replace("__mbResult", slot);
         // The slot is cleared before the script runs, so a value left by an earlier run under the
         // same name is never taken as this run's result.
-        try { await core.ExecuteScriptAsync("window." + slot + " = null;"); }
+        try { await ExecWithTimeoutAsync(core, "window." + slot + " = null;", 20000); }
         catch (Exception ex) { AppLog.WriteIgnored(ex); }
         if (await ExecWithTimeoutAsync(core, prepared, 20000) == null)
         {
@@ -554,15 +554,15 @@ public sealed partial class MerchantBrowserView : UserControl
             if (data == null) return;
             AppendDebug($"VIS name=[{data.Name}] id=[{data.Id}] city=[{data.City}] avatar=[{(string.IsNullOrWhiteSpace(data.AvatarUrl) ? "-" : "y")}] phone=[{data.Phone}] status=[{data.StoreStatus}] owner=[{data.Owner}]");
             // Visible page values fill fields that are still empty; a visible name or ID
-            // clears the list-borne flag. Phone, city and status from the page take precedence.
-            capturedName = FirstNonEmpty(capturedName, data.Name);
+            // replaces a list-borne one and clears the list-borne flag. Phone, city and status from the page take precedence.
+            capturedName = capturedNameFromList && !string.IsNullOrWhiteSpace(data.Name) ? data.Name.Trim() : FirstNonEmpty(capturedName, data.Name);
             if (!string.IsNullOrWhiteSpace(data.Name)) capturedNameFromList = false;
-            capturedId = FirstNonEmpty(capturedId, data.Id);
+            capturedId = capturedIdFromList && !string.IsNullOrWhiteSpace(data.Id) ? data.Id.Trim() : FirstNonEmpty(capturedId, data.Id);
             if (!string.IsNullOrWhiteSpace(data.Id)) capturedIdFromList = false;
             if (!string.IsNullOrWhiteSpace(data.City)) SetCityFromAddress(data.City);
             capturedAvatarUrl = FirstNonEmpty(capturedAvatarUrl, data.AvatarUrl);
             // Phone and status from the visible page overwrite captured values, unlike name, ID,
-            // avatar and owner, which only fill empty slots.
+            // avatar and owner, which only fill empty slots (or replace a list-borne name or ID).
             if (!string.IsNullOrWhiteSpace(data.Phone)) capturedPhone = data.Phone;
             capturedOwner = FirstNonEmpty(capturedOwner, data.Owner);
             if (!string.IsNullOrWhiteSpace(data.StoreStatus)) capturedStoreStatus = data.StoreStatus;
