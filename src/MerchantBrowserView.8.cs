@@ -342,7 +342,7 @@ public sealed partial class MerchantBrowserView : System.Windows.Controls.UserCo
                 foreach (var n in report2.Notes) report.AppendLine("elecopy.note=" + n);
                 foreach (var f in report2.Failures) report.AppendLine($"elecopy.fail={f.ItemId}|{f.Name}|{f.Message}");
                 // 复制后验证：按条码/外部编码前缀找出新建商品
-                var afterRaw = await svc.ReadItemsAsync(this, svc.SourceSellerId, svc.SourceStoreId);
+                var afterRaw = await svc.ReadItemsAsync(this, svc.TargetSellerId, svc.TargetStoreId);
                 var createdIds = new List<string>();
                 foreach (var raw in afterRaw)
                 {
@@ -422,6 +422,10 @@ public sealed partial class MerchantBrowserView : System.Windows.Controls.UserCo
             {
                 report.AppendLine("elerestore.shopError=" + svc.LastError);
             }
+            else if (!await svc.ReadShopAsync(this, false))
+            {
+                report.AppendLine("elerestore.shopError=" + svc.LastError);
+            }
             else
             {
                 // 按 itemId:status 改写商品状态
@@ -440,7 +444,7 @@ public sealed partial class MerchantBrowserView : System.Windows.Controls.UserCo
                     report.AppendLine($"[restore {id} -> {status}] ok={ok}|msg={ElemeCopyService.Describe(body)}");
                 }
                 // 复盘：回查商品实际状态
-                var after = await svc.ReadItemsAsync(this, svc.SourceSellerId, svc.SourceStoreId);
+                var after = await svc.ReadItemsAsync(this, svc.TargetSellerId, svc.TargetStoreId);
                 var map = new Dictionary<string, string>(StringComparer.Ordinal);
                 foreach (var raw in after)
                 {
