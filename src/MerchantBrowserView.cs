@@ -265,7 +265,7 @@ public sealed partial class MerchantBrowserView : UserControl
                   if (titleText.indexOf('开店人资质') < 0 && titleText.indexOf('主体资质') < 0) continue;
                   const transfer = card.querySelector('.brick-collapse-expand-transfer');
                   if (!transfer || (transfer.textContent || '').indexOf('展开') < 0) continue;
-                  for (const evt of ['pointerdown', 'mousedown', 'pointerup', 'mouseup', 'click']) { try { transfer.dispatchEvent(new MouseEvent(evt, { bubbles: true, cancelable: true, view: window })); } catch (e) { } }
+                  for (const evt of ['pointerdown', 'mousedown', 'pointerup', 'mouseup']) { try { transfer.dispatchEvent(new MouseEvent(evt, { bubbles: true, cancelable: true, view: window })); } catch (e) { } }
                   try { transfer.click(); } catch (e) { }
                   expanded = true;
                 }
