@@ -128,7 +128,7 @@ public static class SmokeExtras
             checks.Check("同名同规格的多个商品都能保住", oldStyleKey == realStyleKey, $"{realStyleKey} 组");
 
             // —— 6) 真导入（只有合并结果与本机完全一致时才执行，以免动真实数据） ——
-            if (!selfMerged.Stores.Count.Equals(storeCount) || !selfMerged.Products.Count.Equals(productCount))
+            if (!selfMerged.Stores.Count.Equals(storeCount) || !selfMerged.Products.Count.Equals(productCount) || changed != 0)
             {
                 checks.report.AppendLine("SKIP  合并结果与本机不一致，已跳过写入测试以免影响本机数据");
             }
