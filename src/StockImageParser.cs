@@ -1314,8 +1314,9 @@ public static class StockImageParser
 
                 var squashedName = SquashName(item.Name);
                 var squashedHits = squashedNames
-                    .Where(pair => pair.name.Contains(squashedName, StringComparison.Ordinal) ||
-                                   squashedName.Contains(pair.name, StringComparison.Ordinal))
+                    .Where(pair => squashedName.Length >= 2 &&
+                                   (pair.name.Contains(squashedName, StringComparison.Ordinal) ||
+                                    squashedName.Contains(pair.name, StringComparison.Ordinal)))
                     .Select(pair => pair.row).ToList();
                 // 同一个商品重复出现（不同规格）算一件商品；对上几个不同货架号的商品就不动
                 squashedHits = squashedHits.Distinct().OrderByDescending(row => NormalizeKey(row.ShelfNo).Length > 0).ToList();

@@ -54,4 +54,17 @@ public class StockImageTests
         // Products not loaded yet: nothing matches, and each row says to load them first.
         Assert.All(StockImageParser.Match(items, []), match => Assert.Equal("未加载商品", match.How));
     }
+
+    [Fact]
+    public void ARowWithNoShelfWhoseNameIsOneCharacterChangesNoProduct()
+    {
+        List<StockRow> store =
+        [
+            new("", "P1", "鸡肉干 100g", "S1", "", 4, "上架"),
+            new("", "P2", "鸡腿肉 200g", "S2", "", 2, "上架"),
+        ];
+        var match = Assert.Single(StockImageParser.Match([new ImageStockItem("", "鸡", "", 5, "增加", "鸡 5")], store));
+        Assert.Null(match.Row);
+        Assert.Equal("未匹配", match.How);
+    }
 }
