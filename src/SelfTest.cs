@@ -351,9 +351,10 @@ wanpy|718.3|272.3|61|16.7
         try
         {
             // The report folder may not exist yet; creating it first keeps the write from failing
-            // on a fresh install. The null-forgiving operator assumes outputPath includes a
-            // directory part.
-            Directory.CreateDirectory(Path.GetDirectoryName(outputPath)!);
+            // on a fresh install. A bare file name has no directory part and is written to the
+            // current directory.
+            var outputDir = Path.GetDirectoryName(outputPath);
+            if (!string.IsNullOrEmpty(outputDir)) Directory.CreateDirectory(outputDir);
             // UTF-8 without a byte-order mark, so the Chinese group and case names read back as
             // plain UTF-8 text.
             File.WriteAllText(outputPath, builder.ToString(), new UTF8Encoding(false));

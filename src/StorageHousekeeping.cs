@@ -414,9 +414,10 @@ public static class HousekeepCommand
         }
         try
         {
-            // GetDirectoryName returns null for a bare root path; the resulting failure is
-            // swallowed, and the summary still goes to the log and console.
-            Directory.CreateDirectory(Path.GetDirectoryName(outputPath)!);
+            // A bare file name has no directory part and is written to the current directory. A
+            // failed write is swallowed, and the summary still goes to the log and console.
+            var outputDir = Path.GetDirectoryName(outputPath);
+            if (!string.IsNullOrEmpty(outputDir)) Directory.CreateDirectory(outputDir);
             File.WriteAllText(outputPath, string.Join(Environment.NewLine, lines));
         }
         catch { }

@@ -187,7 +187,9 @@ public static class WebViewLifecycleSmoke
         AppLog.Write("WebView 生命周期实测完成：" + text.Replace(Environment.NewLine, " | "));
         try
         {
-            Directory.CreateDirectory(Path.GetDirectoryName(outputPath)!);
+            // A bare file name has no directory part and is written to the current directory.
+            var outputDir = Path.GetDirectoryName(outputPath);
+            if (!string.IsNullOrEmpty(outputDir)) Directory.CreateDirectory(outputDir);
             File.WriteAllText(outputPath, text, new UTF8Encoding(false));
         }
         catch (Exception ex) { AppLog.Write("WebView 生命周期报告写入失败", ex); }
