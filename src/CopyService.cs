@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -708,9 +709,9 @@ public sealed class CopyService
                 element.TryGetProperty(name, out var value))
             {
                 if (value.ValueKind == JsonValueKind.Number && value.TryGetDouble(out var number)) return number;
-                // String numbers are parsed with the current culture's number format; text that
-                // cannot be parsed falls through to the next name and ends as 0.
-                if (value.ValueKind == JsonValueKind.String && double.TryParse(value.GetString(), out number)) return number;
+                // String numbers are parsed in the invariant culture, as the platform writes them;
+                // text that cannot be parsed falls through to the next name and ends as 0.
+                if (value.ValueKind == JsonValueKind.String && double.TryParse(value.GetString(), NumberStyles.Float, CultureInfo.InvariantCulture, out number)) return number;
             }
         }
         return 0;

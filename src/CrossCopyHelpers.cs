@@ -53,9 +53,9 @@ public static class CrossCopyHelpers
             if (element.ValueKind == JsonValueKind.Object && element.TryGetProperty(name, out var value))
             {
                 if (value.ValueKind == JsonValueKind.Number && value.TryGetDouble(out var d)) return d;
-                // Unlike ToNumber, this string parse uses the current culture and returns zero or
-                // negative values as found.
-                if (value.ValueKind == JsonValueKind.String && double.TryParse(value.GetString(), out var d2)) return d2;
+                // Like ToNumber, this string parse uses the invariant culture; unlike it, zero or
+                // negative values are returned as found.
+                if (value.ValueKind == JsonValueKind.String && double.TryParse(value.GetString(), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out var d2)) return d2;
             }
         return 0;
     }

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text;
 using System.Text.Json;
 
@@ -152,8 +153,8 @@ public static class ElemeProductCapture
     {
         if (element.ValueKind != JsonValueKind.Object || !element.TryGetProperty(name, out var value)) return 0;
         if (value.ValueKind == JsonValueKind.Number && value.TryGetDouble(out var number)) return number;
-        // Numeric strings are parsed with the current culture. Anything unparsable, and any
+        // Numeric strings are parsed in the invariant culture. Anything unparsable, and any
         // missing field, counts as 0.
-        return value.ValueKind == JsonValueKind.String && double.TryParse(value.GetString(), out var text) ? text : 0;
+        return value.ValueKind == JsonValueKind.String && double.TryParse(value.GetString(), NumberStyles.Float, CultureInfo.InvariantCulture, out var text) ? text : 0;
     }
 }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Text;
 using System.Text.Json;
@@ -554,7 +555,7 @@ public sealed class ElemeToMeituanCopyService
         // Used for SKUs with no valid price: the lowest positive SKU price, or 1 if none parse.
         // For example, prices "0", "abc" and "12.5" give 12.5.
         var fallbackPrice = skus
-            .Select(sku => double.TryParse(sku.Price, out var parsed) && parsed > 0d ? parsed : 0d)
+            .Select(sku => double.TryParse(sku.Price, NumberStyles.Float, CultureInfo.InvariantCulture, out var parsed) && parsed > 0d ? parsed : 0d)
             .Where(value => value > 0d)
             .DefaultIfEmpty(1d)
             .Min();
@@ -571,7 +572,7 @@ public sealed class ElemeToMeituanCopyService
             foreach (var sku in skus)
             {
                 var node = skuTemplate.DeepClone() as JsonObject ?? new JsonObject();
-                var skuPrice = double.TryParse(sku.Price, out var parsedPrice) && parsedPrice > 0d ? parsedPrice : fallbackPrice;
+                var skuPrice = double.TryParse(sku.Price, NumberStyles.Float, CultureInfo.InvariantCulture, out var parsedPrice) && parsedPrice > 0d ? parsedPrice : fallbackPrice;
                 var stock = double.TryParse(sku.Quantity, out var parsedStock) && parsedStock >= 0d ? parsedStock : 0d;
                 if (node["price"] is JsonObject priceNode)
                 {
