@@ -106,7 +106,8 @@ public partial class MainWindow : Window
         SaveState("导出备份", "用户创建本地加密备份");
         var dialog = new SaveFileDialog { Title = "导出美宝加密备份", FileName = $"NorvetraBackup_{DateTime.Now:yyyyMMdd}.mbak", Filter = "美宝加密备份|*.mbak" };
         if (dialog.ShowDialog() != true) return;
-        dataStore.ExportEncryptedBackup(dialog.FileName);
+        try { dataStore.ExportEncryptedBackup(dialog.FileName); }
+        catch (Exception ex) { AppLog.Write("导出备份失败", ex); System.Windows.MessageBox.Show("导出失败：" + ex.Message, "美宝"); return; }
         System.Windows.MessageBox.Show("加密备份已导出。该文件仅能由当前 Windows 用户还原。", "美宝");
     }
 
