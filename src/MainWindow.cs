@@ -131,6 +131,7 @@ public partial class MainWindow : Window
             FinishCopyBulk(window, $"成功 {succeeded}　失败 {failed}",
                 failedIds.Count > 0
                     ? $"有失败的商品：失败明细在左边操作日志里，可以稍后对同一家目标门店再来一次（重复上架 / 下架是安全的）。"
+                    : copyBulkCancelRequested ? "已按停止中断，剩余商品没有处理。"
                     : $"目标门店全部{(onSale ? "上架" : "下架")}完成。可以关闭本窗口回到复制页。");
         }
         catch (Exception ex)
@@ -289,6 +290,7 @@ public partial class MainWindow : Window
                 FinishCopyBulk(window, $"成功删除 {result.Ok}　失败 {result.Failed}",
                     result.Failed > 0
                         ? "有失败的商品：失败明细在左边操作日志里，可以稍后对同一家目标门店再清一次。"
+                        : copyBulkCancelRequested ? "已按停止中断，剩余商品没有处理。"
                         : $"「{targetStore.Name}」的商品已全部删除，可以关闭本窗口回到复制页，直接开始复制。");
             }
         }
