@@ -603,14 +603,14 @@ public sealed partial class MerchantBrowserView : System.Windows.Controls.UserCo
         {
             AppLog.Write("自动录入：页面脚本识别到门店ID=" + found.Id + "｜" + found.Name);
         }
-        // The from-list flags are cleared whenever this page-level result supplies a value, even
-        // when FirstNonEmpty keeps the existing one.
-        capturedName = FirstNonEmpty(capturedName, found.Name);
+        // A page-level name or ID replaces a list-borne one; otherwise FirstNonEmpty keeps the
+        // existing value. The from-list flags are cleared whenever this result supplies a value.
+        capturedName = capturedNameFromList && !string.IsNullOrWhiteSpace(found.Name) ? found.Name.Trim() : FirstNonEmpty(capturedName, found.Name);
         if (!string.IsNullOrWhiteSpace(found.Name))
         {
             capturedNameFromList = false;
         }
-        capturedId = FirstNonEmpty(capturedId, found.Id);
+        capturedId = capturedIdFromList && !string.IsNullOrWhiteSpace(found.Id) ? found.Id.Trim() : FirstNonEmpty(capturedId, found.Id);
         if (!string.IsNullOrWhiteSpace(found.Id))
         {
             capturedIdFromList = false;
