@@ -9,7 +9,7 @@ namespace Norvetra;
 
 public partial class MainWindow
 {
-    private sealed partial class gq
+    private sealed partial class StockScanSmoke
     {
         internal async Task RunStockSmokeAsync(string pick, string tail)
         {
@@ -17,8 +17,8 @@ public partial class MainWindow
             // matches exactly or whose Name contains pick (case-insensitive) is used, and the
             // fallback is used when nothing matches.
             Store store = pick.Length <= 0
-                ? cgq.scanFallback
-                : (cgq.cey.stores.FirstOrDefault(item => item.Id == pick || item.Name.Contains(pick, StringComparison.OrdinalIgnoreCase)) ?? cgq.scanFallback);
+                ? context.scanFallback
+                : (context.window.stores.FirstOrDefault(item => item.Id == pick || item.Name.Contains(pick, StringComparison.OrdinalIgnoreCase)) ?? context.scanFallback);
             string smokeKey = Environment.GetEnvironmentVariable("NORVETRA_SMOKE_STOCK_KEY") ?? "";
             // A non-empty NORVETRA_SMOKE_STOCK_KEY overrides the profile key. Without it, each
             // store gets its own "stockscan-" + Id + tail profile, e.g. Id "S1" with tail "-t"
@@ -28,21 +28,21 @@ public partial class MainWindow
             // new ProfileKey, while the scans below use store.Id.
             Store session = store with { ProfileKey = profileKey };
             // Only the presence of the token and the sync key is logged, never their values.
-            cgr($"store={store.Name}|{store.Platform}|{store.Id}|profile={session.ProfileKey}|token={!string.IsNullOrWhiteSpace(cgq.cey.currentToken)}|key={!(cgq.cey.sessionSyncKey == null)}");
+            ReportLine($"store={store.Name}|{store.Platform}|{store.Id}|profile={session.ProfileKey}|token={!string.IsNullOrWhiteSpace(context.window.currentToken)}|key={!(context.window.sessionSyncKey == null)}");
             try
             {
-                var browser = cgq.cey.EnsureBackgroundSession(session);
-                bool ok = await cgq.cey.WarmUpBackgroundAsync(browser, session.Name, 30, 3);
-                cgr("warmup=" + ok);
-                ok = await cgq.cey.EnsureStoreSessionAsync(session, browser, true, false);
-                cgr("restore=" + ok);
+                var browser = context.window.EnsureBackgroundSession(session);
+                bool ok = await context.window.WarmUpBackgroundAsync(browser, session.Name, 30, 3);
+                ReportLine("warmup=" + ok);
+                ok = await context.window.EnsureStoreSessionAsync(session, browser, true, false);
+                ReportLine("restore=" + ok);
                 ok = await browser.HasMerchantSessionAsync(30);
-                cgr("loggedIn=" + ok);
+                ReportLine("loggedIn=" + ok);
                 var core = browser.Core;
                 // Every scan and write below needs Core, so the run ends here when it is null.
                 if (core == null)
                 {
-                    cgr("core=null");
+                    ReportLine("core=null");
                     return;
                 }
 
@@ -52,7 +52,7 @@ public partial class MainWindow
                 {
                     var copy = new ElemeCopyService(browser, browser);
                     ok = await copy.ReadShopAsync(browser, true);
-                    cgr("shop=" + ok);
+                    ReportLine("shop=" + ok);
                     // Without a source store id neither the scan nor the page query has a target.
                     // The shop result is already logged above.
                     if (copy.SourceStoreId.Length == 0)
@@ -61,13 +61,13 @@ public partial class MainWindow
                     }
 
                     StockScan scan = await StockService.ScanElemeAsync(core, copy.SourceSellerId, copy.SourceStoreId, 30);
-                    cgr($"scan ok={scan.Ok} total={scan.Total} rows={scan.Rows.Count} msg={scan.Message}");
+                    ReportLine($"scan ok={scan.Ok} total={scan.Total} rows={scan.Rows.Count} msg={scan.Message}");
                     // These counts show whether rows share SKUs or products. For example, 10 rows
                     // with distinctSku=10 and distinctItem=4 means several SKUs per product.
-                    cgr($"rowstat emptySku={scan.Rows.Count(r => r.SkuId.Length == 0)} distinctSku={scan.Rows.Select(r => r.SkuId).Distinct().Count()} distinctItem={scan.Rows.Select(r => r.ProductId).Distinct().Count()}");
+                    ReportLine($"rowstat emptySku={scan.Rows.Count(r => r.SkuId.Length == 0)} distinctSku={scan.Rows.Select(r => r.SkuId).Distinct().Count()} distinctItem={scan.Rows.Select(r => r.ProductId).Distinct().Count()}");
                     foreach (StockRow row in scan.Rows.Take(40))
                     {
-                        cgr($"row shelf={row.ShelfNo}|sku={row.SkuId}|item={row.ProductId}|stock={row.Stock}|spec={row.Spec}|{row.ProductName}");
+                        ReportLine($"row shelf={row.ShelfNo}|sku={row.SkuId}|item={row.ProductId}|stock={row.Stock}|spec={row.Spec}|{row.ProductName}");
                     }
 
                     // Page dumps go to a fixed temp folder, so a later run overwrites files with
@@ -83,7 +83,7 @@ public partial class MainWindow
                         var (success, pageJson, error) = await ElemeMtop.CallAsync(core, "mtop.ele.newretail.item.pagequery", ElemeProductCapture.BuildItemQueryData(copy.SourceSellerId, copy.SourceStoreId, page, 50), true, false, 4);
                         if (!success)
                         {
-                            cgr($"page{page} fail={error}");
+                            ReportLine($"page{page} fail={error}");
                             break;
                         }
                         // The raw page is saved before parsing, so a page that fails to parse is
@@ -92,7 +92,7 @@ public partial class MainWindow
                         var parsed = ElemeProductCapture.ParseItemPage(pageJson, "", null, "");
                         if (!parsed.Success)
                         {
-                            cgr($"page{page} parse={parsed.Message}");
+                            ReportLine($"page{page} parse={parsed.Message}");
                             break;
                         }
                         // Counting by unique PlatformId keeps items repeated across pages from
@@ -103,20 +103,20 @@ public partial class MainWindow
                         {
                             seen.Add(product.PlatformId);
                         }
-                        cgr($"page{page} items={parsed.Items.Count} total={parsed.Total} uniq={seen.Count} added={seen.Count - before}");
+                        ReportLine($"page{page} items={parsed.Items.Count} total={parsed.Total} uniq={seen.Count} added={seen.Count - before}");
                         if (parsed.Items.Count == 0 || seen.Count >= parsed.Total)
                         {
                             break;
                         }
                     }
-                    cgr("probeDir=" + pageDir);
+                    ReportLine("probeDir=" + pageDir);
 
                     if (Environment.GetEnvironmentVariable("NORVETRA_SMOKE_STOCKWRITE") == "1")
                     {
                         // A comma list is split, trimmed and emptied of blanks, so "A1, ,B2"
                         // becomes ["A1","B2"]. An unset variable gives an empty list.
                         List<string> shelves = (Environment.GetEnvironmentVariable("NORVETRA_SMOKE_STOCK_SHELF") ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries).Select(item => item.Trim()).Where(item => item.Length > 0).ToList();
-                        var window = cgq.cey;
+                        var window = context.window;
                         // The window's stock state is filled in as if the store had been loaded
                         // through the UI, so RunBatchStockAsync works on these scanned rows.
                         window.stockLoadedStore = session;
@@ -139,12 +139,12 @@ public partial class MainWindow
                             .Select((item, index) => (item, index))
                             .Where(pair => shelves.Contains(pair.item.ShelfNo))
                             .ToDictionary(pair => pair.index, pair => pair.item.Stock);
-                        cgr("write batch=" + string.Join(",", shelves));
+                        ReportLine("write batch=" + string.Join(",", shelves));
                         await window.RunBatchStockAsync();
-                        cgr("write hint=" + window.StockHintText.Text);
+                        ReportLine("write hint=" + window.StockHintText.Text);
                         foreach (string line in window.StockLogList.Items.Cast<object>().Take(8).Select(item => item.ToString() ?? ""))
                         {
-                            cgr("write log " + line);
+                            ReportLine("write log " + line);
                         }
 
                         int gridChanged = 0;
@@ -157,7 +157,7 @@ public partial class MainWindow
                         }
                         // If fewer grid rows changed than the number of targeted rows, some writes
                         // did not take effect.
-                        cgr($"write gridChanged={gridChanged} expected={originals.Count}");
+                        ReportLine($"write gridChanged={gridChanged} expected={originals.Count}");
 
                         // Rows are reloaded from the same scan so the indexes line up with the
                         // keys in originals again.
@@ -176,32 +176,32 @@ public partial class MainWindow
                             }
                         }
                         await window.ApplyPlanAsync(plan, true);
-                        cgr("restore hint=" + window.StockHintText.Text);
+                        ReportLine("restore hint=" + window.StockHintText.Text);
                         foreach (string line in window.StockLogList.Items.Cast<object>().Take(6).Select(item => item.ToString() ?? ""))
                         {
-                            cgr("restore log " + line);
+                            ReportLine("restore log " + line);
                         }
                     }
                     return;
                 }
 
                 ok = await StockService.EnsureMeituanReadyAsync(core, 60);
-                cgr("ready=" + ok);
+                ReportLine("ready=" + ok);
                 string body = ProductCapture.BuildListBody(store.Id, 1, 50);
                 string head = await StockService.PageFetchAsync(core, "/reuse/sc/product/retail/r/searchListPageNew?yodaReady=h5&csecplatform=4&csecversion=4.3.0", body, 30);
                 // Line breaks are flattened so the clipped response stays on one log line.
-                cgr("plainHead=" + StockService.Clip(head.Replace('\r', ' ').Replace('\n', ' '), 2000));
+                ReportLine("plainHead=" + StockService.Clip(head.Replace('\r', ' ').Replace('\n', ' '), 2000));
                 StockScan meituanScan = await StockService.ScanMeituanAsync(core, store.Id, 30);
-                cgr($"scan ok={meituanScan.Ok} total={meituanScan.Total} rows={meituanScan.Rows.Count} msg={meituanScan.Message}");
-                cgr("raw=" + StockService.Clip((meituanScan.Raw ?? "").Replace('\r', ' ').Replace('\n', ' '), 4000));
+                ReportLine($"scan ok={meituanScan.Ok} total={meituanScan.Total} rows={meituanScan.Rows.Count} msg={meituanScan.Message}");
+                ReportLine("raw=" + StockService.Clip((meituanScan.Raw ?? "").Replace('\r', ' ').Replace('\n', ' '), 4000));
                 foreach (StockRow row in meituanScan.Rows.Take(5))
                 {
-                    cgr($"row shelf={row.ShelfNo}|sku={row.SkuId}|stock={row.Stock}|{row.ProductName}");
+                    ReportLine($"row shelf={row.ShelfNo}|sku={row.SkuId}|stock={row.Stock}|{row.ProductName}");
                 }
-                cgr($"rowstat emptySku={meituanScan.Rows.Count(r => r.SkuId.Length == 0)} distinctSku={meituanScan.Rows.Select(r => r.SkuId).Distinct().Count()} distinctItem={meituanScan.Rows.Select(r => r.ProductId).Distinct().Count()}");
+                ReportLine($"rowstat emptySku={meituanScan.Rows.Count(r => r.SkuId.Length == 0)} distinctSku={meituanScan.Rows.Select(r => r.SkuId).Distinct().Count()} distinctItem={meituanScan.Rows.Select(r => r.ProductId).Distinct().Count()}");
                 foreach (StockRow row in meituanScan.Rows.Take(40))
                 {
-                    cgr($"row2 shelf={row.ShelfNo}|sku={row.SkuId}|item={row.ProductId}|stock={row.Stock}|{row.ProductName}");
+                    ReportLine($"row2 shelf={row.ShelfNo}|sku={row.SkuId}|item={row.ProductId}|stock={row.Stock}|{row.ProductName}");
                 }
 
                 string writeMode = Environment.GetEnvironmentVariable("NORVETRA_SMOKE_STOCKWRITE");
@@ -220,7 +220,7 @@ public partial class MainWindow
                         // Each row is saved with its current stock, so a successful save should
                         // leave the value unchanged.
                         var (saved, message, raw) = await StockService.SaveMeituanStockAsync(core, store.Id, row.SkuId, row.Stock);
-                        cgr($"saveTest shelf={row.ShelfNo} sku={row.SkuId} poi={store.Id} stock={row.Stock} ok={saved} msg={StockService.Clip(message, 200)} raw={StockService.Clip((raw ?? "").Replace('\r', ' ').Replace('\n', ' '), 600)}");
+                        ReportLine($"saveTest shelf={row.ShelfNo} sku={row.SkuId} poi={store.Id} stock={row.Stock} ok={saved} msg={StockService.Clip(message, 200)} raw={StockService.Clip((raw ?? "").Replace('\r', ' ').Replace('\n', ' '), 600)}");
                     }
 
                     // Mode 2 writes +1 to the first test row, rescans, writes the old value back
@@ -230,17 +230,17 @@ public partial class MainWindow
                     {
                         StockRow bumpRow = testRows[0];
                         var (bumped, bumpMessage, _) = await StockService.SaveMeituanStockAsync(core, store.Id, bumpRow.SkuId, bumpRow.Stock + 1L);
-                        cgr($"bumpTest shelf={bumpRow.ShelfNo} sku={bumpRow.SkuId} stock={bumpRow.Stock + 1L} ok={bumped} msg={StockService.Clip(bumpMessage, 200)}");
+                        ReportLine($"bumpTest shelf={bumpRow.ShelfNo} sku={bumpRow.SkuId} stock={bumpRow.Stock + 1L} ok={bumped} msg={StockService.Clip(bumpMessage, 200)}");
                         await Task.Delay(1500);
                         // The verify step finds the row by shelf number, so when two rows share a
                         // shelf the first one is reported.
                         StockRow after = (await StockService.ScanMeituanAsync(core, store.Id, 30)).Rows.FirstOrDefault(row => row.ShelfNo == bumpRow.ShelfNo);
-                        cgr($"bumpVerify shelf={bumpRow.ShelfNo} stock={((after != null) ? after.Stock.ToString() : "not-found")} expect={bumpRow.Stock + 1L}");
+                        ReportLine($"bumpVerify shelf={bumpRow.ShelfNo} stock={((after != null) ? after.Stock.ToString() : "not-found")} expect={bumpRow.Stock + 1L}");
                         var (restored, restoreMessage, _) = await StockService.SaveMeituanStockAsync(core, store.Id, bumpRow.SkuId, bumpRow.Stock);
-                        cgr($"bumpRestore shelf={bumpRow.ShelfNo} stock={bumpRow.Stock} ok={restored} msg={StockService.Clip(restoreMessage, 200)}");
+                        ReportLine($"bumpRestore shelf={bumpRow.ShelfNo} stock={bumpRow.Stock} ok={restored} msg={StockService.Clip(restoreMessage, 200)}");
                         await Task.Delay(1500);
                         StockRow afterRestore = (await StockService.ScanMeituanAsync(core, store.Id, 30)).Rows.FirstOrDefault(row => row.ShelfNo == bumpRow.ShelfNo);
-                        cgr($"bumpVerify2 shelf={bumpRow.ShelfNo} stock={((afterRestore != null) ? afterRestore.Stock.ToString() : "not-found")} expect={bumpRow.Stock}");
+                        ReportLine($"bumpVerify2 shelf={bumpRow.ShelfNo} stock={((afterRestore != null) ? afterRestore.Stock.ToString() : "not-found")} expect={bumpRow.Stock}");
                     }
                 }
 
@@ -251,7 +251,7 @@ public partial class MainWindow
                     StockRow jsPick = meituanScan.Rows.FirstOrDefault(row => row.ShelfNo == (Environment.GetEnvironmentVariable("NORVETRA_SMOKE_STOCK_SHELF") ?? "")) ?? meituanScan.Rows.FirstOrDefault();
                     if (jsPick == null)
                     {
-                        cgr("jsprobe no-row");
+                        ReportLine("jsprobe no-row");
                         return;
                     }
 
@@ -287,20 +287,20 @@ public partial class MainWindow
                         {
                             foreach (string line in (entry.GetString() ?? "").Split('\n'))
                             {
-                                cgr("jsprobe " + StockService.Clip(line, 2200));
+                                ReportLine("jsprobe " + StockService.Clip(line, 2200));
                             }
                         }
                     }
                     catch (Exception ex)
                     {
-                        cgr("jsprobe parse " + ex.Message + " text=" + StockService.Clip(state, 400));
+                        ReportLine("jsprobe parse " + ex.Message + " text=" + StockService.Clip(state, 400));
                     }
 
                     if (Environment.GetEnvironmentVariable("NORVETRA_SMOKE_JSPROBE_VERIFY") == "1")
                     {
                         await Task.Delay(1200);
                         StockRow bumpedRow = (await StockService.ScanMeituanAsync(core, store.Id, 30)).Rows.FirstOrDefault(row => row.ShelfNo == jsPick.ShelfNo);
-                        cgr($"jsverify +1 shelf={jsPick.ShelfNo} stock={((bumpedRow != null) ? bumpedRow.Stock.ToString() : "not-found")} expect={jsPick.Stock + 1L}");
+                        ReportLine($"jsverify +1 shelf={jsPick.ShelfNo} stock={((bumpedRow != null) ? bumpedRow.Stock.ToString() : "not-found")} expect={jsPick.Stock + 1L}");
                         // The restore calls the function kept by the probe, so it only works after
                         // the probe picked one. Otherwise the call throws, and the catch stores an
                         // "ERR" text.
@@ -319,10 +319,10 @@ public partial class MainWindow
                                 break;
                             }
                         }
-                        cgr("jsrestore " + StockService.Clip(restoreState, 300));
+                        ReportLine("jsrestore " + StockService.Clip(restoreState, 300));
                         await Task.Delay(1200);
                         StockRow restoredRow = (await StockService.ScanMeituanAsync(core, store.Id, 30)).Rows.FirstOrDefault(row => row.ShelfNo == jsPick.ShelfNo);
-                        cgr($"jsverify restored shelf={jsPick.ShelfNo} stock={((restoredRow != null) ? restoredRow.Stock.ToString() : "not-found")} expect={jsPick.Stock}");
+                        ReportLine($"jsverify restored shelf={jsPick.ShelfNo} stock={((restoredRow != null) ? restoredRow.Stock.ToString() : "not-found")} expect={jsPick.Stock}");
                     }
                 }
             }
@@ -330,7 +330,7 @@ public partial class MainWindow
             {
                 // Any failure is logged with its full details and not rethrown, so no restore step
                 // after the failing point runs.
-                cgr("error=" + ex);
+                ReportLine("error=" + ex);
             }
         }
     }

@@ -322,7 +322,7 @@ public partial class MainWindow
             Loaded += SmokeUpdateProbe;
         if (Environment.GetEnvironmentVariable("NORVETRA_SMOKE_DDZ") == "1") Loaded += async (_, _) => await RunDdzSmokeAsync();
         if (Environment.GetEnvironmentVariable("NORVETRA_SMOKE_OCR") is { Length: > 0 } ocrPaths) Loaded += async (_, _) => await RunOcrSmokeAsync(ocrPaths);
-        if (Environment.GetEnvironmentVariable("NORVETRA_SMOKE_STOCKSCAN") is { } stockPick) Loaded += async (_, _) => await new gq(this).RunStockSmokeAsync(stockPick, Environment.GetEnvironmentVariable("NORVETRA_SMOKE_STOCK_TAIL") ?? "");
+        if (Environment.GetEnvironmentVariable("NORVETRA_SMOKE_STOCKSCAN") is { } stockPick) Loaded += async (_, _) => await new StockScanSmoke(this).RunStockSmokeAsync(stockPick, Environment.GetEnvironmentVariable("NORVETRA_SMOKE_STOCK_TAIL") ?? "");
         if (Environment.GetEnvironmentVariable("NORVETRA_SMOKE_ELEAUDIT") == "1") Loaded += async (_, _) => await ReleaseEleCheckAsync();
         if (Environment.GetEnvironmentVariable("NORVETRA_SMOKE_SELFTEST") == "1") Loaded += async (_, _) => await RunSelfTestAsync();
     }
