@@ -930,7 +930,7 @@ public sealed class CopyService
                     // Reading is tried up to 3 times. A retry happens only when no data came back
                     // and CopyCommon.LooksTransientBusy accepts the message; any other failure is
                     // recorded straight away.
-                    const int readAttempts = 3;
+                    const int readAttempts = CopyCommon.MaxItemAttempts;
                     for (var attempt = 1; attempt <= readAttempts; attempt++)
                     {
                         message = "";
@@ -972,7 +972,7 @@ public sealed class CopyService
 
                     // The same payload is written again on each retry. Only transient-looking
                     // messages cause another try, so a validation error is reported after one try.
-                    const int attempts = 3;
+                    const int attempts = CopyCommon.MaxItemAttempts;
                     for (var attempt = 1; attempt <= attempts; attempt++)
                     {
                         message = "";

@@ -327,7 +327,7 @@ public sealed partial class DouDizhuWindow : Window
       // The host runs the server in this process and joins it through a local client, so the host
       // is seated like any other player. BotDelayMs sets how long the server waits before each bot
       // move.
-      DouDizhuServer host = new DouDizhuServer(33771) { BotDelayMs = 700 };
+      DouDizhuServer host = new DouDizhuServer(DouDizhuServer.DefaultPort) { BotDelayMs = 700 };
       host.Start();
       this.server = host;
       this.hostCts = new System.Threading.CancellationTokenSource();
@@ -500,7 +500,7 @@ public sealed partial class DouDizhuWindow : Window
     }
     else
     {
-      int port = 33771;
+      int port = DouDizhuServer.DefaultPort;
       int colon = text.LastIndexOf(':');
       int result;
       string host;

@@ -33,7 +33,7 @@ public static class ElemeActivityCopyService
     public static string TypeName(int type) => type switch
     {
         101 => "特价商品",
-        104 => "整店满减",
+        TypeWhole => "整店满减",
         105 => "部分商品满减",
         106 => "店铺券",
         ShippingType => "配送费满减",
@@ -44,7 +44,7 @@ public static class ElemeActivityCopyService
 
     public static string DetailApi(int type) => type switch
     {
-        104 => "mtop.me.ele.merchant.whole.pc.queryWholeActivityDetailInfo",
+        TypeWhole => "mtop.me.ele.merchant.whole.pc.queryWholeActivityDetailInfo",
         105 => "mtop.me.ele.merchant.partreduce.pc.getActivityDetail",
         106 => "mtop.me.ele.merchant.shopcoupon.pc.getActivityDetail",
         ShippingType => "mtop.me.ele.merchant.shipping.pc.getActivityDetailV2",
@@ -53,7 +53,7 @@ public static class ElemeActivityCopyService
 
     public static string CreateApi(int type) => type switch
     {
-        104 => "mtop.me.ele.merchant.whole.pc.createWholeFullRedActivity",
+        TypeWhole => "mtop.me.ele.merchant.whole.pc.createWholeFullRedActivity",
         105 => "mtop.me.ele.merchant.partreduce.pc.createActivity",
         106 => "mtop.me.ele.merchant.shopcoupon.pc.createActivity",
         ShippingType => "mtop.me.ele.merchant.shipping.pc.createActivityV2",
@@ -62,7 +62,7 @@ public static class ElemeActivityCopyService
 
     public static string FinishApi(int type) => type switch
     {
-        104 => "mtop.me.ele.merchant.whole.pc.saveWholeFullMarket",
+        TypeWhole => "mtop.me.ele.merchant.whole.pc.saveWholeFullMarket",
         105 => "mtop.me.ele.merchant.partreduce.pc.finishCreateActivity",
         106 => "mtop.me.ele.merchant.shopcoupon.pc.finishCreateActivity",
         ShippingType => "mtop.me.ele.merchant.shipping.finishCreateActivity",

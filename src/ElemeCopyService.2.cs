@@ -1286,7 +1286,7 @@ public sealed class ElemeCopyService
             // A duplicate verdict, a third failed attempt or any non-busy reason ends the loop at
             // once; only busy replies are retried, at most twice, so one item makes no more than
             // three create calls here before RunAsync's own barcode and outId retries.
-            if (CrossCopyHelpers.LooksDuplicate(description) || attempt >= 3 || !LooksTransientBusy(description))
+            if (CrossCopyHelpers.LooksDuplicate(description) || attempt >= CopyCommon.MaxItemAttempts || !LooksTransientBusy(description))
                 return description;
             System.Threading.Interlocked.Increment(ref TransientRetries);
             log?.Invoke($"饿了么临时繁忙（{description}），第 {attempt} 次自动重试…");

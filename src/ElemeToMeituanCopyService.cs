@@ -312,7 +312,7 @@ public sealed class ElemeToMeituanCopyService
                             {
                                 break;
                             }
-                            if (attempt >= 3 || !CopyCommon.LooksTransientBusy(read.Item3))
+                            if (attempt >= CopyCommon.MaxItemAttempts || !CopyCommon.LooksTransientBusy(read.Item3))
                             {
                                 status = "失败";
                                 message = "读取模板商品失败：" + read.Item3;
@@ -379,7 +379,7 @@ public sealed class ElemeToMeituanCopyService
                             // A null result means a timeout and is not retried, because the
                             // product may already have been created; only transient busy messages
                             // are retried, up to 3 tries.
-                            if (written is null || written.Ok || attempt >= 3 || !CopyCommon.LooksTransientBusy(written.Message))
+                            if (written is null || written.Ok || attempt >= CopyCommon.MaxItemAttempts || !CopyCommon.LooksTransientBusy(written.Message))
                             {
                                 break;
                             }

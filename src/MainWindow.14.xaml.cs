@@ -131,7 +131,7 @@ public partial class MainWindow : Window
                     // Meituan status changes are sent 50 products per request and grouped by
                     // target state, because one call sets a single on/off state. A failed batch
                     // counts every product in it as failed.
-                    var batches = StockBulkService.SplitBatches(ready, 50);
+                    var batches = StockBulkService.SplitBatches(ready, StockBulkService.SellStatusBatchSize);
                     foreach (var batch in batches)
                     {
                         if (cancelled()) { errors.Add("用户停止了同步"); break; }
@@ -159,7 +159,7 @@ public partial class MainWindow : Window
                     done++; continue;
                 }
                 // The Eleme status code is 0 for on-sale and -2 for off-sale.
-                int elemeStatus = action.OnSale ? 0 : -2;
+                int elemeStatus = action.OnSale ? StockBulkService.ElemeOnSale : StockBulkService.ElemeOffSale;
                 var status = await StockBulkService.ElemeSetStatusViaViewAsync(target.View, target.SellerId, target.StoreId, action.ProductId, elemeStatus);
                 if (status.Ok) statusOk++;
                 else

@@ -157,7 +157,7 @@ public partial class MainWindow
     {
         // Type 107 uses the shipping activity detail API; every other type falls back to the
         // whole-store activity API.
-        string api = type == 107 ? "mtop.me.ele.merchant.shipping.pc.getActivityDetailV2" : "mtop.me.ele.merchant.whole.pc.queryWholeActivityDetailInfo";
+        string api = type == ElemeActivityCopyService.ShippingType ? "mtop.me.ele.merchant.shipping.pc.getActivityDetailV2" : "mtop.me.ele.merchant.whole.pc.queryWholeActivityDetailInfo";
         // The error text from the call is discarded; on failure the result is a short failure line
         // naming the id.
         var (ok, body, _) = await view.MtopAsync(api, "{\"activityId\":" + ToJsonIdLiteral(id) + "}", true, 2);

@@ -72,7 +72,7 @@ public partial class MainWindow : Window
                     // A second local client joins and then leaves. The state is recorded after
                     // each step so the report shows whether the host saw both the join and the
                     // leave.
-                    var second = DdzClient.Connect("127.0.0.1", 33771, "自检乙");
+                    var second = DdzClient.Connect("127.0.0.1", DouDizhuServer.DefaultPort, "自检乙");
                     await Task.Delay(400);
                     report.Add("second=" + game.StateForTest());
                     second.Dispose();
@@ -260,7 +260,7 @@ public partial class MainWindow : Window
     private async Task<List<ImSwitchStoreResult>> RunImSwitchAllAsync(int status, string? scopeFilter = null)
     {
         var results = new List<ImSwitchStoreResult>();
-        string statusText = status == 1 ? "开启" : "关闭";
+        string statusText = status == ImSwitchService.StatusOn ? "开启" : "关闭";
         var targets = stores.Where(item => item.Platform == "美团").ToList();
         // scopeFilter：按 门店ID 或 名称 收窄范围（仅自动化调用用）
         if (!string.IsNullOrWhiteSpace(scopeFilter))

@@ -103,7 +103,7 @@ public partial class MainWindow : Window
                     if (box.Length > 0) catCount[box] = catCount.TryGetValue(box, out var v3) ? v3 + 1 : 1;
                     if (col.Length > 0) subCatCount[col] = subCatCount.TryGetValue(col, out var v4) ? v4 + 1 : 1;
                     // The leaf "offline" count covers only status -2, not -1.
-                    if (cts.Length > 0) { leafCount[cts] = leafCount.TryGetValue(cts, out var v5) ? v5 + 1 : 1; if (stat == -2) leafOffline[cts] = leafOffline.TryGetValue(cts, out var v6) ? v6 + 1 : 1; }
+                    if (cts.Length > 0) { leafCount[cts] = leafCount.TryGetValue(cts, out var v5) ? v5 + 1 : 1; if (stat == StockBulkService.ElemeOffSale) leafOffline[cts] = leafOffline.TryGetValue(cts, out var v6) ? v6 + 1 : 1; }
                     if (customCat.Length > 0) storeCatCount[customCat] = storeCatCount.TryGetValue(customCat, out var v7) ? v7 + 1 : 1;
                 }
                 catch (Exception ex) { ReleaseCheckLine("item-parse-error: " + ex.Message); }

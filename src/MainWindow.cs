@@ -89,7 +89,7 @@ public partial class MainWindow : Window
                 // Meituan writes go in batches of 50 SPU/SKU pairs. With 120 products that is 50,
                 // 50 and 20. A failed batch counts all of its products as failed, since there is
                 // no per-item result.
-                foreach (var batch in StockBulkService.SplitBatches(links, 50))
+                foreach (var batch in StockBulkService.SplitBatches(links, StockBulkService.SellStatusBatchSize))
                 {
                     // Stop is checked only between batches. A batch already sent finishes and is
                     // counted.
@@ -115,7 +115,7 @@ public partial class MainWindow : Window
                 var itemIds = links.Select(l => l.SpuId).ToList();
                 // Eleme status codes as used here are 0 for on sale and -2 for off sale. The Eleme
                 // branch overwrites the counters instead of adding to them.
-                var writeResult = await RunTargetElemeWritesAsync(window, view, itemIds, read.Names, onSale ? 0 : -2, onSale ? "已上架" : "已下架");
+                var writeResult = await RunTargetElemeWritesAsync(window, view, itemIds, read.Names, onSale ? StockBulkService.ElemeOnSale : StockBulkService.ElemeOffSale, onSale ? "已上架" : "已下架");
                 succeeded = writeResult.Ok;
                 failed = writeResult.Failed;
                 failedIds = writeResult.FailedIds;
@@ -223,7 +223,7 @@ public partial class MainWindow : Window
                 var done = 0;
                 var movedIds = new List<string>();
                 var firstMoveError = "";
-                foreach (var batch in StockBulkService.SplitBatches(ids, 50))
+                foreach (var batch in StockBulkService.SplitBatches(ids, StockBulkService.RecycleBatchSize))
                 {
                     if (copyBulkCancelRequested) break;
                     // Step one moves products to the recycle bin. Customers stop seeing them even
@@ -262,7 +262,7 @@ public partial class MainWindow : Window
                 window.BeginTask($"正在彻底删除回收站商品：{targetStore.Name}（共 {movedIds.Count} 个商品）", movedIds.Count);
                 // Step two deletes only the ids this run moved, so products already sitting in the
                 // recycle bin from earlier are left alone.
-                foreach (var batch in StockBulkService.SplitBatches(movedIds, 50))
+                foreach (var batch in StockBulkService.SplitBatches(movedIds, StockBulkService.RecycleBatchSize))
                 {
                     if (copyBulkCancelRequested) break;
                     var result = await StockBulkService.MeituanClearRecycleAsync(core, targetStore.Id, batch, true);
@@ -283,7 +283,7 @@ public partial class MainWindow : Window
             else
             {
                 // 饿了么：逐个商品删除（status -1）
-                var result = await RunTargetElemeWritesAsync(window, view, ids, read.Names, -1, "已删除");
+                var result = await RunTargetElemeWritesAsync(window, view, ids, read.Names, StockBulkService.ElemeDeleted, "已删除");
                 var stopped = copyBulkCancelRequested ? "（已按停止中断，剩余商品没有处理）" : "";
                 LogCopy($"目标门店清空完成：{targetStore.Platform} · {targetStore.Name}｜成功删除 {result.Ok}，失败 {result.Failed}{stopped}");
                 if (result.FailedIds.Count > 0) LogCopy("删除失败的商品：" + string.Join('、', result.FailedIds.Take(20)));

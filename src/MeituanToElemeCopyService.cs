@@ -310,7 +310,7 @@ public sealed class MeituanToElemeCopyService
                 lock (readGate) pendingReads.Remove(position);
                 // Only errors that CopyCommon.LooksTransientBusy accepts are retried, with at most
                 // 3 attempts in total. Other failures are returned at once.
-                if (read.Ok || attempt >= 3 || !CopyCommon.LooksTransientBusy(read.Error)) return read;
+                if (read.Ok || attempt >= CopyCommon.MaxItemAttempts || !CopyCommon.LooksTransientBusy(read.Error)) return read;
                 Interlocked.Increment(ref readRetries);
                 log?.Invoke($"读取美团商品偶发失败（{read.Error}），第 {attempt} 次自动重试…");
                 await CopyCommon.BackoffAsync(attempt, token);
@@ -671,9 +671,9 @@ public sealed class MeituanToElemeCopyService
         var padded = new List<string>(images);
         if (images.Count == 0) return padded;
         int seed = 2;
-        while (padded.Count < 3 && seed < 40)
+        while (padded.Count < MinimumImages && seed < 40)
         {
-            for (int i = 0; i < images.Count && padded.Count < 3; i++)
+            for (int i = 0; i < images.Count && padded.Count < MinimumImages; i++)
             {
                 var url = images[i];
                 if (url.Length < 8) continue;
@@ -692,13 +692,13 @@ public sealed class MeituanToElemeCopyService
         if (images.Count == 0) return new List<string>(images);
         // Distinctness ignores the query string, so copies made by PadImages count as the same
         // image, and the platform still sees too few.
-        if (images.Select(url => url.Split('?')[0]).Distinct(StringComparer.Ordinal).Count() >= 3)
+        if (images.Select(url => url.Split('?')[0]).Distinct(StringComparer.Ordinal).Count() >= MinimumImages)
             return new List<string>(images);
 
         string baseImage = images[0];
         var result = new List<string> { baseImage };
         // Up to 4 variant uploads of the first image. Empty results and repeats are discarded.
-        for (int variant = 1; result.Count < 3 && variant <= 4; variant++)
+        for (int variant = 1; result.Count < MinimumImages && variant <= 4; variant++)
         {
             var uploaded = await ImageTransfer.UploadVariantAsync(baseImage, variant);
             if (uploaded.Length > 0 && !result.Contains(uploaded)) result.Add(uploaded);
@@ -713,7 +713,7 @@ public sealed class MeituanToElemeCopyService
 
         // If variant uploads failed, the list is filled with size-suffixed URLs built from the
         // images already present.
-        if (result.Count < 3) result = PadDistinctImages(result);
+        if (result.Count < MinimumImages) result = PadDistinctImages(result);
         return result;
     }
 
@@ -723,10 +723,10 @@ public sealed class MeituanToElemeCopyService
         if (images.Count == 0) return padded;
         foreach (var size in new[] { 800, 640, 1000, 512, 1200 })
         {
-            if (padded.Count >= 3) break;
+            if (padded.Count >= MinimumImages) break;
             foreach (var image in images)
             {
-                if (padded.Count >= 3) break;
+                if (padded.Count >= MinimumImages) break;
                 if (image.Length < 8) continue;
                 var baseUrl = image.Split('?')[0];
                 // On img.alicdn.com the size goes in as a _WxH.jpg suffix, for example

@@ -168,12 +168,12 @@ public sealed partial class MerchantBrowserView : UserControl
                 // CompareExchange makes sure one retry timer is pending at most; a failure that
                 // arrives while a retry is pending falls through to the manual-refresh message.
                 if (IsRetriableNavigationError(completed.WebErrorStatus)
-                    && navigationRetryCount < 4
+                    && navigationRetryCount < MaxNavigationRetries
                     && Interlocked.CompareExchange(ref navigationRetryBusy, 1, 0) == 0)
                 {
                     navigationRetryCount++;
                     navigationRetryNotice = true;
-                    statusText.Text = $"页面加载被中断（{completed.WebErrorStatus}），正在自动重试第 {navigationRetryCount}/{4} 次…";
+                    statusText.Text = $"页面加载被中断（{completed.WebErrorStatus}），正在自动重试第 {navigationRetryCount}/{MaxNavigationRetries} 次…";
                     AppLog.Write($"商家后台加载中断，自动重试第 {navigationRetryCount} 次｜{completed.WebErrorStatus}｜{browser.Source}");
                     // The delay grows with the attempt number through RetryDelaySeconds, so the
                     // first retry waits the least.

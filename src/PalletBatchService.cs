@@ -145,7 +145,7 @@ public static class PalletBatchService
         if (!double.TryParse(raw, NumberStyles.Any, CultureInfo.InvariantCulture, out double number)) { return false; }
         // Out-of-range quantities are clamped rather than rejected. -3 becomes 0 and 12000 becomes
         // 9999, so such rows still count as valid items.
-        if (number is < 0 or > 9999) { qty = (int)Math.Min(9999, Math.Max(0, Math.Round(number))); return true; }
+        if (number is < 0 or > MaxStock) { qty = (int)Math.Min(MaxStock, Math.Max(0, Math.Round(number))); return true; }
         qty = (int)Math.Round(number);
         return true;
     }

@@ -233,8 +233,8 @@ public static class StockBulkService
         // attempt.
         var attempts = new (int opTab, int source)[]
         {
-            (targetedTab, 1),   // 目标 Tab：通用来源
-            (wrongTab, 1),      // 另一 Tab：通用来源
+            (targetedTab, MeituanEditSourceGeneric),   // 目标 Tab：通用来源
+            (wrongTab, MeituanEditSourceGeneric),      // 另一 Tab：通用来源
             (targetedTab, editSource) // 目标 Tab + 上/下架专用来源
         };
         var failures = new List<string>();

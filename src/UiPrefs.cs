@@ -47,8 +47,8 @@ public sealed class UiPrefs
     {
         // A CopyWorkers value of 0 or 13 becomes 4, and a MaxOpenStores value of 0 or 31 becomes
         // 6, matching the property defaults.
-        if (prefs.CopyWorkers is < 1 or > 12)
-            prefs.CopyWorkers = 4;
+        if (prefs.CopyWorkers is < CopyCommon.MinWorkers or > CopyCommon.MaxWorkers)
+            prefs.CopyWorkers = CopyCommon.DefaultWorkers;
         if (prefs.MaxOpenStores is < 1 or > 30)
             prefs.MaxOpenStores = 6;
         prefs.SanitizeWindowBounds();
@@ -92,7 +92,7 @@ public sealed class UiPrefs
     public bool AutoCloseOverlay { get; set; } = true;
 
     /// <summary>发单并发数（同时处理几个门店）。</summary>
-    public int CopyWorkers { get; set; } = 4;
+    public int CopyWorkers { get; set; } = CopyCommon.DefaultWorkers;
 
     /// <summary>最多同时打开的门店数（控制内存峰值）。</summary>
     public int MaxOpenStores { get; set; } = 6;
