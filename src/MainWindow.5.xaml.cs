@@ -11,13 +11,9 @@ using System.Windows;
 using System.Windows.Input;
 using System.Text.Json;
 using System.Windows.Controls;
-using BrushColor = System.Windows.Media.Color;
-using BrushPoint = System.Windows.Point;
-using BrushRectangle = System.Windows.Shapes.Rectangle;
 using System.Windows.Media;
 using System.Xml.Linq;
 using ZipEntry = System.IO.Compression.ZipArchiveEntry;
-using ZipReadStream = System.IO.Compression.ZipArchive;
 namespace Norvetra;
 
 public partial class MainWindow : Window

@@ -125,7 +125,7 @@ public partial class MainWindow : Window
                 return;
             }
 
-            // 用美团官方模板（Excel XML .xls）回填：货号匹配(3) + 库存 + 立即上架(1)
+            // 用美团官方模板（Excel 97-2003 .xls）回填：货号匹配(3) + 库存 + 立即上架(1)
             var templatePath = PalletBatchService.EnsureTemplateFile();
             var safeName = target.Name;
             // The store name goes into a file name, so every character Windows forbids in file

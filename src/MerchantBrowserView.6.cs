@@ -123,7 +123,7 @@ public sealed partial class MerchantBrowserView : System.Windows.Controls.UserCo
             return;
         }
 
-        // 权威字段优先（本轮）；不把弱候选覆盖权威城市
+        // 权威字段优先；不把弱候选覆盖权威城市
         if (!string.IsNullOrWhiteSpace(capturedCity) && !capturedCityIsWeak)
         {
             return;

@@ -86,7 +86,7 @@ public static class StockBulkService
                     return DescribeResult(text);
                 }
             }
-            catch(Exception error) { AppLog.WriteIgnored(error, "C:\\Users\\Administrator\\Documents\\Codex\\2026-09-17\\ke\\outputs\\Norvetra\\StockBulkService.cs", "PostViaMeituanPageAsync", 183); }
+            catch(Exception error) { AppLog.WriteIgnored(error); }
         }
 
         AppLog.Write("整店批量操作超时：" + path);
