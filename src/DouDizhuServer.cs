@@ -539,7 +539,7 @@ public sealed class DouDizhuServer : IDisposable
         if (player.Stream == null) return;
         try
         {
-            string json = JsonSerializer.Serialize<DdzServerPacket>(new DdzServerPacket("error", text));
+            string json = JsonSerializer.Serialize(new DdzServerPacket("error", text));
             byte[] data = Encoding.UTF8.GetBytes(json + "\n");
             player.Stream.Write(data, 0, data.Length);
         }
@@ -556,7 +556,7 @@ public sealed class DouDizhuServer : IDisposable
             try
             {
                 DdzTableView view = BuildViewLocked(player.Seat);
-                string json = JsonSerializer.Serialize<DdzTablePacket>(new DdzTablePacket("table", view, chat));
+                string json = JsonSerializer.Serialize(new DdzTablePacket("table", view, chat));
                 byte[] data = Encoding.UTF8.GetBytes(json + "\n");
                 player.Stream.Write(data, 0, data.Length);
             }

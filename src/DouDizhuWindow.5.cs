@@ -31,7 +31,7 @@ public sealed partial class DouDizhuWindow : Window
           Width = 8.0,
           Height = 8.0,
           CornerRadius = new System.Windows.CornerRadius(4.0),
-          Background = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromArgb((byte) 208, (byte) 255, (byte) 255, (byte) 255)),
+          Background = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromArgb(208, 255, 255, 255)),
           IsHitTestVisible = false
         };
         Canvas.SetLeft(shine, centerX - 3.0);
@@ -47,12 +47,12 @@ public sealed partial class DouDizhuWindow : Window
         bool isRed = fill == SuitRedFill;
         System.Windows.Controls.Border badge = new System.Windows.Controls.Border
         {
-          Width = (double) (big ? 46 : 28),
-          Height = (double) (big ? 46 : 28),
-          CornerRadius = new System.Windows.CornerRadius((double) (big ? 23 : 14)),
+          Width = big ? 46 : 28,
+          Height = big ? 46 : 28,
+          CornerRadius = new System.Windows.CornerRadius(big ? 23 : 14),
           Background = isRed
-            ? new System.Windows.Media.LinearGradientBrush(System.Windows.Media.Color.FromRgb((byte) 255, (byte) 230, (byte) 233), System.Windows.Media.Color.FromRgb((byte) 255, (byte) 195, (byte) 204), new MediaPoint(0.0, 0.0), new MediaPoint(0.0, 1.0))
-            : new System.Windows.Media.LinearGradientBrush(System.Windows.Media.Color.FromRgb((byte) 234, (byte) 241, (byte) 255), System.Windows.Media.Color.FromRgb((byte) 198, (byte) 215, (byte) 247), new MediaPoint(0.0, 0.0), new MediaPoint(0.0, 1.0)),
+            ? new System.Windows.Media.LinearGradientBrush(System.Windows.Media.Color.FromRgb(255, 230, 233), System.Windows.Media.Color.FromRgb(255, 195, 204), new MediaPoint(0.0, 0.0), new MediaPoint(0.0, 1.0))
+            : new System.Windows.Media.LinearGradientBrush(System.Windows.Media.Color.FromRgb(234, 241, 255), System.Windows.Media.Color.FromRgb(198, 215, 247), new MediaPoint(0.0, 0.0), new MediaPoint(0.0, 1.0)),
           BorderBrush = line,
           BorderThickness = new Thickness(big ? 2.0 : 1.3),
           IsHitTestVisible = false
@@ -182,18 +182,18 @@ public sealed partial class DouDizhuWindow : Window
     // placeholder text are not counted as seated.
     bool canStart = CountSeated(view) == 3 && readyCount >= 3;
     if (ddzSeatView != null && ddzSeatView.Ready)
-      this.actionPanel.Children.Add(this.MakeGameButton("↩ 取消准备", "#6E8CF5", "#4A63D8", (RoutedEventHandler) ((_, _) => this.client?.Ready())));
+      this.actionPanel.Children.Add(this.MakeGameButton("↩ 取消准备", "#6E8CF5", "#4A63D8", (_, _) => this.client?.Ready()));
     else
-      this.actionPanel.Children.Add(this.MakeGameButton("✅ 准备", "#5FBE7A", "#2F8C4A", (RoutedEventHandler) ((_, _) => this.client?.Ready())));
+      this.actionPanel.Children.Add(this.MakeGameButton("✅ 准备", "#5FBE7A", "#2F8C4A", (_, _) => this.client?.Ready()));
     // Only the host gets a Start button. Other players see a hint that matches the same readiness
     // rule.
     if (view.YourSeat == view.HostSeat)
     {
-      System.Windows.Controls.Button gameButton = this.MakeGameButton("▶ 开始", "#FFC24D", "#E8860F", (RoutedEventHandler) ((_, _) =>
+      System.Windows.Controls.Button gameButton = this.MakeGameButton("▶ 开始", "#FFC24D", "#E8860F", (_, _) =>
       {
         this.selected.Clear();
         this.client?.Start();
-      }));
+      });
       gameButton.IsEnabled = canStart;
       if (!canStart)
         gameButton.ToolTip = "等三个人都准备以后才能开始。";
@@ -223,13 +223,13 @@ public sealed partial class DouDizhuWindow : Window
       c1 = "#FFC24D";
       c2 = "#E8860F";
     }
-    return this.MakeGameButton(label, c1, c2, (RoutedEventHandler) ((_, _) =>
+    return this.MakeGameButton(label, c1, c2, (_, _) =>
     {
       // The selection is cleared before bidding so cards picked earlier do not carry into play.
       this.selected.Clear();
       this.ShowStatus("");
       this.client?.Bid(score);
-    }), 16.0, new Thickness?(new Thickness(26.0, 9.0, 26.0, 9.0)));
+    }, 16.0, new Thickness(26.0, 9.0, 26.0, 9.0));
   }
 
   private void TryPlay()
@@ -333,7 +333,7 @@ public sealed partial class DouDizhuWindow : Window
       this.hostCts = new System.Threading.CancellationTokenSource();
       // The broadcast reads SeatCount live through the delegate, so scanners see the current
       // number of players. It stops when hostCts is cancelled in ReleaseRoom.
-      DdzLanDiscovery.BroadcastAsync(host.Port, currentNick, (Func<int>) (() => host.SeatCount), this.hostCts.Token);
+      DdzLanDiscovery.BroadcastAsync(host.Port, currentNick, () => host.SeatCount, this.hostCts.Token);
       string str = LocalAddress();
       this.roomTitle = $"我是主机「{currentNick}」 · 本机 IP {str} · 端口 {host.Port}";
       this.lobbyStatus.Text = $"房间已开好：让朋友在同一 WiFi 里点「扫描局域网房间」，找不到就手动输入 {str} 加入。人到齐后先「准备」，由房主点「开始」发牌。";
@@ -413,7 +413,7 @@ public sealed partial class DouDizhuWindow : Window
   private void AttachClient(DdzClient c)
   {
     this.client = c;
-    c.Updated += (Action) (() => this.Post((Action) (() =>
+    c.Updated += () => this.Post(() =>
     {
       // Events can arrive after the window starts closing or after this client was replaced by
       // another. Handlers for a stale client do nothing, so they cannot tear down or redraw the
@@ -431,8 +431,8 @@ public sealed partial class DouDizhuWindow : Window
         this.DetachClient(c);
         this.lobbyStatus.Text = "连接断开了：没有收到房间数据。确认对方开的是小星斗地主房间，并且两台电脑版本一致。";
       }
-    })));
-    c.ErrorRaised += (Action<string>) (text => this.Post((Action) (() =>
+    });
+    c.ErrorRaised += text => this.Post(() =>
     {
       if (this.closing || this.client != c)
         return;
@@ -445,7 +445,7 @@ public sealed partial class DouDizhuWindow : Window
       }
       else
         this.ShowStatus(text);
-    })));
+    });
     this.lobbyPanel.Visibility = Visibility.Collapsed;
     this.tablePanel.Visibility = Visibility.Visible;
     this.Background = TableBackdrop;
@@ -523,12 +523,12 @@ public sealed partial class DouDizhuWindow : Window
     this.lobbyStatus.Text = $"正在连接 {host}:{port} …";
     // Connect blocks, so it runs off the UI thread. Only the attach or error text is marshalled
     // back through Post.
-    Task.Run((System.Action) (() =>
+    Task.Run(() =>
     {
       try
       {
         DdzClient connected = DdzClient.Connect(host, port, name);
-        this.Post((System.Action) (() =>
+        this.Post(() =>
         {
           // A connection that finishes after the window began closing, or after another client was
           // already attached, is disposed here. Otherwise its socket would be left open with no owner.
@@ -548,19 +548,19 @@ public sealed partial class DouDizhuWindow : Window
             this.roomTitle = $"已加入 {host}:{port} 的房间";
             this.AttachClient(connected);
           }
-        }));
+        });
       }
       catch (Exception ex)
       {
         AppLog.Write("斗地主：加入房间失败", ex);
-        this.Post((System.Action) (() =>
+        this.Post(() =>
         {
           if (this.closing)
             return;
           this.lobbyStatus.Text = "连接失败：" + ex.Message + "。确认主机已经开房、两台电脑在同一个 WiFi，并且防火墙允许小星访问网络。";
-        }));
+        });
       }
-    }));
+    });
   }
 
   private async Task ScanRoomsAsync()
@@ -633,7 +633,7 @@ public sealed partial class DouDizhuWindow : Window
       return;
     try
     {
-      this.Dispatcher.BeginInvoke((Delegate) action, Array.Empty<object>());
+      this.Dispatcher.BeginInvoke(action);
     }
     catch (Exception ex)
     {

@@ -436,7 +436,7 @@ public partial class MainWindow : Window
                 .FirstOrDefault(item => string.Equals(item.Content?.ToString(), previous, StringComparison.OrdinalIgnoreCase));
             // Restores the earlier selection by case-insensitive text; if that group has
             // disappeared, selection falls back to the "all" item.
-            GroupFilter.SelectedItem = match ?? (object)GroupFilter.Items[0];
+            GroupFilter.SelectedItem = match ?? GroupFilter.Items[0];
         }
         finally
         {

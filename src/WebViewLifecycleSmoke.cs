@@ -110,7 +110,7 @@ public static class WebViewLifecycleSmoke
     private static MerchantBrowserView CreateView(string profileKey, string pageUrl) =>
         new(new Store(1, "WebView 生命周期自检", "smoke-webview", "美团", "测试", "", "", "营业中", "", "", "",
                 DateTime.Now.ToString("s"), null, false, profileKey, "", ""),
-            (Action<bool, string>?)null, (Action<IReadOnlyList<Product>, Store>?)null)
+            null, null)
         {
             Quiet = true,
             ProbeMode = true,
