@@ -435,7 +435,7 @@ public sealed partial class DouDizhuWindow
 
         // 右上金色星星 + 左下小星星
         var gold = new SolidColorBrush(System.Windows.Media.Color.FromRgb(255, 196, 46));
-        var orangestar = new TextBlock
+        face.Children.Add(new TextBlock
         {
             Text = "✦",
             FontSize = big ? 14 : 10.5,
@@ -444,8 +444,7 @@ public sealed partial class DouDizhuWindow
             VerticalAlignment = System.Windows.VerticalAlignment.Top,
             Margin = big ? new Thickness(0, 6, 9, 0) : new Thickness(0, 4, 6, 0),
             Effect = new System.Windows.Media.Effects.DropShadowEffect { BlurRadius = 6, ShadowDepth = 0, Color = System.Windows.Media.Color.FromRgb(255, 158, 44), Opacity = 0.55 }
-        };
-        face.Children.Add(orangestar);
+        });
         face.Children.Add(new TextBlock
         {
             Text = "✦",

@@ -356,12 +356,10 @@ public sealed partial class DouDizhuWindow : Window
     // release both read null and the message would always say "left".
     bool wasHost = this.server != null || this.hostCts != null;
     this.ReleaseRoom();
-    string str;
     if (!wasHost)
-      str = "已离开房间，可以再开一局，或加入别人的房间。";
+      this.lobbyStatus.Text = "已离开房间，可以再开一局，或加入别人的房间。";
     else
-      str = "房间已关闭（你是主机，离开后房间就散了）。可以再开一局，或加入别人的房间。";
-    this.lobbyStatus.Text = str;
+      this.lobbyStatus.Text = "房间已关闭（你是主机，离开后房间就散了）。可以再开一局，或加入别人的房间。";
   }
 
   private void ReleaseRoom()

@@ -655,8 +655,7 @@ public partial class MainWindow : Window
             // shut down here; only the null branch calls ShutdownBrowserView.
             if (recordViewRef is not null)
             {
-                MerchantBrowserView bv = recordViewRef;
-                UploadRecordedStoreSessionAsync(savedStore, bv); // 录入成功后把登录态上云
+                UploadRecordedStoreSessionAsync(savedStore, recordViewRef); // 录入成功后把登录态上云
             }
             else
             {

@@ -573,10 +573,9 @@ public sealed class MeituanToElemeCopyService
                     {
                         // 条码被平台占用：清空条码后重试。
                         liveFields = liveFields with { BarCode = "" };
-                        var identityNote = outIdUsed.Length > 0
+                        retryNote = outIdUsed.Length > 0
                             ? $"条码被平台占用，已自动换新条码，并把自定义ID改成「{outIdUsed}」后写入（前缀仍是货架号）"
                             : "条码被平台占用，已自动换新条码后写入（自定义ID=货架号保持不变）";
-                        retryNote = identityNote;
                     }
                 }
                 if (lastError.Length == 0)

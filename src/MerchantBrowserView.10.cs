@@ -44,12 +44,11 @@ public sealed partial class MerchantBrowserView : UserControl
         {
             await Task.Delay(1000);
             // 大约第 10 秒自动点一次菜单（真实用户会去点商品管理/商品列表）
-            if (i == 10 && clicked == "-") { var c = await ClickMenuAsync("商品管理"); clicked = c ?? "-"; }
+            if (i == 10 && clicked == "-") clicked = await ClickMenuAsync("商品管理") ?? "-";
             if (i == 18 && clicked.StartsWith("clicked", StringComparison.Ordinal))
             {
-                var step = clicked;
                 var next = await ClickMenuAsync("商品列表");
-                clicked = step + " -> " + (next ?? "-");
+                clicked += " -> " + (next ?? "-");
             }
             // 指定点击目标（如"导入商品"）
             if (clickText.Length > 0 && i == 24)

@@ -120,8 +120,7 @@ namespace Norvetra
                 {
                     double waited = (DateTime.Now - loginSeenAt).TotalSeconds;
                     // 登录后约 10 秒仍未读全资料时提示手动补全。
-                    bool shouldHint = waited >= 10;
-                    if (shouldHint)
+                    if (waited >= 10)
                     {
                         manualHintShown = true;
                         HighlightManualComplete();

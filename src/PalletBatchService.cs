@@ -107,12 +107,8 @@ public static class PalletBatchService
         int skippedNoBarcode = 0;
         int skippedNoCode = 0;
         int skippedBadQty = 0;
-        foreach ((string codeRaw, string nameRaw, string qtyRaw, string barcodeRaw) in candidates)
+        foreach ((string code, string name, string qtyText, string barcode) in candidates)
         {
-            string code = codeRaw;
-            string name = nameRaw;
-            string qtyText = qtyRaw;
-            string barcode = barcodeRaw;
             // Fully blank rows are skipped silently and are not counted in any skip total. The
             // summary's row count still includes them.
             if (code.Length == 0 && name.Length == 0 && barcode.Length == 0) { continue; }

@@ -192,8 +192,7 @@ public partial class MainWindow : Window
                 Owner = this
             };
 
-            var ok = window.ShowDialog();
-            if (ok != true)
+            if (window.ShowDialog() != true)
             {
                 StockLog("用户取消了图片识别导入");
                 StockHint("已取消图片识别，没有做任何修改。");
