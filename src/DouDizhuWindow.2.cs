@@ -163,7 +163,7 @@ public sealed partial class DouDizhuWindow : Window
         // Play and reveal zones show the seat's cards; fresh plays animate in.
         if (reveal || signature.StartsWith("play:", StringComparison.Ordinal))
         {
-            List<DdzCardDto> box = reveal
+            List<DdzCardDto> shownCards = reveal
                 ? (info.Hand ?? new List<DdzCardDto>())
                 : info.LastPlay;
             var cardsRow = new StackPanel
@@ -172,11 +172,11 @@ public sealed partial class DouDizhuWindow : Window
                 HorizontalAlignment = HorizontalAlignment.Center
             };
             // Played cards use a fixed 18-unit overlap.
-            double yo = 18.0;
-            if (reveal && box.Count > 1)
+            double overlap = 18.0;
+            if (reveal && shownCards.Count > 1)
             {
                 // Larger revealed hands overlap more so they fit the table area.
-                yo = 52.0 - Math.Clamp(198.0 / (box.Count - 1), 9.0, 52.0);
+                overlap = 52.0 - Math.Clamp(198.0 / (shownCards.Count - 1), 9.0, 52.0);
             }
             var dealFrom = new Point(0, 0);
             // Played cards start offset toward the side of the acting seat, relative to the local
@@ -189,17 +189,17 @@ public sealed partial class DouDizhuWindow : Window
                 else dealFrom = new Point(-150, -24);
             }
             int index = 0;
-            foreach (var dto in box)
+            foreach (var dto in shownCards)
             {
                 var card = MakeCard(dto.ToCard(), false, false, reveal);
                 card.VerticalAlignment = VerticalAlignment.Center;
-                card.Margin = new Thickness(index == 0 ? 0 : -yo, 0, 0, 0);
+                card.Margin = new Thickness(index == 0 ? 0 : -overlap, 0, 0, 0);
                 // This is the card's position from the centre of the row. For 5 cards it runs
                 // -2..2, giving tilts of -3.8..3.8 degrees and an outer lift of -2.8. For 7 cards
                 // the end tilt of 5.7 is clamped to 5.
-                double offset = index - (box.Count - 1) / 2.0;
-                double tilt = reveal || box.Count <= 1 ? 0 : Math.Clamp(offset * 1.9, -5.0, 5.0);
-                double lift = reveal || box.Count <= 1 ? 0 : -Math.Abs(offset) * 1.4;
+                double offset = index - (shownCards.Count - 1) / 2.0;
+                double tilt = reveal || shownCards.Count <= 1 ? 0 : Math.Clamp(offset * 1.9, -5.0, 5.0);
+                double lift = reveal || shownCards.Count <= 1 ? 0 : -Math.Abs(offset) * 1.4;
                 // The origin sits a little below centre, so the fan tilt pivots lower on the card.
                 card.RenderTransformOrigin = new Point(0.5, 0.62);
                 var move = new System.Windows.Media.TranslateTransform(0, lift);
@@ -287,11 +287,11 @@ public sealed partial class DouDizhuWindow : Window
             };
             // The glow exists only for fresh, non-empty zones, so reused zones have no handler to
             // clear caches.
-            if (fresh && box.Count > 0)
+            if (fresh && shownCards.Count > 0)
             {
                 playGlow = new Border
                 {
-                    Width = Math.Max(120, box.Count * 30),
+                    Width = Math.Max(120, shownCards.Count * 30),
                     Height = 86,
                     CornerRadius = new CornerRadius(43),
                     HorizontalAlignment = HorizontalAlignment.Center,
@@ -358,14 +358,14 @@ public sealed partial class DouDizhuWindow : Window
             if (fresh && !reveal)
             {
                 // A fresh bomb or rocket play triggers the bomb effect.
-                var cachedCombo = DouDizhuRules.Detect(info.LastPlay.Select(dto => dto.ToCard()).ToList());
-                if (cachedCombo.Type is DdzComboType.Bomb or DdzComboType.Rocket) PlayBombEffect();
+                var playedCombo = DouDizhuRules.Detect(info.LastPlay.Select(dto => dto.ToCard()).ToList());
+                if (playedCombo.Type is DdzComboType.Bomb or DdzComboType.Rocket) PlayBombEffect();
             }
             if (reveal)
             {
                 zone.Children.Add(new TextBlock
                 {
-                    Text = $"剩余 {box.Count} 张",
+                    Text = $"剩余 {shownCards.Count} 张",
                     FontSize = 11,
                     FontWeight = FontWeights.Bold,
                     Foreground = new System.Windows.Media.SolidColorBrush(

@@ -23,45 +23,45 @@ public sealed partial class DouDizhuWindow : Window
             // Each bomb replaces playArea's RenderTransform with a fresh TranslateTransform. Only
             // X is animated, so the table shakes sideways and comes back to 0.
             var shake = new TranslateTransform(); playArea.RenderTransform = shake;
-            var ax = new DoubleAnimationUsingKeyFrames { Duration = TimeSpan.FromMilliseconds(430) };
+            var shakeX = new DoubleAnimationUsingKeyFrames { Duration = TimeSpan.FromMilliseconds(430) };
             double[] k = { 0, 8, -8, 5, -5, 2, 0 };
             // Keyframes sit 70 ms apart, from 0 to 420 ms, inside the 430 ms duration. Offsets in
             // k shrink in size, 8 to 5 to 2, so the shake dies down.
-            for (int i = 0; i < k.Length; i++) ax.KeyFrames.Add(new LinearDoubleKeyFrame(k[i], KeyTime.FromTimeSpan(TimeSpan.FromMilliseconds(i * 70))));
-            shake.BeginAnimation(TranslateTransform.XProperty, ax);
+            for (int i = 0; i < k.Length; i++) shakeX.KeyFrames.Add(new LinearDoubleKeyFrame(k[i], KeyTime.FromTimeSpan(TimeSpan.FromMilliseconds(i * 70))));
+            shake.BeginAnimation(TranslateTransform.XProperty, shakeX);
 
             // The flash has no size set, so it stretches over the play area's cell. It is not
             // hit-testable, so clicks on cards still pass through it.
             var flash = new Border { Background = new RadialGradientBrush(Color.FromArgb(240, 255, 226, 138), Color.FromArgb(0, 255, 155, 46)) { RadiusX = 0.8, RadiusY = 0.8 }, IsHitTestVisible = false, Opacity = 0 };
             playArea.Children.Add(flash);
-            var af = new DoubleAnimationUsingKeyFrames();
-            af.KeyFrames.Add(new LinearDoubleKeyFrame(0, KeyTime.FromTimeSpan(TimeSpan.Zero)));
-            af.KeyFrames.Add(new LinearDoubleKeyFrame(0.6, KeyTime.FromTimeSpan(TimeSpan.FromMilliseconds(90))));
-            af.KeyFrames.Add(new LinearDoubleKeyFrame(0, KeyTime.FromTimeSpan(TimeSpan.FromMilliseconds(400))));
+            var flashFade = new DoubleAnimationUsingKeyFrames();
+            flashFade.KeyFrames.Add(new LinearDoubleKeyFrame(0, KeyTime.FromTimeSpan(TimeSpan.Zero)));
+            flashFade.KeyFrames.Add(new LinearDoubleKeyFrame(0.6, KeyTime.FromTimeSpan(TimeSpan.FromMilliseconds(90))));
+            flashFade.KeyFrames.Add(new LinearDoubleKeyFrame(0, KeyTime.FromTimeSpan(TimeSpan.FromMilliseconds(400))));
             // Removing the flash when it completes stops overlays piling up in playArea when bombs
             // follow each other quickly.
-            af.Completed += (_, _) => playArea.Children.Remove(flash);
-            flash.BeginAnimation(OpacityProperty, af);
+            flashFade.Completed += (_, _) => playArea.Children.Remove(flash);
+            flash.BeginAnimation(OpacityProperty, flashFade);
 
             var burst = new TextBlock { Text = "💥", FontFamily = new FontFamily("Segoe UI Emoji"), FontSize = 84, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center, IsHitTestVisible = false, RenderTransformOrigin = new Point(0.5, 0.5), Opacity = 0 };
             var sc = new ScaleTransform(0.4, 0.4); burst.RenderTransform = sc;
             playArea.Children.Add(burst);
-            var ab = new DoubleAnimationUsingKeyFrames();
-            ab.KeyFrames.Add(new LinearDoubleKeyFrame(0.4, KeyTime.FromTimeSpan(TimeSpan.Zero)));
+            var burstScale = new DoubleAnimationUsingKeyFrames();
+            burstScale.KeyFrames.Add(new LinearDoubleKeyFrame(0.4, KeyTime.FromTimeSpan(TimeSpan.Zero)));
             // BackEase with EaseOut overshoots past 1.5 before settling, which gives the burst its
             // pop.
-            ab.KeyFrames.Add(new EasingDoubleKeyFrame(1.5, KeyTime.FromTimeSpan(TimeSpan.FromMilliseconds(200)), new BackEase { EasingMode = EasingMode.EaseOut }));
-            ab.KeyFrames.Add(new LinearDoubleKeyFrame(1.7, KeyTime.FromTimeSpan(TimeSpan.FromMilliseconds(420))));
+            burstScale.KeyFrames.Add(new EasingDoubleKeyFrame(1.5, KeyTime.FromTimeSpan(TimeSpan.FromMilliseconds(200)), new BackEase { EasingMode = EasingMode.EaseOut }));
+            burstScale.KeyFrames.Add(new LinearDoubleKeyFrame(1.7, KeyTime.FromTimeSpan(TimeSpan.FromMilliseconds(420))));
             // Scale X and Y share one timeline, so the emoji keeps its proportions.
-            sc.BeginAnimation(ScaleTransform.ScaleXProperty, ab); sc.BeginAnimation(ScaleTransform.ScaleYProperty, ab);
-            var aa = new DoubleAnimationUsingKeyFrames();
-            aa.KeyFrames.Add(new LinearDoubleKeyFrame(0, KeyTime.FromTimeSpan(TimeSpan.Zero)));
-            aa.KeyFrames.Add(new LinearDoubleKeyFrame(1, KeyTime.FromTimeSpan(TimeSpan.FromMilliseconds(80))));
-            aa.KeyFrames.Add(new LinearDoubleKeyFrame(0, KeyTime.FromTimeSpan(TimeSpan.FromMilliseconds(430))));
+            sc.BeginAnimation(ScaleTransform.ScaleXProperty, burstScale); sc.BeginAnimation(ScaleTransform.ScaleYProperty, burstScale);
+            var burstFade = new DoubleAnimationUsingKeyFrames();
+            burstFade.KeyFrames.Add(new LinearDoubleKeyFrame(0, KeyTime.FromTimeSpan(TimeSpan.Zero)));
+            burstFade.KeyFrames.Add(new LinearDoubleKeyFrame(1, KeyTime.FromTimeSpan(TimeSpan.FromMilliseconds(80))));
+            burstFade.KeyFrames.Add(new LinearDoubleKeyFrame(0, KeyTime.FromTimeSpan(TimeSpan.FromMilliseconds(430))));
             // The opacity timeline ends last, at 430 ms against 420 ms for scale, so its Completed
             // event is the one that removes the burst.
-            aa.Completed += (_, _) => playArea.Children.Remove(burst);
-            burst.BeginAnimation(OpacityProperty, aa);
+            burstFade.Completed += (_, _) => playArea.Children.Remove(burst);
+            burst.BeginAnimation(OpacityProperty, burstFade);
         }
         catch (Exception ex) { AppLog.Write("斗地主：炸弹特效出错", ex); }
     }
@@ -146,22 +146,22 @@ public sealed partial class DouDizhuWindow : Window
             // Completed event, so it has its own catch.
             glowFade.Completed += (_, _) => { try { playArea.Children.Remove(layer); } catch (Exception ex) { AppLog.WriteIgnored(ex); } };
             glow.BeginAnimation(OpacityProperty, glowFade);
-            var s = new DoubleAnimationUsingKeyFrames();
-            s.KeyFrames.Add(new LinearDoubleKeyFrame(0.3, KeyTime.FromTimeSpan(TimeSpan.Zero)));
-            s.KeyFrames.Add(new EasingDoubleKeyFrame(1.16, KeyTime.FromTimeSpan(TimeSpan.FromMilliseconds(260)), new BackEase { EasingMode = EasingMode.EaseOut, Amplitude = 0.6 }));
+            var titleScale = new DoubleAnimationUsingKeyFrames();
+            titleScale.KeyFrames.Add(new LinearDoubleKeyFrame(0.3, KeyTime.FromTimeSpan(TimeSpan.Zero)));
+            titleScale.KeyFrames.Add(new EasingDoubleKeyFrame(1.16, KeyTime.FromTimeSpan(TimeSpan.FromMilliseconds(260)), new BackEase { EasingMode = EasingMode.EaseOut, Amplitude = 0.6 }));
             // This keyframe has no easing function, so it goes linearly from the 1.16 overshoot
             // back to 1.0.
-            s.KeyFrames.Add(new EasingDoubleKeyFrame(1.0, KeyTime.FromTimeSpan(TimeSpan.FromMilliseconds(400))));
-            s.KeyFrames.Add(new LinearDoubleKeyFrame(1.0, KeyTime.FromTimeSpan(TimeSpan.FromMilliseconds(1750))));
-            s.KeyFrames.Add(new EasingDoubleKeyFrame(0.86, KeyTime.FromTimeSpan(TimeSpan.FromMilliseconds(2350)), new QuadraticEase { EasingMode = EasingMode.EaseIn }));
+            titleScale.KeyFrames.Add(new EasingDoubleKeyFrame(1.0, KeyTime.FromTimeSpan(TimeSpan.FromMilliseconds(400))));
+            titleScale.KeyFrames.Add(new LinearDoubleKeyFrame(1.0, KeyTime.FromTimeSpan(TimeSpan.FromMilliseconds(1750))));
+            titleScale.KeyFrames.Add(new EasingDoubleKeyFrame(0.86, KeyTime.FromTimeSpan(TimeSpan.FromMilliseconds(2350)), new QuadraticEase { EasingMode = EasingMode.EaseIn }));
             // Sharing one timeline for X and Y keeps the title scaling evenly.
-            sc.BeginAnimation(ScaleTransform.ScaleXProperty, s); sc.BeginAnimation(ScaleTransform.ScaleYProperty, s);
-            var op = new DoubleAnimationUsingKeyFrames();
-            op.KeyFrames.Add(new LinearDoubleKeyFrame(0, KeyTime.FromTimeSpan(TimeSpan.Zero)));
-            op.KeyFrames.Add(new EasingDoubleKeyFrame(1, KeyTime.FromTimeSpan(TimeSpan.FromMilliseconds(200)), new QuadraticEase { EasingMode = EasingMode.EaseOut }));
-            op.KeyFrames.Add(new LinearDoubleKeyFrame(1, KeyTime.FromTimeSpan(TimeSpan.FromMilliseconds(1800))));
-            op.KeyFrames.Add(new LinearDoubleKeyFrame(0, KeyTime.FromTimeSpan(TimeSpan.FromMilliseconds(2350))));
-            pathText.BeginAnimation(OpacityProperty, op);
+            sc.BeginAnimation(ScaleTransform.ScaleXProperty, titleScale); sc.BeginAnimation(ScaleTransform.ScaleYProperty, titleScale);
+            var titleFade = new DoubleAnimationUsingKeyFrames();
+            titleFade.KeyFrames.Add(new LinearDoubleKeyFrame(0, KeyTime.FromTimeSpan(TimeSpan.Zero)));
+            titleFade.KeyFrames.Add(new EasingDoubleKeyFrame(1, KeyTime.FromTimeSpan(TimeSpan.FromMilliseconds(200)), new QuadraticEase { EasingMode = EasingMode.EaseOut }));
+            titleFade.KeyFrames.Add(new LinearDoubleKeyFrame(1, KeyTime.FromTimeSpan(TimeSpan.FromMilliseconds(1800))));
+            titleFade.KeyFrames.Add(new LinearDoubleKeyFrame(0, KeyTime.FromTimeSpan(TimeSpan.FromMilliseconds(2350))));
+            pathText.BeginAnimation(OpacityProperty, titleFade);
         }
         catch (Exception ex) { AppLog.Write("斗地主：结算特效出错", ex); }
     }

@@ -211,19 +211,19 @@ public sealed partial class DouDizhuWindow : Window
 
   private System.Windows.Controls.Button MakeBidButton(string label, int score)
   {
-    string c1;
-    string c2;
+    string colorA;
+    string colorB;
     if (score == 0)
     {
-      c1 = "#6E8CF5";
-      c2 = "#4A63D8";
+      colorA = "#6E8CF5";
+      colorB = "#4A63D8";
     }
     else
     {
-      c1 = "#FFC24D";
-      c2 = "#E8860F";
+      colorA = "#FFC24D";
+      colorB = "#E8860F";
     }
-    return this.MakeGameButton(label, c1, c2, (_, _) =>
+    return this.MakeGameButton(label, colorA, colorB, (_, _) =>
     {
       // The selection is cleared before bidding so cards picked earlier do not carry into play.
       this.selected.Clear();
@@ -292,13 +292,13 @@ public sealed partial class DouDizhuWindow : Window
     {
       // The hint index can be left over from an earlier, longer list. Taking it modulo the current
       // count keeps it in range, so pressing again steps through the plays and wraps to the first.
-      int num = this.hintIndex % plays.Count;
+      int pick = this.hintIndex % plays.Count;
       this.selected.Clear();
-      this.selected.AddRange(plays[num]);
-      this.ShowStatus($"提示 {num + 1}/{plays.Count}：可以出 {DouDizhuRules.Format(plays[num])}");
+      this.selected.AddRange(plays[pick]);
+      this.ShowStatus($"提示 {pick + 1}/{plays.Count}：可以出 {DouDizhuRules.Format(plays[pick])}");
       // The stored index is the next one to show. With three plays, showing 3/3 stores 0, so the
       // next press shows 1/3.
-      this.hintIndex = (num + 1) % plays.Count;
+      this.hintIndex = (pick + 1) % plays.Count;
       this.RenderCore();
     }
   }
@@ -334,9 +334,9 @@ public sealed partial class DouDizhuWindow : Window
       // The broadcast reads SeatCount live through the delegate, so scanners see the current
       // number of players. It stops when hostCts is cancelled in ReleaseRoom.
       DdzLanDiscovery.BroadcastAsync(host.Port, currentNick, () => host.SeatCount, this.hostCts.Token);
-      string str = LocalAddress();
-      this.roomTitle = $"我是主机「{currentNick}」 · 本机 IP {str} · 端口 {host.Port}";
-      this.lobbyStatus.Text = $"房间已开好：让朋友在同一 WiFi 里点「扫描局域网房间」，找不到就手动输入 {str} 加入。人到齐后先「准备」，由房主点「开始」发牌。";
+      string address = LocalAddress();
+      this.roomTitle = $"我是主机「{currentNick}」 · 本机 IP {address} · 端口 {host.Port}";
+      this.lobbyStatus.Text = $"房间已开好：让朋友在同一 WiFi 里点「扫描局域网房间」，找不到就手动输入 {address} 加入。人到齐后先「准备」，由房主点「开始」发牌。";
       this.AttachClient(host.ConnectLocal(currentNick));
     }
     catch (Exception ex)
@@ -500,11 +500,11 @@ public sealed partial class DouDizhuWindow : Window
     {
       int port = DouDizhuServer.DefaultPort;
       int colon = text.LastIndexOf(':');
-      int result;
+      int parsedPort;
       string host;
-      if (colon > 0 && int.TryParse(text.Substring(colon + 1), out result) && result > 0 && result < 65536)
+      if (colon > 0 && int.TryParse(text.Substring(colon + 1), out parsedPort) && parsedPort > 0 && parsedPort < 65536)
       {
-        port = result;
+        port = parsedPort;
         host = text.Substring(0, colon);
       }
       else
@@ -592,14 +592,14 @@ public sealed partial class DouDizhuWindow : Window
 
   private void SendChat()
   {
-    string str = this.chatBox.Text.Trim();
-    if (str.Length == 0)
+    string text = this.chatBox.Text.Trim();
+    if (text.Length == 0)
       return;
     // Chat text is limited to 40 characters and nicknames to 12, both cut after trimming. An empty
     // nickname becomes the default player name.
-    if (str.Length > 40)
-      str = str.Substring(0, 40);
-    this.client?.Say(str);
+    if (text.Length > 40)
+      text = text.Substring(0, 40);
+    this.client?.Say(text);
     this.chatBox.Clear();
   }
 
@@ -641,12 +641,12 @@ public sealed partial class DouDizhuWindow : Window
 
   private string CurrentNick()
   {
-    string str = this.nickBox.Text.Trim();
-    if (str.Length == 0)
-      str = "玩家";
-    if (str.Length > 12)
-      str = str.Substring(0, 12);
-    return str;
+    string nick = this.nickBox.Text.Trim();
+    if (nick.Length == 0)
+      nick = "玩家";
+    if (nick.Length > 12)
+      nick = nick.Substring(0, 12);
+    return nick;
   }
 
   private static string DefaultNick()
@@ -665,10 +665,10 @@ public sealed partial class DouDizhuWindow : Window
     {
       // The first IPv4 address that is not loopback is returned. On a machine with several
       // adapters, this may not be the LAN address the other players can reach.
-      foreach (System.Net.IPAddress iphostAddress in System.Net.Dns.GetHostAddresses(System.Net.Dns.GetHostName()))
+      foreach (System.Net.IPAddress address in System.Net.Dns.GetHostAddresses(System.Net.Dns.GetHostName()))
       {
-        if (iphostAddress.AddressFamily == AddressFamily.InterNetwork && !System.Net.IPAddress.IsLoopback(iphostAddress))
-          return iphostAddress.ToString();
+        if (address.AddressFamily == AddressFamily.InterNetwork && !System.Net.IPAddress.IsLoopback(address))
+          return address.ToString();
       }
     }
     catch (Exception ex)

@@ -147,14 +147,14 @@ public sealed partial class DouDizhuWindow : Window
         chatPlaceholder.Visibility = client?.Chat is { Count: > 0 } ? Visibility.Collapsed : Visibility.Visible;
 
         // 未读：聊天区没展开时才累计新消息。
-        int cc = client?.Chat.Count ?? 0;
+        int chatCount = client?.Chat.Count ?? 0;
         // The unread count grows only by the number of new messages while chat is collapsed.
         // lastChatCount is always updated so that opening chat does not count old messages.
-        if (chatWrapRef.Visibility != Visibility.Visible && cc > lastChatCount)
+        if (chatWrapRef.Visibility != Visibility.Visible && chatCount > lastChatCount)
         {
-            chatUnread += cc - lastChatCount;
+            chatUnread += chatCount - lastChatCount;
         }
-        lastChatCount = cc;
+        lastChatCount = chatCount;
         UpdateChatButton();
 
         // 倒计时锚点：服务器本轮距离超时还剩 TurnRemainingMs，换轮次时重新定锚。
@@ -220,7 +220,7 @@ public sealed partial class DouDizhuWindow : Window
         {
             leftClockText = null;
         }
-        StackPanel info_ = new()
+        StackPanel infoPanel = new()
         {
             HorizontalAlignment = isRight ? System.Windows.HorizontalAlignment.Right : System.Windows.HorizontalAlignment.Left
         };
@@ -258,8 +258,8 @@ public sealed partial class DouDizhuWindow : Window
                 Child = new TextBlock { Text = "地主", FontSize = 11.5, FontWeight = System.Windows.FontWeights.Bold, Foreground = new SolidColorBrush(Color.FromRgb(122, 64, 5)) }
             });
         }
-        info_.Children.Add(portraitStack);
-        info_.Children.Add(new TextBlock
+        infoPanel.Children.Add(portraitStack);
+        infoPanel.Children.Add(new TextBlock
         {
             Text = info.Name + (info.Online ? "" : "（托管）"),
             FontSize = 14, FontWeight = System.Windows.FontWeights.Bold, Foreground = Brushes.White, TextTrimming = TextTrimming.CharacterEllipsis, MaxWidth = 132,
@@ -267,7 +267,7 @@ public sealed partial class DouDizhuWindow : Window
             Effect = new System.Windows.Media.Effects.DropShadowEffect { BlurRadius = 5, ShadowDepth = 0, Color = Colors.Black, Opacity = 0.5 }
         });
         // 金色副行：金币加剩余张数。
-        info_.Children.Add(new StackPanel
+        infoPanel.Children.Add(new StackPanel
         {
             Orientation = System.Windows.Controls.Orientation.Horizontal, HorizontalAlignment = System.Windows.HorizontalAlignment.Center,
             Margin = new Thickness(0, 4, 0, 0),
@@ -303,12 +303,12 @@ public sealed partial class DouDizhuWindow : Window
                 leftClockText = clockText;
             }
         }
-        info_.Children.Add(subRow);
+        infoPanel.Children.Add(subRow);
 
         StackPanel? zone = BuildSeatZone(seat, view);
         if (zone is null)
         {
-            host.Children.Add(info_);
+            host.Children.Add(infoPanel);
         }
         else
         {
@@ -322,7 +322,7 @@ public sealed partial class DouDizhuWindow : Window
             // mirrors this, so the zone always faces the table centre.
             if (!isRight)
             {
-                rowWrap.Children.Add(info_);
+                rowWrap.Children.Add(infoPanel);
                 zone.Margin = new Thickness(14, 14, 0, 0);
                 Grid.SetColumn(zone, 1);
                 rowWrap.Children.Add(zone);
@@ -331,8 +331,8 @@ public sealed partial class DouDizhuWindow : Window
             {
                 zone.Margin = new Thickness(0, 14, 14, 0);
                 rowWrap.Children.Add(zone);
-                Grid.SetColumn(info_, 1);
-                rowWrap.Children.Add(info_);
+                Grid.SetColumn(infoPanel, 1);
+                rowWrap.Children.Add(infoPanel);
             }
             host.Children.Add(rowWrap);
         }
@@ -373,31 +373,31 @@ public sealed partial class DouDizhuWindow : Window
 
         // Existing card controls are copied out before the panel is cleared. Cards still in hand
         // keep their control and handlers, and cards no longer in hand are dropped.
-        Dictionary<DdzCard, (Border Card, Brush Border, Thickness Margin)> oldVisuals = new(handVisuals);
+        Dictionary<DdzCard, (Border Card, Brush Border, Thickness BorderThickness)> oldVisuals = new(handVisuals);
         handVisuals.Clear();
         handPanel.Children.Clear();
         for (int i = 0; i < ordered.Count; i++)
         {
             DdzCard card = ordered[i];
-            bool hiInit = selected.Contains(card);
+            bool isSelected = selected.Contains(card);
             // Handlers are attached only when a control is first created. A reused control already
             // has them, so attaching again would fire each handler twice.
-            if (!oldVisuals.TryGetValue(card, out (Border Card, Brush Border, Thickness Margin) v))
+            if (!oldVisuals.TryGetValue(card, out (Border Card, Brush Border, Thickness BorderThickness) v))
             {
-                Border one = MakeCard(card, true, true, false);
+                Border newCard = MakeCard(card, true, true, false);
                 // The card's original border brush and thickness are saved so that deselecting can
                 // restore them after the gold border is applied.
-                Brush handBorder = one.BorderBrush!;
-                Thickness handMargin = one.BorderThickness;
+                Brush handBorder = newCard.BorderBrush!;
+                Thickness handBorderThickness = newCard.BorderThickness;
                 TranslateTransform shift = new();
-                one.RenderTransform = shift;
-                one.MouseEnter += (_, _) =>
+                newCard.RenderTransform = shift;
+                newCard.MouseEnter += (_, _) =>
                 {
                     if (paintingCards) { PaintCardPick(card); }
                     else if (!selected.Contains(card)) { HoverLift(shift, -9); }   // 未选中的牌才悬停抬起
                 };
-                one.MouseLeave += (_, _) => { if (!paintingCards) { HoverLift(shift, 0); } };
-                one.MouseLeftButtonDown += (_, _) =>
+                newCard.MouseLeave += (_, _) => { if (!paintingCards) { HoverLift(shift, 0); } };
+                newCard.MouseLeftButtonDown += (_, _) =>
                 {
                     paintingCards = true;
                     // The first card pressed decides the mode for the whole drag. Pressing an
@@ -409,24 +409,24 @@ public sealed partial class DouDizhuWindow : Window
                     shift.BeginAnimation(TranslateTransform.YProperty, null); shift.Y = 0;
                     SetCardPicked(card, paintSelect);
                 };
-                one.MouseLeftButtonUp += (_, _) => { shift.BeginAnimation(TranslateTransform.YProperty, null); shift.Y = 0; };
-                v = (one, handBorder, handMargin);
+                newCard.MouseLeftButtonUp += (_, _) => { shift.BeginAnimation(TranslateTransform.YProperty, null); shift.Y = 0; };
+                v = (newCard, handBorder, handBorderThickness);
             }
-            Border single = v.Card;
-            single.VerticalAlignment = VerticalAlignment.Bottom;
+            Border cardVisual = v.Card;
+            cardVisual.VerticalAlignment = VerticalAlignment.Bottom;
             // Every card except the first is pulled left by the overlap step. A selected card is
             // raised 22 through its bottom margin.
-            single.Margin = new Thickness(i == 0 ? 0 : -fixedStep, 0, 0, hiInit ? 22 : 0);
+            cardVisual.Margin = new Thickness(i == 0 ? 0 : -fixedStep, 0, 0, isSelected ? 22 : 0);
             // 复用的牌：清掉悬停留下的 Y 位移
-            if (single.RenderTransform is TranslateTransform und) { und.BeginAnimation(TranslateTransform.YProperty, null); und.Y = 0; }
-            single.BorderBrush = hiInit ? Gold : v.Border;
-            single.BorderThickness = hiInit ? new Thickness(2) : v.Margin;
+            if (cardVisual.RenderTransform is TranslateTransform hoverShift) { hoverShift.BeginAnimation(TranslateTransform.YProperty, null); hoverShift.Y = 0; }
+            cardVisual.BorderBrush = isSelected ? Gold : v.Border;
+            cardVisual.BorderThickness = isSelected ? new Thickness(2) : v.BorderThickness;
             // A selected card is drawn above its neighbours so its gold border is not covered by
             // the overlap.
-            Panel.SetZIndex(single, hiInit ? 100 : 0);
+            Panel.SetZIndex(cardVisual, isSelected ? 100 : 0);
 
-            handVisuals[card] = (single, v.Border, v.Margin);
-            handPanel.Children.Add(single);
+            handVisuals[card] = (cardVisual, v.Border, v.BorderThickness);
+            handPanel.Children.Add(cardVisual);
         }
     }
 
@@ -460,22 +460,22 @@ public sealed partial class DouDizhuWindow : Window
         {
             selected.Remove(card);
         }
-        if (handVisuals.TryGetValue(card, out (Border Card, Brush Border, Thickness Margin) v))
+        if (handVisuals.TryGetValue(card, out (Border Card, Brush Border, Thickness BorderThickness) v))
         {
             // Only the bottom margin changes. The left overlap from RenderHand is kept so the fan
             // layout stays the same.
             v.Card.Margin = new Thickness(v.Card.Margin.Left, 0, 0, picked ? 22 : 0);
             v.Card.BorderBrush = picked ? Gold : v.Border;
-            v.Card.BorderThickness = picked ? new Thickness(2) : v.Margin;
+            v.Card.BorderThickness = picked ? new Thickness(2) : v.BorderThickness;
             Panel.SetZIndex(v.Card, picked ? 100 : 0);
         }
-        DdzTableView? vq = client?.View;
-        if (vq is not null && vq.Phase != DdzPhase.Waiting)
+        DdzTableView? view = client?.View;
+        if (view is not null && view.Phase != DdzPhase.Waiting)
         {
-            BuildActions(vq);   // 按钮内容依赖 selected.Count
+            BuildActions(view);   // 按钮内容依赖 selected.Count
             // SetCardPicked moves only one card and skips RenderHand. Updating the signature here
             // to include the new selection keeps the next frame from rebuilding the whole hand.
-            handRenderedSig = HandRenderSignature(HandOf(vq));   // 同步签名，免得下一帧误判手牌区需要重建
+            handRenderedSig = HandRenderSignature(HandOf(view));   // 同步签名，免得下一帧误判手牌区需要重建
         }
     }
 
