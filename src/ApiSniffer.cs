@@ -29,7 +29,7 @@ public static class ApiSniffer
     private static long counter;
     private static bool recording;
     private static StreamWriter? journal;
-    private static long journalBytes;
+    private static long journalChars;
     private static long journalPending;
     private const long JournalTotalLimitBytes = 32L * 1024 * 1024;
 
@@ -69,11 +69,11 @@ public static class ApiSniffer
                 // The journal rolls to a new file once about 16,000,000 serialized characters have
                 // been written, counted as characters rather than encoded bytes. It also opens a
                 // file on the very first call.
-                if (journal == null || journalBytes > 16_000_000)
+                if (journal == null || journalChars > 16_000_000)
                 {
                     journal?.Dispose();
                     journal = null;
-                    journalBytes = 0;
+                    journalChars = 0;
                     Directory.CreateDirectory(JournalFolder);
                     // File names have one-second resolution, so append mode lets a reopen within
                     // the same second add to the existing file.
@@ -88,7 +88,7 @@ public static class ApiSniffer
                 journal.WriteLine(json);
                 // The running size adds up JSON characters only and excludes the newline; it
                 // drives rotation.
-                journalBytes += json.Length;
+                journalChars += json.Length;
                 // 每累计约 128 KB 刷新一次，避免高频轮询时大量小写入；其余由 FlushJournal 兜底。
                 journalPending += json.Length + 1;
                 // At this point about 128,000 characters are buffered. Anything left over stays in
@@ -136,7 +136,7 @@ public static class ApiSniffer
     {
         lock (Gate)
         {
-            // Only the flush counter is reset here; journalBytes keeps growing toward rotation.
+            // Only the flush counter is reset here; journalChars keeps growing toward rotation.
             try { journal?.Flush(); journalPending = 0; } catch { }
         }
     }

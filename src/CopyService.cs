@@ -812,7 +812,7 @@ public sealed class CopyService
         // only for a name already in the set, so the first product with a given name goes ahead
         // and later ones in the same batch are skipped, along with names the target store already
         // had.
-        bool ShouldSkipDuplicate(string name)
+        bool ClaimName(string name)
         {
             // Dry runs, a disabled duplicate check and empty names always go ahead and never add
             // to the set.
@@ -918,7 +918,7 @@ public sealed class CopyService
                 {
                     // Duplicate names are compared after trimming, the same way the target name
                     // list is trimmed when it is read.
-                    if (!ShouldSkipDuplicate(item.Name.Trim()))
+                    if (!ClaimName(item.Name.Trim()))
                     {
                         lock (readGate) pendingReads.Remove(position);
                         lock (stateGate) result.Skipped++;
@@ -1019,7 +1019,7 @@ public sealed class CopyService
             }
         }
 
-        // The name set is loaded before any worker starts. ShouldSkipDuplicate captures the
+        // The name set is loaded before any worker starts. ClaimName captures the
         // variable itself, so workers see this loaded set and not the empty one made earlier.
         if (!dryRun && SkipTargetDuplicates)
         {

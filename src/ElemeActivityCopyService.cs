@@ -327,11 +327,11 @@ public static class ElemeActivityCopyService
         // through the batch delete with its type attached.
         if (type == TypeWhole)
         {
-            var wp = "{\"activityId\":" + IdJson(activityId) + "}";
-            var wr = await view.MtopAsync(api, wp, json: true, retry: 2).ConfigureAwait(false);
-            if (!wr.Ok) return (false, "删除失败：" + wr.Message);
-            var wok = ReadResult(wr.Body);
-            return wok.Ok ? (true, "") : (false, wok.Message);
+            var wholeParam = "{\"activityId\":" + IdJson(activityId) + "}";
+            var wholeReply = await view.MtopAsync(api, wholeParam, json: true, retry: 2).ConfigureAwait(false);
+            if (!wholeReply.Ok) return (false, "删除失败：" + wholeReply.Message);
+            var wholeResult = ReadResult(wholeReply.Body);
+            return wholeResult.Ok ? (true, "") : (false, wholeResult.Message);
         }
         var item = "{\"activityId\":" + IdJson(activityId) + ",\"activityType\":" + type + "}";
         // command_list is a string holding a one-element JSON array, not an array value.

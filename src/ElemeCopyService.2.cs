@@ -348,11 +348,11 @@ public sealed class ElemeCopyService
         if (!IsValidStoreId(TargetStoreId))
             throw new InvalidOperationException("饿了么目标门店 storeId 无效，不能生成商品写入参数。");
 
-        var items = new StringBuilder("{");
+        var payload = new StringBuilder("{");
         void Add(string name, string raw)
         {
-            if (items.Length > 1) items.Append(',');
-            items.Append(JsonSerializer.Serialize(name)).Append(':').Append(raw);
+            if (payload.Length > 1) payload.Append(',');
+            payload.Append(JsonSerializer.Serialize(name)).Append(':').Append(raw);
         }
         var barCode = fields.BarCode;
         // Without a barcode a random one is made: "wm" plus the first 10 hex digits of a new GUID.
@@ -401,8 +401,8 @@ public sealed class ElemeCopyService
         if (outId.Length > 0) Add("outId", JsonSerializer.Serialize(outId));
         if (!string.IsNullOrWhiteSpace(fields.ShelfNo))
             Add("shelvesNum", JsonSerializer.Serialize(fields.ShelfNo));
-        items.Append('}');
-        return items.ToString();
+        payload.Append('}');
+        return payload.ToString();
     }
 
     /// <summary>按类目属性规则生成 itemPropValues。没有对应值的字段走兜底/首项，避免「属性不能为空」。</summary>
@@ -1073,11 +1073,11 @@ public sealed class ElemeCopyService
         // 源商品上架则走「保存并上架」(0)，否则走「只保存」(-2)。两者都真实入库。
         var status = ElemeMtop.TextAny(item, "status") == "0" ? "0" : "-2";
 
-        var items = new System.Text.StringBuilder("{");
+        var payload = new System.Text.StringBuilder("{");
         void Add(string name, string raw)
         {
-            if (items.Length > 1) items.Append(',');
-            items.Append(JsonSerializer.Serialize(name)).Append(':').Append(raw);
+            if (payload.Length > 1) payload.Append(',');
+            payload.Append(JsonSerializer.Serialize(name)).Append(':').Append(raw);
         }
         Add("sceneType", "\"newHandFormPc\"");
         Add("sellerId", JsonSerializer.Serialize(TargetSellerId));
@@ -1125,8 +1125,8 @@ public sealed class ElemeCopyService
         var outId = string.IsNullOrWhiteSpace(outIdOverride)
             ? CrossCopyHelpers.OutIdForShelfNo(shelfNo) : outIdOverride.Trim();
         if (outId.Length > 0) Add("outId", JsonSerializer.Serialize(outId));
-        items.Append('}');
-        return items.ToString();
+        payload.Append('}');
+        return payload.ToString();
     }
 
     /// <summary>列表行没有货架号时，从规格列表里取第一个非空货架号。</summary>

@@ -194,12 +194,12 @@ public static class ElemeMtop
             var response = await FetchInPageAsync(core, BuildUrl(api, dataJson, token, post, jsonp), 25000, "", post ? "POST" : "GET", form, headers);
             if (response.Length == 0) { lastError = "empty-response"; await Task.Delay(600); continue; }
             // token 过期、为空或会话过期：稍等后重抓 token 再试。
-            var contains = response.Contains("TOKEN_EXPIRED", StringComparison.Ordinal)
+            var tokenExpired = response.Contains("TOKEN_EXPIRED", StringComparison.Ordinal)
                 || response.Contains("TOKEN_EMPTY", StringComparison.Ordinal)
                 || response.Contains("SESSION_EXPIRED", StringComparison.Ordinal);
             // This is a substring match on the whole response, so these words anywhere in the body
             // also trigger a retry. The stored error is cut to 200 characters.
-            if (contains)
+            if (tokenExpired)
             { lastError = response.Length > 200 ? response.Substring(0, 200) : response; await Task.Delay(800); continue; }
             // 页面内 fetch 失败：记下错误，稍等再试。
             if (response.StartsWith("FETCH-FAILED::", StringComparison.Ordinal)) { lastError = response; await Task.Delay(600); continue; }

@@ -123,14 +123,14 @@ public static class ElemeProductCapture
         // The lookup table is consulted only when the item itself carries no custom category name.
         if (string.IsNullOrWhiteSpace(cateName) && cateId.Length > 0 && categoryNames != null && categoryNames.TryGetValue(cateId, out var mapped))
             cateName = mapped; // 自定义分类接口查表
-        var sysCateId = Text(item, "cateName");
+        var sysCateName = Text(item, "cateName");
         // Blank parts are skipped, so the three levels "a", "" and "c" join to "a/c".
-        var sysCateName = string.Join("/", new[] { Text(item, "cateName1"), Text(item, "cateName2"), Text(item, "cateName") }.Where(part => !string.IsNullOrWhiteSpace(part)));
+        var sysCatePath = string.Join("/", new[] { Text(item, "cateName1"), Text(item, "cateName2"), Text(item, "cateName") }.Where(part => !string.IsNullOrWhiteSpace(part)));
         // Whole quantities print without decimals, so 3.0 becomes "3". Others keep up to two
         // places, so 2.5 becomes "2.5".
         var stockText = Math.Abs(quantity - Math.Round(quantity)) < 0.0005 ? ((long)Math.Round(quantity)).ToString() : quantity.ToString("0.##");
         return new Product(name, storeName, priceText, stockText, itemStatus, DateTime.Now.ToString("yyyy-MM-dd HH:mm"), "饿了么", id,
-            string.Join("、", specs.Distinct()), imageUrl, cateName, sysCateId, sysCateName, Text(item, "barCode"), item.GetRawText(), Text(item, "shelvesNum"), storeId);
+            string.Join("、", specs.Distinct()), imageUrl, cateName, sysCateName, sysCatePath, Text(item, "barCode"), item.GetRawText(), Text(item, "shelvesNum"), storeId);
     }
 
     private static string Text(JsonElement element, string name)
@@ -155,6 +155,6 @@ public static class ElemeProductCapture
         if (value.ValueKind == JsonValueKind.Number && value.TryGetDouble(out var number)) return number;
         // Numeric strings are parsed in the invariant culture. Anything unparsable, and any
         // missing field, counts as 0.
-        return value.ValueKind == JsonValueKind.String && double.TryParse(value.GetString(), NumberStyles.Float, CultureInfo.InvariantCulture, out var text) ? text : 0;
+        return value.ValueKind == JsonValueKind.String && double.TryParse(value.GetString(), NumberStyles.Float, CultureInfo.InvariantCulture, out var parsed) ? parsed : 0;
     }
 }
