@@ -617,7 +617,7 @@ public partial class MainWindow : Window
             LogCopy($"商品活动：成功 {itemReport.Succeeded} 个，跳过 {itemReport.Skipped} 个，失败 {itemReport.Failed} 个。");
             foreach (var failure in itemReport.Failures)
             {
-                LogCopy($"商品活动失败：{failure.Reason}｜{failure.Serial}");
+                LogCopy($"商品活动失败：{failure.Activity}｜{failure.Reason}");
             }
         }
         catch (OperationCanceledException)

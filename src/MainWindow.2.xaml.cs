@@ -369,7 +369,7 @@ public partial class MainWindow : Window
                         var core = await WarmUpBackgroundAsync(session, store.Name, 20, 2) ? session.Core : null;
                         bool workbench = core is not null && await ImSwitchService.EnsureWorkbenchAsync(core);
                         var read = core is null
-                            ? (Ok: false, Status: -1, Scope: "", Message: "门店会话没有启动，请先打开这家门店登录一次")
+                            ? (Ok: false, Status: -1, PoiName: "", Message: "门店会话没有启动，请先打开这家门店登录一次")
                             : await ReadImSwitchWithRetryAsync(core, store.Id, workbench);
                         before = read.Status;
                         if (!read.Ok)
@@ -463,7 +463,7 @@ public partial class MainWindow : Window
 
     /// <summary>读取开关状态；读取失败时在时间预算内自动重试几次。
     /// 时间预算：总耗时不超过 budgetSeconds。</summary>
-    private static async Task<(bool Ok, int Status, string Scope, string Message)> ReadImSwitchWithRetryAsync(
+    private static async Task<(bool Ok, int Status, string PoiName, string Message)> ReadImSwitchWithRetryAsync(
         Microsoft.Web.WebView2.Core.CoreWebView2 core, string poiId, bool workbenchOk, int budgetSeconds = 30)
     {
         if (!workbenchOk)

@@ -57,23 +57,23 @@ public partial class MainWindow : Window
             var leafOffline = new Dictionary<string, int>(StringComparer.Ordinal);
             var storeCatCount = new Dictionary<string, int>(StringComparer.Ordinal);
             var garbage = 0;
-            var rows = new List<(string bad, int stat, bool can, string dto, string cate, string store, string outId, (string code, List<(long propId,string propText,string valueText,bool input)> props) info)>();
+            var rows = new List<(string title, int stat, bool can, string cateId, string cate, string customCat, string outId, (string barCode, List<(long propId,string propText,string valueText,bool input)> props) info)>();
             foreach (var json in items)
             {
                 try
                 {
                     using var doc = JsonDocument.Parse(json);
                     var r = doc.RootElement;
-                    var bad = CrossCopyHelpers.Text(r, "title");
+                    var title = CrossCopyHelpers.Text(r, "title");
                     // Status is read as a number and rounded, so 0.0 and 0 land in the same "0"
                     // bucket.
                     var stat = (int)Math.Round(CrossCopyHelpers.Number(r, "status"));
                     var can = CrossCopyHelpers.RawText(r, "itemCanSell") == "true";
-                    var box = CrossCopyHelpers.Text(r, "cateName1");
-                    var col = CrossCopyHelpers.Text(r, "cateName2");
-                    var cts = CrossCopyHelpers.Text(r, "cateName");
-                    var dto = CrossCopyHelpers.RawText(r, "cateId");
-                    var cate = string.Join('/', new[] { box, col, cts }.Where(part => part.Length > 0));
+                    var cate1 = CrossCopyHelpers.Text(r, "cateName1");
+                    var cate2 = CrossCopyHelpers.Text(r, "cateName2");
+                    var leafCate = CrossCopyHelpers.Text(r, "cateName");
+                    var cateId = CrossCopyHelpers.RawText(r, "cateId");
+                    var cate = string.Join('/', new[] { cate1, cate2, leafCate }.Where(part => part.Length > 0));
                     var customCat = CrossCopyHelpers.Text(r, "customCategoryName");
                     // customCategoryName is used when present. Otherwise the first entry of
                     // customCategoryList supplies it, and later entries are ignored.
@@ -95,15 +95,15 @@ public partial class MainWindow : Window
                     }
                     // A row is added only when the whole item parsed. An item that throws is
                     // logged and left out of both the counts and the rows.
-                    rows.Add((bad, stat, can, dto, cate, customCat, CrossCopyHelpers.RawText(r, "outId"), (CrossCopyHelpers.Text(r, "barCode"), props)));
+                    rows.Add((title, stat, can, cateId, cate, customCat, CrossCopyHelpers.RawText(r, "outId"), (CrossCopyHelpers.Text(r, "barCode"), props)));
                     var k = stat.ToString();
                     statusCount[k] = statusCount.TryGetValue(k, out var v) ? v + 1 : 1;
                     var ck = can ? "可售" : "不可售";
                     canSellCount[ck] = canSellCount.TryGetValue(ck, out var v2) ? v2 + 1 : 1;
-                    if (box.Length > 0) catCount[box] = catCount.TryGetValue(box, out var v3) ? v3 + 1 : 1;
-                    if (col.Length > 0) subCatCount[col] = subCatCount.TryGetValue(col, out var v4) ? v4 + 1 : 1;
+                    if (cate1.Length > 0) catCount[cate1] = catCount.TryGetValue(cate1, out var v3) ? v3 + 1 : 1;
+                    if (cate2.Length > 0) subCatCount[cate2] = subCatCount.TryGetValue(cate2, out var v4) ? v4 + 1 : 1;
                     // The leaf "offline" count covers only status -2, not -1.
-                    if (cts.Length > 0) { leafCount[cts] = leafCount.TryGetValue(cts, out var v5) ? v5 + 1 : 1; if (stat == StockBulkService.ElemeOffSale) leafOffline[cts] = leafOffline.TryGetValue(cts, out var v6) ? v6 + 1 : 1; }
+                    if (leafCate.Length > 0) { leafCount[leafCate] = leafCount.TryGetValue(leafCate, out var v5) ? v5 + 1 : 1; if (stat == StockBulkService.ElemeOffSale) leafOffline[leafCate] = leafOffline.TryGetValue(leafCate, out var v6) ? v6 + 1 : 1; }
                     if (customCat.Length > 0) storeCatCount[customCat] = storeCatCount.TryGetValue(customCat, out var v7) ? v7 + 1 : 1;
                 }
                 catch (Exception ex) { ReleaseCheckLine("item-parse-error: " + ex.Message); }
@@ -126,8 +126,8 @@ public partial class MainWindow : Window
             {
                 // Rules are fetched once per cateId, for at most 40 distinct categories, in row
                 // order. Rows with an empty cateId never trigger a fetch.
-                if (sample.dto.Length == 0 || ruleCache.ContainsKey(sample.dto) || ruleCache.Count >= 40) continue;
-                ruleCache[sample.dto] = await service.ReadPropRulesAsyncFor(sample.dto);
+                if (sample.cateId.Length == 0 || ruleCache.ContainsKey(sample.cateId) || ruleCache.Count >= 40) continue;
+                ruleCache[sample.cateId] = await service.ReadPropRulesAsyncFor(sample.cateId);
             }
             ReleaseCheckLine($"--- 类目必填规则获取：{ruleCache.Count} 个类目 ---");
             var missingCount = new Dictionary<string, int>(StringComparer.Ordinal);
@@ -145,7 +145,7 @@ public partial class MainWindow : Window
                 // Items without a cateId, or whose category fell outside the 40 fetched, are
                 // skipped. The missing counts therefore cover only part of the catalogue, while
                 // garbageItems above still counts every row.
-                if (sample.dto.Length == 0 || !ruleCache.TryGetValue(sample.dto, out var rules) || rules == null) continue;
+                if (sample.cateId.Length == 0 || !ruleCache.TryGetValue(sample.cateId, out var rules) || rules == null) continue;
                 var missing = new List<string>();
                 foreach (var rule in rules.Values)
                 {
@@ -160,7 +160,7 @@ public partial class MainWindow : Window
                 // that share that name.
                 foreach (var name in missing) missingCount[name] = missingCount.TryGetValue(name, out var v) ? v + 1 : 1;
                 // Only the first 25 failing items are kept as samples, so the log stays short.
-                if (missingSamples.Count < 25) missingSamples.Add($"{sample.bad}（status={sample.stat}）缺：{string.Join('、', missing)}");
+                if (missingSamples.Count < 25) missingSamples.Add($"{sample.title}（status={sample.stat}）缺：{string.Join('、', missing)}");
             }
             ReleaseCheckLine($"--- 必填属性缺失：合计检查 {requiredChecked} 项必填，缺失分布如下 ---");
             foreach (var pair in missingCount.OrderByDescending(pair => pair.Value).Take(30)) ReleaseCheckLine($"  缺「{pair.Key}」= {pair.Value}");
@@ -169,7 +169,7 @@ public partial class MainWindow : Window
             // All raw item JSON is saved, including items that failed to parse, one per line.
             CrossCopyHelpers.Dump("饿了么门店体检-" + CrossCopyHelpers.SafeName(store.Name) + "-商品.jsonl", string.Join('\n', items));
             // Samples are the first 30 parsed rows in read order, not only the ones with problems.
-            var lines = rows.Take(30).Select(item => $"{item.stat}|{(item.can ? "可售" : "不可售")}|{item.cate}|{item.store}|{item.outId}|{item.bad}｜props=" + string.Join(';', item.info.props.Select(prop => prop.propText + "=" + prop.valueText)));
+            var lines = rows.Take(30).Select(item => $"{item.stat}|{(item.can ? "可售" : "不可售")}|{item.cate}|{item.customCat}|{item.outId}|{item.title}｜props=" + string.Join(';', item.info.props.Select(prop => prop.propText + "=" + prop.valueText)));
             CrossCopyHelpers.Dump("饿了么门店体检-" + CrossCopyHelpers.SafeName(store.Name) + "-样本.txt", string.Join(Environment.NewLine, lines));
             ReleaseCheckLine("done");
         }

@@ -574,13 +574,13 @@ public partial class MainWindow : Window
             if (existing is not null)
             {
                 AppLog.Write($"自动录入判定重复：本次 {data.Name}｜ID={data.Id}｜城市={data.City}｜手机={data.Phone}；已有 {existing.Name}｜ID={existing.Id}");
-                MessageBoxResult overwrite = System.Windows.MessageBox.Show(
+                MessageBoxResult answer = System.Windows.MessageBox.Show(
                     $"这家店可能已经录入过了：\n已有记录：{existing.Name}（ID {existing.Id}）\n本次读取：{data.Name}（ID {data.Id}）· {data.City} · {data.Phone}\n\n如果这是另一家门店，选“是”继续录入；选“否”关闭录入页面、不做改动。",
                     "美宝录入", MessageBoxButton.YesNo, MessageBoxImage.Question);
                 // Anything but Yes discards the capture: the overlay is hidden, the provisional
                 // tab and its key are removed and the browser view is shut down, leaving the store
                 // list unchanged.
-                if (overwrite != MessageBoxResult.Yes)
+                if (answer != MessageBoxResult.Yes)
                 {
                     HideProgressOverlay();
                     if (tab is not null)

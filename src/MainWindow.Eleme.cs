@@ -43,21 +43,21 @@ public partial class MainWindow
 
     private static void WriteOcrHint(List<string> report, string hint) => WriteOcrReport(report, "\u3000" + hint);
 
-    private static void WriteEleAct7Report(List<string> probe7, string text) => WriteTempReport(probe7, "norvetra-eleact7.txt", text);
+    private static void WriteEleAct7Report(List<string> report, string text) => WriteTempReport(report, "norvetra-eleact7.txt", text);
 
-    private static void WriteEleAct7Log(List<string> probe7, string line) => WriteEleAct7Report(probe7, "  日志> " + line);
+    private static void WriteEleAct7Log(List<string> report, string line) => WriteEleAct7Report(report, "  日志> " + line);
 
     private static void WriteStockScanReport(List<string> scanReport, string text) => WriteTempReport(scanReport, "norvetra-stockscan-probe.txt", text);
 
-    private static EventHandler CopyHeartbeat(List<string> probe7)
+    private static EventHandler CopyHeartbeat(List<string> report)
     {
         // The counter lives in the closure, so each handler returned keeps its own count starting
         // at 1.
-        var heartbeat7Count = 0;
+        var heartbeatCount = 0;
         return (_, _) =>
         {
-            heartbeat7Count++;
-            WriteEleAct7Report(probe7, "（心跳 " + heartbeat7Count + "）复制流程仍在进行中 " + DateTime.Now.ToString("HH:mm:ss"));
+            heartbeatCount++;
+            WriteEleAct7Report(report, "（心跳 " + heartbeatCount + "）复制流程仍在进行中 " + DateTime.Now.ToString("HH:mm:ss"));
         };
     }
 

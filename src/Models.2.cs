@@ -107,7 +107,7 @@ namespace Norvetra
         /// increments exactly one of them.
         /// </summary>
         public int Total => Succeeded + Skipped + Failed;
-        /// <summary>失败项：原因与流水号。</summary>
-        public List<(string Reason, string Serial)> Failures { get; } = new();
+        /// <summary>失败项：活动与原因。</summary>
+        public List<(string Activity, string Reason)> Failures { get; } = new();
     }
 }

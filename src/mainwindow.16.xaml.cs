@@ -9,7 +9,7 @@ using System.Windows.Threading;
 using Microsoft.Web.WebView2.Wpf;
 using Application = System.Windows.Application;
 using ClipboardDataFormats = System.Windows.DataFormats;
-using ClipboardScreen = System.Windows.Clipboard;
+using Clipboard = System.Windows.Clipboard;
 using MouseEventArgs = System.Windows.Input.MouseEventArgs;
 using OpenFileDialog = Microsoft.Win32.OpenFileDialog;
 
@@ -270,7 +270,7 @@ public partial class MainWindow : Window
         {
             // Clipboard access can throw when another process holds it open, so any failure is
             // treated as "no image".
-            return ClipboardScreen.ContainsImage() ? ClipboardScreen.GetImage() : null;
+            return Clipboard.ContainsImage() ? Clipboard.GetImage() : null;
         }
         catch (Exception ex)
         {
