@@ -54,13 +54,13 @@ public sealed partial class MerchantBrowserView : UserControl
             if (clickText.Length > 0 && i == 24)
             {
                 clicked += " click[" + clickText + "]=";
-                string spotFrame = browser.CoreWebView2 == null ? "no-core" : await ClickTextAsync(browser.CoreWebView2, clickText);
+                string hit = browser.CoreWebView2 == null ? "no-core" : await ClickTextAsync(browser.CoreWebView2, clickText);
                 foreach (var f in frames.ToArray())
                 {
-                    try { if (f.IsDestroyed() == 0 && !spotFrame.StartsWith("clicked", StringComparison.Ordinal)) spotFrame = await ClickTextAsync(f, clickText); }
+                    try { if (f.IsDestroyed() == 0 && !hit.StartsWith("clicked", StringComparison.Ordinal)) hit = await ClickTextAsync(f, clickText); }
                     catch { }
                 }
-                clicked += spotFrame;
+                clicked += hit;
             }
         }
         report.AppendLine("click=" + clicked);

@@ -21,8 +21,8 @@ public sealed partial class MerchantBrowserView : UserControl
     private string capturedAvatarUrl = "", capturedOwner = "";
     private readonly CancellationTokenSource lifetimeCts = new();
     private readonly List<string> diagnosticJsonResponses = [];
-    // Response hits scanned off the UI thread, waiting for MarkOpenPointsReady.
-    private readonly System.Collections.Concurrent.ConcurrentQueue<JsonHits> openPoints = new();
+    // Response hits scanned off the UI thread, waiting for ApplyPendingHits.
+    private readonly System.Collections.Concurrent.ConcurrentQueue<JsonHits> pendingHits = new();
     private readonly System.Windows.Threading.DispatcherTimer sniffTimer = new() { Interval = TimeSpan.FromMilliseconds(700) };
     private string capturedStoreStatus = "营业中";
     private DateTime requiredCompleteSince = DateTime.MinValue;

@@ -186,18 +186,17 @@ public sealed partial class MerchantBrowserView : UserControl
         }
         ReportProgress("正在读取淘宝闪购零售门店资料…");
         var shopInfo = await ElemeMtop.CallAsync(core, "mtop.ele.newretail.ebai.AccountReadMtopService.getShopUserInfo", "{}", false, false, 4);
-        // Item1 is the success flag, Item2 the response body and Item3 the error text.
-        if (!shopInfo.Item1)
+        if (!shopInfo.ok)
         {
-            AppLog.Write("淘宝闪购零售商品采集失败：" + store.Name + "｜" + shopInfo.Item3);
+            AppLog.Write("淘宝闪购零售商品采集失败：" + store.Name + "｜" + shopInfo.error);
             ReportProgress("没有读取到登录状态。请先点“显示门店后台”，在该门店里登录淘宝闪购零售商家端，再回来采集。");
-            return "signin-required:" + shopInfo.Item3;
+            return "signin-required:" + shopInfo.error;
         }
         var sellerId = "";
         var storeId = "";
         try
         {
-            using var doc = JsonDocument.Parse(shopInfo.Item2);
+            using var doc = JsonDocument.Parse(shopInfo.body);
             // The shop fields sit under data.data.shopInfo. If any level is missing, both ids stay
             // empty and the check below stops the capture.
             if (doc.RootElement.TryGetProperty("data", out var outer) && outer.TryGetProperty("data", out var inner) && inner.TryGetProperty("shopInfo", out var shop))
@@ -224,9 +223,9 @@ public sealed partial class MerchantBrowserView : UserControl
             // string, not as a nested object. Example: {"req":"{\"sellerId\":1,...}"}.
             var categoryQuery = "{\"req\":" + JsonSerializer.Serialize($"{{\"sellerId\":{sellerId},\"storeId\":{storeId},\"bizType\":2,\"returnAllChild\":true}}") + "}";
             var categories = await ElemeMtop.CallAsync(core, "mtop.ele.newretail.customcategory.querylist", categoryQuery, true, false, 4);
-            if (categories.Item1)
+            if (categories.ok)
             {
-                using var doc = JsonDocument.Parse(categories.Item2);
+                using var doc = JsonDocument.Parse(categories.body);
                 if (doc.RootElement.TryGetProperty("data", out var outer) && outer.TryGetProperty("data", out var list) && list.ValueKind == JsonValueKind.Array)
                 {
                     foreach (var item in list.EnumerateArray())
@@ -265,16 +264,16 @@ public sealed partial class MerchantBrowserView : UserControl
             }
             ReportProgress($"商品采集中：第 {page} 页，已获取 {collected.Count}/{(total == 0 ? "?" : total.ToString())} 个商品…");
             var response = await ElemeMtop.CallAsync(core, "mtop.ele.newretail.item.pagequery", ElemeProductCapture.BuildItemQueryData(sellerId, storeId, page, 50), true, false, 4);
-            if (!response.Item1)
+            if (!response.ok)
             {
                 failures++;
-                message = response.Item3;
-                AppLog.Write($"商品采集失败：{store.Name} 第{page}页 {response.Item3}");
+                message = response.error;
+                AppLog.Write($"商品采集失败：{store.Name} 第{page}页 {response.error}");
                 if (failures >= 3) break;
                 await Task.Delay(1500);
                 continue;
             }
-            var result = ElemeProductCapture.ParseItemPage(response.Item2, store.Name, categoryNames, store.Id);
+            var result = ElemeProductCapture.ParseItemPage(response.body, store.Name, categoryNames, store.Id);
             if (!result.Success)
             {
                 failures++;

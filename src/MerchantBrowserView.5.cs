@@ -256,13 +256,13 @@ public sealed partial class MerchantBrowserView : UserControl
 
     /// <summary>
     /// Scans one response body off the UI thread (CaptureResponseAsync runs it in Task.Run) and
-    /// queues what it found; MarkOpenPointsReady applies the queue on the UI thread, since the
+    /// queues what it found; ApplyPendingHits applies the queue on the UI thread, since the
     /// captured fields belong to it. Keys are collected only for the NORVETRA_SMOKE_CAPTURE dump.
     /// </summary>
     private JsonScanResult ExtractCapturedShopData(string text)
     {
         var scan = ScanJson(text, Environment.GetEnvironmentVariable("NORVETRA_SMOKE_CAPTURE") == "1");
-        if (scan.Hits.HasAny) openPoints.Enqueue(scan.Hits);
+        if (scan.Hits.HasAny) pendingHits.Enqueue(scan.Hits);
         return scan;
     }
 
@@ -270,11 +270,11 @@ public sealed partial class MerchantBrowserView : UserControl
     /// Applies the queued response hits, then moves the capture on: 饿了么 through
     /// ProceedElemeCapture, the other platforms through TryCompleteCapture. UI thread only.
     /// </summary>
-    private void MarkOpenPointsReady()
+    private void ApplyPendingHits()
     {
         // The response uri is not kept with the hits, so ApplyHits records no diagnostic source
         // for them.
-        while (openPoints.TryDequeue(out var hits)) ApplyHits(hits, "");
+        while (pendingHits.TryDequeue(out var hits)) ApplyHits(hits, "");
         if (platform == "饿了么") ProceedElemeCapture();
         else TryCompleteCapture();
     }

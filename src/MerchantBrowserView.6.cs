@@ -17,44 +17,44 @@ public sealed partial class MerchantBrowserView : System.Windows.Controls.UserCo
     {
         try
         {
-            using var usageDoc = JsonDocument.Parse(text);
-            var usageRoot = usageDoc.RootElement;
+            using var document = JsonDocument.Parse(text);
+            var root = document.RootElement;
             // 真实接口形如 { "errorCode":0, "success":true, "data":{"data":{...}} }
-            if (usageRoot.ValueKind == JsonValueKind.Object
-                && usageRoot.TryGetProperty("data", out var usageA)
-                && usageA.ValueKind == JsonValueKind.Object)
+            if (root.ValueKind == JsonValueKind.Object
+                && root.TryGetProperty("data", out var data)
+                && data.ValueKind == JsonValueKind.Object)
             {
-                usageRoot = usageA;
-                if (usageRoot.TryGetProperty("data", out var usageB) && usageB.ValueKind == JsonValueKind.Object)
+                root = data;
+                if (root.TryGetProperty("data", out var inner) && inner.ValueKind == JsonValueKind.Object)
                 {
-                    usageRoot = usageB;
+                    root = inner;
                 }
             }
             // A bare array, string or other non-object root ends parsing without touching any
             // captured field.
-            if (usageRoot.ValueKind != JsonValueKind.Object)
+            if (root.ValueKind != JsonValueKind.Object)
             {
                 return;
             }
 
-            var eleId = JsonText(usageRoot, "eleId");
+            var eleId = JsonText(root, "eleId");
             if (eleId.Length == 0)
             {
-                eleId = JsonText(usageRoot, "merchantId");
+                eleId = JsonText(root, "merchantId");
             }
 
-            var name = JsonText(usageRoot, "merchantName");
+            var name = JsonText(root, "merchantName");
             if (name.Length == 0)
             {
-                name = JsonText(usageRoot, "loginMerchantName");
+                name = JsonText(root, "loginMerchantName");
             }
 
-            var phone = JsonText(usageRoot, "loginUserPhone");
-            var cityName = JsonText(usageRoot, "cityName");
-            var hasShopInfo = usageRoot.TryGetProperty("shopInfo", out var usageShop) && usageShop.ValueKind == JsonValueKind.Object;
+            var phone = JsonText(root, "loginUserPhone");
+            var cityName = JsonText(root, "cityName");
+            var hasShopInfo = root.TryGetProperty("shopInfo", out var shopInfo) && shopInfo.ValueKind == JsonValueKind.Object;
             if (phone.Length == 0 && hasShopInfo)
             {
-                phone = JsonText(usageShop, "phone");
+                phone = JsonText(shopInfo, "phone");
             }
 
             // Name and phone use FirstNonEmpty, so a value already captured is kept and this
@@ -83,7 +83,7 @@ public sealed partial class MerchantBrowserView : System.Windows.Controls.UserCo
             }
             if (hasShopInfo)
             {
-                var onlineStatus = JsonText(usageShop, "onlineStatus");
+                var onlineStatus = JsonText(shopInfo, "onlineStatus");
                 if (onlineStatus.Length > 0)
                 {
                     ApplyStatus(onlineStatus);

@@ -49,7 +49,7 @@ public sealed partial class MerchantBrowserView : UserControl
                     if (loginDetected) await Dispatcher.InvokeAsync(() => ApplyElemeShopUser(text));
                     // Runs again on later matching responses after login, not only on the one that
                     // first detected it.
-                    if (loginDetected) await Dispatcher.InvokeAsync(MarkOpenPointsReady);
+                    if (loginDetected) await Dispatcher.InvokeAsync(ApplyPendingHits);
                 }
                 return;
             }
@@ -85,10 +85,10 @@ public sealed partial class MerchantBrowserView : UserControl
                 }
                 catch (Exception ex) { AppLog.WriteIgnored(ex); }
             }
-            // A response with no hits neither marks login nor opens points.
+            // A response with no hits neither marks login nor applies pending hits.
             if (!scan.Hits.HasAny) return;
             if (!loginDetected) MarkLoginDetected();
-            await Dispatcher.InvokeAsync(MarkOpenPointsReady);
+            await Dispatcher.InvokeAsync(ApplyPendingHits);
         }
         catch (Exception ex) { AppLog.WriteIgnored(ex); }
     }

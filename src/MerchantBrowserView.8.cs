@@ -29,12 +29,12 @@ public sealed partial class MerchantBrowserView : System.Windows.Controls.UserCo
         var core = browser.CoreWebView2;
         report.AppendLine("href=" + browser.Source?.AbsoluteUri);
         string sellerId = "", storeId = "";
-        var (u1, u1b, _) = await ElemeMtop.CallAsync(core, "mtop.ele.newretail.ebai.AccountReadMtopService.getShopUserInfo", "{}", false);
-        if (u1)
+        var (userOk, userBody, _) = await ElemeMtop.CallAsync(core, "mtop.ele.newretail.ebai.AccountReadMtopService.getShopUserInfo", "{}", false);
+        if (userOk)
         {
             try
             {
-                using var doc = JsonDocument.Parse(u1b);
+                using var doc = JsonDocument.Parse(userBody);
                 var root = doc.RootElement;
                 if (root.TryGetProperty("data", out var a) && a.TryGetProperty("data", out var b)
                     && b.TryGetProperty("shopInfo", out var s))
@@ -314,13 +314,13 @@ public sealed partial class MerchantBrowserView : System.Windows.Controls.UserCo
                 // Skip is applied before limit. With skip=3 and limit=2, the 4th and 5th items are
                 // copied.
                 var picked = items.Skip(skip).Take(limit).ToList();
-                var probeCreatedIds = new HashSet<string>(StringComparer.Ordinal);
+                var existingIds = new HashSet<string>(StringComparer.Ordinal);
                 // This set holds the itemId of every item present before the copy, not only the
                 // picked ones. It lets the check after the copy tell new items apart from existing
                 // items that already match the prefixes.
-                foreach (var probeRaw in items)
+                foreach (var raw in items)
                 {
-                    try { using var dp = JsonDocument.Parse(probeRaw); probeCreatedIds.Add(ElemeMtop.TextAny(dp.RootElement, "itemId")); }
+                    try { using var dp = JsonDocument.Parse(raw); existingIds.Add(ElemeMtop.TextAny(dp.RootElement, "itemId")); }
                     catch (Exception ex) { AppLog.WriteIgnored(ex); }
                 }
                 foreach (var raw in picked)
@@ -357,7 +357,7 @@ public sealed partial class MerchantBrowserView : System.Windows.Controls.UserCo
                         // and its itemId was not in the store before the run.
                         if (bar.StartsWith("wm", StringComparison.OrdinalIgnoreCase)
                             && outId.StartsWith("MB", StringComparison.Ordinal)
-                            && !probeCreatedIds.Contains(ElemeMtop.TextAny(root, "itemId")))
+                            && !existingIds.Contains(ElemeMtop.TextAny(root, "itemId")))
                         {
                             var id = ElemeMtop.TextAny(root, "itemId");
                             createdIds.Add(id);
@@ -510,7 +510,7 @@ public sealed partial class MerchantBrowserView : System.Windows.Controls.UserCo
                     var licensed = new Dictionary<string, string>(StringComparer.Ordinal);
                     // Each category id is stored as both key and value.
                     foreach (var c in await svc.ReadCategoriesAsync(this, svc.SourceSellerId, svc.SourceStoreId))
-                        licensed[c.Item1] = c.Item1;
+                        licensed[c.Id] = c.Id;
                     var raw = File.ReadAllText(file);
                     using var arr = JsonDocument.Parse(raw);
                     foreach (var row in arr.RootElement.EnumerateArray())
