@@ -46,8 +46,8 @@ public static partial class SelfTest
         // Private statics are reached through reflection, so a renamed or re-signatured method
         // yields null and the case reports failure rather than breaking the build.
         var sourceMethod = typeof(ElemeToMeituanCopyService).GetMethod("ReadSourceSkus", BindingFlags.Static | BindingFlags.NonPublic);
-        const string storageTubJson = "{\"barCode\":\"wm49c23dc6c7\",\"outId\":\"C057\",\"shelvesNum\":\"OLD\",\"price\":4.7,\"quantity\":3,\"status\":\"0\"}";
-        using (var doc = JsonDocument.Parse(storageTubJson))
+        const string sourceItemJson = "{\"barCode\":\"wm49c23dc6c7\",\"outId\":\"C057\",\"shelvesNum\":\"OLD\",\"price\":4.7,\"quantity\":3,\"status\":\"0\"}";
+        using (var doc = JsonDocument.Parse(sourceItemJson))
         {
             // The invoke result is only assumed to be an enumerable of SKU objects; the first
             // element's BarCode and ShelfNo are then read by property name, so both names must

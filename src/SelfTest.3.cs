@@ -111,14 +111,14 @@ public static partial class SelfTest
         Case(results, "饿了么活动复制", "建单报文不带旧活动号", !shipping.Contains("6000004074140849") && !shipping.Contains("userTotalOrderLimit"), "");
         Case(results, "饿了么活动复制", "自动投放下发 false", shipping.Contains("\"autopost\":false"), "");
         // 默认活动时间窗。
-        var (tryOpenStart, tryOpenEnd) = ElemeActivityCopyService.DefaultWindow(30, null);
+        var (defaultStart, defaultEnd) = ElemeActivityCopyService.DefaultWindow(30, null);
         // The check runs in local time. The start must fall on today's date at hour 0.
         Case(results, "饿了么活动复制", "活动时间从当天 0 点起算",
-            DateTimeOffset.FromUnixTimeSeconds(tryOpenStart).ToLocalTime().Date == DateTime.Today
-            && DateTimeOffset.FromUnixTimeSeconds(tryOpenStart).ToLocalTime().Hour == 0, "");
+            DateTimeOffset.FromUnixTimeSeconds(defaultStart).ToLocalTime().Date == DateTime.Today
+            && DateTimeOffset.FromUnixTimeSeconds(defaultStart).ToLocalTime().Hour == 0, "");
         // 30 days is 30 × 86400 = 2592000 seconds. Subtracting 1 makes the window end at 23:59:59
         // of the last day rather than at midnight of the next one.
-        Case(results, "饿了么活动复制", "活动默认 30 天且收在 23:59:59", tryOpenEnd - tryOpenStart == 30 * 86400L - 1, "");
+        Case(results, "饿了么活动复制", "活动默认 30 天且收在 23:59:59", defaultEnd - defaultStart == 30 * 86400L - 1, "");
         // 建单回执：成功带活动号，失败带出平台原因。
         var ok2 = ElemeActivityCopyService.ReadResult("{\"data\":{\"code\":0,\"data\":{\"activityId\":123}}}");
         Case(results, "饿了么活动复制", "建活动成功取回活动号", ok2.Ok && ok2.ActivityId == "123", "");

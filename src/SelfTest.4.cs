@@ -77,8 +77,8 @@ public static partial class SelfTest
         // back, not just that a status appears in the text.
         Case(results, "整店批量", "饿了么删除用 status=-1，双层 itemEditDTO 可解回",
             delDecoded.Ok && delDecoded.Status == -1 && delDecoded.ItemId == "item3" && delDecoded.Action == "ITEM_EDIT");
-        (bool Ok, int Status, string ItemId, string Action) soldOut = ElemeEditStatusOf("s", "t", "i", -2);
-        Case(results, "整店批量", "饿了么下架用 status=-2", soldOut.Ok && soldOut.Status == -2);
+        (bool Ok, int Status, string ItemId, string Action) offShelf = ElemeEditStatusOf("s", "t", "i", -2);
+        Case(results, "整店批量", "饿了么下架用 status=-2", offShelf.Ok && offShelf.Status == -2);
         (bool Ok, int Status, string ItemId, string Action) onShelf = ElemeEditStatusOf("s", "t", "i", 0);
         Case(results, "整店批量", "饿了么上架用 status=0", onShelf.Ok && onShelf.Status == 0);
 
@@ -95,29 +95,29 @@ public static partial class SelfTest
         // 5 in the retry checks below.
         Case(results, "整店批量", "不传来源时默认用兜底值 1", onFallback.Source == 1 && onFallback.SellStatus == 0 && onFallback.Id == "p1");
         (int RetrySource, int RetryStatus, string RetryId) onRetry = MeituanSellStatusOf(StockBulkService.BuildMeituanSellStatusPayload("12345", new[] { "p1" }, new[] { "s1" }, true, 3, 2));
-        bool onSourceOut = onRetry.RetrySource == 3 && onRetry.RetryStatus == 0 && onRetry.RetryId == "p1";
+        bool retryKeepsOtherFields = onRetry.RetrySource == 3 && onRetry.RetryStatus == 0 && onRetry.RetryId == "p1";
         // The second build only runs if the first passed, so one combined result covers both
         // on-with-source-3 and off-with-source-5.
-        if (onSourceOut)
+        if (retryKeepsOtherFields)
         {
             onRetry = MeituanSellStatusOf(StockBulkService.BuildMeituanSellStatusPayload("12345", new[] { "p1" }, new[] { "s1" }, false, 5, 1));
-            onSourceOut = onRetry.RetrySource == 5 && onRetry.RetryStatus == 1;
+            retryKeepsOtherFields = onRetry.RetrySource == 5 && onRetry.RetryStatus == 1;
         }
-        Case(results, "整店批量", "换编辑来源重试时其余参数不变", onSourceOut);
+        Case(results, "整店批量", "换编辑来源重试时其余参数不变", retryKeepsOtherFields);
 
         // 提交脚本：自身请求函数优先直调；兜底逐个试页面请求器
-        string onScript = StockBulkService.BuildMeituanPostScript("/x", StockBulkService.BuildMeituanSellStatusPayload("1", new[] { "p" }, new[] { "s" }, false, 1, 1), "slot117");
+        string sellStatusScript = StockBulkService.BuildMeituanPostScript("/x", StockBulkService.BuildMeituanSellStatusPayload("1", new[] { "p" }, new[] { "s" }, false, 1, 1), "slot117");
         // The script must embed the payload as an object literal after "const payload = ", and
         // must not fall back to a form-urlencoded content type.
         Case(results, "整店批量", "payload 以对象字面量嵌入页面脚本（页面客户端会自行序列化，防二次编码）",
-            onScript.Contains("const payload = {\"editSource\":1")
-            && onScript.Contains("客户端会把对象序列化")
-            && !onScript.Contains("application/x-www-form-urlencoded"), StockService.Clip(onScript, 160));
+            sellStatusScript.Contains("const payload = {\"editSource\":1")
+            && sellStatusScript.Contains("客户端会把对象序列化")
+            && !sellStatusScript.Contains("application/x-www-form-urlencoded"), StockService.Clip(sellStatusScript, 160));
         string recyclePage = StockBulkService.BuildMeituanPostScript("/x", StockBulkService.BuildMeituanRecyclePayload("1", new[] { "p" }, true), "slot117j");
         // The "页面函数#" marker and the sg-skip-api-encrypt flag are what show the script tries the
         // page's own request function first. A recycle payload is embedded the same way.
         Case(results, "整店批量", "页面脚本优先直调页面自身请求函数、兜底逐个试页面请求器",
-            onScript.Contains("页面函数#") && onScript.Contains("sg-skip-api-encrypt") && recyclePage.Contains("const payload = {\"wmPoiId\":\"1\""), "");
+            sellStatusScript.Contains("页面函数#") && sellStatusScript.Contains("sg-skip-api-encrypt") && recyclePage.Contains("const payload = {\"wmPoiId\":\"1\""), "");
 
         // 上下架文案与请求判定
         Case(results, "整店批量", "上下架文案统一走 SellStatusText", StockBulkService.SellStatusText(true) == "已上架" && StockBulkService.SellStatusText(false) == "已下架");

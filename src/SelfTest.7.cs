@@ -293,14 +293,14 @@ public static partial class SelfTest
             ambiguous[0].Note);
 
         // 真实样本：货架号「A686」读成了「A6860」（尾部多一个噪声字）。
-        List<StockRow> nimbic = new()
+        List<StockRow> nearMissRows = new()
         {
             new StockRow("A670", "P2001", "艾尔Aier 牛肉鲑鱼全价猫粮500g", "S2001", "500g", 1, "上架", ""),
             new StockRow("A686", "P2002", "顽皮 幼年期全价猫粮500g", "S2002", "500g", 1, "上架", ""),
             new StockRow("A680", "P2003", "顽皮 全价猫粮500g", "S2003", "500g", 1, "上架", ""),
         };
         List<ImageStockMatch> nm1 = StockImageParser.Match(
-            new[] { new ImageStockItem("A6860", "顽皮幼年期全价猫粮500g", "", 1, "", "", "", "", "") }, nimbic);
+            new[] { new ImageStockItem("A6860", "顽皮幼年期全价猫粮500g", "", 1, "", "", "", "", "") }, nearMissRows);
         // One extra trailing character (A6860 vs A686) with a matching name gives the 疑似 label,
         // never a plain match.
         Case(results, "图片识别", "货架号尾部多一字时按疑似对上",
@@ -308,13 +308,13 @@ public static partial class SelfTest
 
         // 真实样本：货架号「A670」读成了「670」。
         List<ImageStockMatch> nm2 = StockImageParser.Match(
-            new[] { new ImageStockItem("670", "艾尔Aier牛肉鲑鱼全价猫粮500g", "", 1, "", "", "", "", "") }, nimbic);
+            new[] { new ImageStockItem("670", "艾尔Aier牛肉鲑鱼全价猫粮500g", "", 1, "", "", "", "", "") }, nearMissRows);
         // One missing leading character (670 vs A670) is treated the same way.
         Case(results, "图片识别", "货架号开头少一字时按疑似对上",
             nm2[0].How == "货架号(疑似)" && nm2[0].Row?.SkuId == "S2001", nm2[0].How + " " + nm2[0].Row?.SkuId);
 
         List<ImageStockMatch> nm3 = StockImageParser.Match(
-            new[] { new ImageStockItem("A68O", "", "", 1, "", "", "", "", "") }, nimbic);
+            new[] { new ImageStockItem("A68O", "", "", 1, "", "", "", "", "") }, nearMissRows);
         // The letter O in place of the digit 0 counts as a look-alike, so A68O points to A680.
         Case(results, "图片识别", "形近字符（O/0）按疑似对上",
             nm3[0].How == "货架号(疑似)" && nm3[0].Row?.SkuId == "S2003", nm3[0].How);
@@ -363,13 +363,13 @@ public static partial class SelfTest
             co5[0].How);
 
         // 编号对上了，但出货端商品名与门店完全不像：降为疑似，提醒核对货架号。
-        List<StockRow> colourful = new()
+        List<StockRow> nameMismatchRows = new()
         {
             new StockRow("A747", "P6001", "WANPY全价犬粮牛肉味1.5kg/袋", "S6001", "1.5kg", 2, "上架", ""),
             new StockRow("A741", "P6002", "网易严选宠物零食肉满多猫条鸡肉味60g/袋", "S6002", "60g", 2, "上架", ""),
         };
         List<ImageStockMatch> co6 = StockImageParser.Match(
-            new[] { new ImageStockItem("A747", "网易严选宠物零食肉满多猫条鸡肉味", "", 1, "", "", "", "", "") }, colourful);
+            new[] { new ImageStockItem("A747", "网易严选宠物零食肉满多猫条鸡肉味", "", 1, "", "", "", "", "") }, nameMismatchRows);
         // An exact shelf hit whose name looks nothing like the store product is downgraded to 疑似,
         // so the number gets checked.
         Case(results, "图片识别", "货架号对上但商品名完全不像时降为疑似提醒",
@@ -377,7 +377,7 @@ public static partial class SelfTest
 
         // 反向：出货端商品名与门店对得上时不报警。
         List<ImageStockMatch> co7 = StockImageParser.Match(
-            new[] { new ImageStockItem("A747", "WANPY 全价犬粮 牛肉味 1.5kg", "", 1, "", "", "", "", "") }, colourful);
+            new[] { new ImageStockItem("A747", "WANPY 全价犬粮 牛肉味 1.5kg", "", 1, "", "", "", "", "") }, nameMismatchRows);
         // Spacing differences in the name must not trigger that downgrade.
         Case(results, "图片识别", "货架号与商品名都对上时不报警", co7[0].How == "货架号", co7[0].How);
 

@@ -120,12 +120,12 @@ public static class SmokeExtras
             checks.Check("合并后门店序号重排为连续(反向编号)", orderedDescending);
 
             // —— 5) 按 StoreName|Name|Spec 分组：同名同规格的不同商品不能在合并中被顶掉 ——
-            var oldStyleKey = CountSharedNames(grown.Products);
+            var mergedSharedGroups = CountSharedNames(grown.Products);
             // Counts groups that share store, name and spec, both in the merged products and in
             // the originals. Equal counts mean the merge dropped none of those groups, since the
             // fake product's store name is new.
-            var realStyleKey = CountSharedNames(checks.before.Products);
-            checks.Check("同名同规格的多个商品都能保住", oldStyleKey == realStyleKey, $"{realStyleKey} 组");
+            var originalSharedGroups = CountSharedNames(checks.before.Products);
+            checks.Check("同名同规格的多个商品都能保住", mergedSharedGroups == originalSharedGroups, $"{originalSharedGroups} 组");
 
             // —— 6) 真导入（只有合并结果与本机完全一致时才执行，以免动真实数据） ——
             if (!selfMerged.Stores.Count.Equals(storeCount) || !selfMerged.Products.Count.Equals(productCount) || changed != 0)

@@ -220,13 +220,13 @@ public static class StockImageParser
             // Quantity chunks are tried line by line, nearest line to the band centre first. The
             // first non-negative number found is kept, so a value on the row's own line wins over
             // one spilling in from a neighbour.
-            foreach (var col in chunks.Where(chunk => chunk.Column == "qty" && InBand(chunk, band))
+            foreach (var lineGroup in chunks.Where(chunk => chunk.Column == "qty" && InBand(chunk, band))
                          .GroupBy(chunk => chunk.Line)
                          .OrderBy(group => Math.Abs(group.Average(chunk => chunk.CenterY) - band.CenterY)))
             {
                 // The wider gap factor of 2.2 joins digits that OCR split within a cell, while
                 // far-apart numbers stay separate cells.
-                foreach (var segment in MergeCells(col.OrderBy(chunk => chunk.Left).ToList(), 2.2))
+                foreach (var segment in MergeCells(lineGroup.OrderBy(chunk => chunk.Left).ToList(), 2.2))
                 {
                     var value = ParseQuantity(StripLabels(segment.Text));
                     if (value is {} quantityOk and >= 0)
@@ -592,11 +592,11 @@ public static class StockImageParser
             // Only gaps lying wholly between the two centres and at least half a line height wide
             // can override the cut. The widest wins, and ties go to the one nearer the earlier
             // boundary.
-            var squarish = gaps.Where(span =>
+            var wideGaps = gaps.Where(span =>
                 span.start > left.Center && span.end < right.Center && span.end - span.start >= 0.5 * height).ToList();
-            if (squarish.Count > 0)
+            if (wideGaps.Count > 0)
             {
-                var best = squarish.OrderByDescending(span => span.end - span.start)
+                var best = wideGaps.OrderByDescending(span => span.end - span.start)
                     .ThenBy(span => Math.Abs((span.start + span.end) / 2 - boundary)).First();
                 boundary = (best.start + best.end) / 2;
             }

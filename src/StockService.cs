@@ -516,17 +516,17 @@ $@"(() => {{
                     continue;
                 }
                 // 规格级的货架号优先取 sourceFoodCode，再退到 shelfNum，最后用商品级货架号。
-                var sku2 = Code(sku, "sourceFoodCode");
-                if (sku2.Length == 0)
+                var shelfNo = Code(sku, "sourceFoodCode");
+                if (shelfNo.Length == 0)
                 {
-                    sku2 = Code(sku, "shelfNum");
+                    shelfNo = Code(sku, "shelfNum");
                 }
-                if (sku2.Length == 0)
+                if (shelfNo.Length == 0)
                 {
-                    sku2 = product.ShelfNo;
+                    shelfNo = product.ShelfNo;
                 }
                 result.Add(new StockRow(
-                    sku2,
+                    shelfNo,
                     product.PlatformId,
                     product.Name,
                     internalId,

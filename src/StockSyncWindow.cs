@@ -168,7 +168,7 @@ public sealed class StockSyncWindow : Window
     {
         if (meituanChoices.Count == 0) { MessageBox.Show(this, "本机还没有美团门店，请先到「全部门店」录入门店并刷新。", "evbedor"); return; }
         if (elemeChoices.Count == 0) { MessageBox.Show(this, "本机还没有饿了么门店，请先到「全部门店」录入门店并刷新。", "evbedor"); return; }
-        if (meituanBox.SelectedItem is not StockSyncStoreChoice meChoice || elemeBox.SelectedItem is not StockSyncStoreChoice helChoice) { MessageBox.Show(this, "请选择要同步的美团店和饿了么店。", "evbedor"); return; }
+        if (meituanBox.SelectedItem is not StockSyncStoreChoice meituanChoice || elemeBox.SelectedItem is not StockSyncStoreChoice elemeChoice) { MessageBox.Show(this, "请选择要同步的美团店和饿了么店。", "evbedor"); return; }
         // At least one of the two sync kinds must be on; IsChecked is nullable, so only true
         // counts as checked.
         if (stockCheck.IsChecked != true && statusCheck.IsChecked != true) { MessageBox.Show(this, "请至少选择“同步库存数量”或“同步上架 / 下架状态”中的一项。", "evbedor"); return; }
@@ -177,7 +177,7 @@ public sealed class StockSyncWindow : Window
         var direction = directionBox.SelectedIndex == 1 ? StockSyncDirection.ElemeToMeituan : StockSyncDirection.MeituanToEleme;
         // Selection is set only on this path, just before DialogResult becomes true, so it is null
         // after cancel or a failed check.
-        Selection = new StockSyncSelection(meChoice.Store, helChoice.Store, direction, stockCheck.IsChecked == true, statusCheck.IsChecked == true);
+        Selection = new StockSyncSelection(meituanChoice.Store, elemeChoice.Store, direction, stockCheck.IsChecked == true, statusCheck.IsChecked == true);
         DialogResult = true;
     }
 }

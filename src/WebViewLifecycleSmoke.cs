@@ -23,16 +23,16 @@ public static class WebViewLifecycleSmoke
         var profileKey = "smoke-webview-" + Guid.NewGuid().ToString("N").Substring(0, 12);
         var profileRoot = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
             "Norvetra", "StoreProfiles", profileKey);
-        var pageRoot = Path.Combine(Path.GetTempPath(), profileKey + ".html");
+        var pagePath = Path.Combine(Path.GetTempPath(), profileKey + ".html");
         var started = DateTime.Now;
 
         try
         {
-            File.WriteAllText(pageRoot,
+            File.WriteAllText(pagePath,
                 "<!doctype html><meta charset=\"utf-8\"><title>evbedor WebView 生命周期自检</title>" +
                 "<body style=\"font-family:sans-serif\"><h1>生命周期自检</h1><p>" +
                 new string('x', 240) + "</p></body>", new UTF8Encoding(false));
-            var pageUrl = new Uri(pageRoot).AbsoluteUri;
+            var pageUrl = new Uri(pagePath).AbsoluteUri;
 
             report.AppendLine($"profile={profileKey}");
             report.AppendLine($"profileRoot={profileRoot}");
@@ -100,7 +100,7 @@ public static class WebViewLifecycleSmoke
                     Directory.Delete(profileRoot, true);
             }
             catch { }
-            try { File.Delete(pageRoot); } catch { }
+            try { File.Delete(pagePath); } catch { }
             report.AppendLine($"elapsed={(int)(DateTime.Now - started).TotalSeconds}s");
             Write(outputPath, report);
         }
