@@ -4,7 +4,7 @@ namespace Norvetra.Tests;
 
 public class StockImageTests
 {
-    // One stock sheet as OCR words, in the program's own fixture format (SelfTest.8: "text|x|y|width|height").
+    // One stock sheet as OCR words, in the program's own fixture format (SelfTest.Helpers: "text|x|y|width|height").
     // The shelf number of the second row is misread ("8-12" for B-12); the third row has no readable quantity.
     private const string Sheet = """
         货架号|90|12|40|20
