@@ -133,7 +133,7 @@ public sealed class UiPrefs
     /// <summary>菜单商品：饿了么门店 id / 名称关键词（空则用发单当前门店）。</summary>
     public string StockSyncElemeKey { get; set; } = "";
 
-    /// <summary>菜单商品：同步方向 <see cref="Norvetra.ProductSyncDirection"/>。</summary>
+    /// <summary>菜单商品：同步方向 <see cref="Norvetra.StockSyncDirection"/>。</summary>
     public string StockSyncDirection { get; set; } = "MeituanToEleme";
 
     public bool StockSyncProducts { get; set; } = true;
