@@ -98,7 +98,7 @@ public partial class MainWindow
             foreach (var item in plan)
             {
                 var row = item.row; var next = item.next;
-                if (dryRun) { success++; UpdateStockRow(row, next, "试运行", $"计划 {row.Stock} → {next}"); RestoreWorkingStock(row); continue; }
+                if (dryRun) { success++; UpdateStockRow(row, next, "试运行", $"计划 {row.Stock} → {next}"); SetWorkingStock(StockRowKey(row), row.Stock); continue; }
                 (bool ok, string message, string raw) result;
                 if (store.Platform == "美团")
                     result = await StockService.SaveMeituanStockAsync(core, store.Id, row.SkuId, next);
@@ -123,7 +123,9 @@ public partial class MainWindow
                 {
                     failed++;
                     UpdateStockRow(row, next, "失败", note);
-                    RestoreWorkingStock(row);
+                    // As after a dry run, the platform still holds row.Stock, so the working row
+                    // goes back to it and the next batch computes from that.
+                    SetWorkingStock(StockRowKey(row), row.Stock);
                     StockLog($"货架号 {row.ShelfNo}：写入失败（{note}）");
                     // 写入页「不可用」是整页状态：自动恢复过一次仍不可用就立即停。
                     if (store.Platform == "美团" && StockService.IsMeituanPageUnavailable(result.message))
@@ -238,19 +240,15 @@ public partial class MainWindow
         }
         // The working rows get the new stock, so the next batch computes from the written value
         // instead of the loaded one.
-        for (var i = 0; i < stockRows.Count; i++)
-            if (StockRowKey(stockRows[i]) == key) stockRows[i] = stockRows[i] with { Stock = next };
+        SetWorkingStock(key, next);
     }
 
     private static bool SameText(string? left, string? right) => string.Equals(left ?? "", right ?? "", StringComparison.Ordinal);
 
-    // A dry run or a failed write leaves the platform's stock as it was, so the working row goes
-    // back to the plan's "before" value and the next batch computes from that.
-    private void RestoreWorkingStock(StockRow row)
+    private void SetWorkingStock(string key, long stock)
     {
-        var key = StockRowKey(row);
         for (var i = 0; i < stockRows.Count; i++)
-            if (StockRowKey(stockRows[i]) == key) stockRows[i] = stockRows[i] with { Stock = row.Stock };
+            if (StockRowKey(stockRows[i]) == key) stockRows[i] = stockRows[i] with { Stock = stock };
     }
 
     /// <summary>
