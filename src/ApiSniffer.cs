@@ -60,7 +60,7 @@ public static class ApiSniffer
         if (IsNoise(url)) return;
         // Interlocked keeps ids unique and increasing even when several threads record at once.
         var call = new ApiCall(Interlocked.Increment(ref counter), session, DateTime.Now, method, url,
-            status, ms, size, mime, Redact(TrimBody(requestBody)), TrimBody(responseBody), Redact(requestHeaders));
+            status, ms, size, mime, Redact(TrimBody(requestBody)), TrimBody(responseBody, keepList: true), Redact(requestHeaders));
         TotalCount++;
         try
         {
@@ -110,16 +110,27 @@ public static class ApiSniffer
         Captured?.Invoke(call);
     }
 
-    // 默认截到 16 KB（商品列表响应几百 KB，留着纯占内存）；要看整段设环境变量 NORVETRA_SNIFFER_FULL=1。
+    // 默认截到 16 KB（大响应留着纯占内存）；像商品列表的响应整段保留，否则 Detect 解析不了被截断的 JSON；
+    // 要看整段设环境变量 NORVETRA_SNIFFER_FULL=1。
     private static bool FullBody => Environment.GetEnvironmentVariable("NORVETRA_SNIFFER_FULL") == "1";
 
-    private static string TrimBody(string body)
+    private static string TrimBody(string body, bool keepList = false)
     {
         if (string.IsNullOrEmpty(body)) return "";
-        if (FullBody || body.Length <= 16 * 1024) return body;
+        if (FullBody || body.Length <= 16 * 1024 || keepList && HoldsProductList(body)) return body;
         // Example: a 20,000-character body keeps its first 16,384 characters plus a note giving
         // the original length of 20000.
         return body[..(16 * 1024)] + "…（已截断，原文 " + body.Length + " 字符）";
+    }
+
+    private static bool HoldsProductList(string body)
+    {
+        try
+        {
+            using var doc = JsonDocument.Parse(body);
+            return FindBestArray(doc.RootElement).Score > 0;
+        }
+        catch { return false; }
     }
 
     // 公开去密：同一份规则供界面/调试日志复用；异常时返回原文，不能因为脱敏失败吞掉更重要的诊断文本。

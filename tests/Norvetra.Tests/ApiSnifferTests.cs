@@ -90,7 +90,8 @@ public class ApiSnifferTests : IDisposable
         var big = Items(300, "\"spuId\":{0},\"name\":\"商品{0}\",\"price\":1,\"stock\":2,\"pad\":\"................................\"");
         void Call(string url, string body) => ApiSniffer.Record("s", "GET", "https://e.waimai.meituan.com" + url, 200, 1, body.Length, "application/json", "", body);
 
-        Call("/html", "<html>" + ProductList + "</html>");
+        var page = "<html>" + ProductList + new string(' ', 16 * 1024) + "</html>";
+        Call("/html", page);
         Call("/big", big);
         Call("/two", Items(2, "\"spuId\":{0},\"name\":\"a\",\"price\":1"));
         Call("/fields", Items(3, "\"spuId\":{0},\"name\":\"a\",\"color\":1"));
@@ -98,9 +99,9 @@ public class ApiSnifferTests : IDisposable
         Call("/list", Items(5, "\"spuId\":{0},\"name\":\"a\",\"price\":1"));
         Call("/list", Items(4, "\"spuId\":{0},\"name\":\"a\",\"price\":1"));
 
-        // a body past 16 KB is cut, so it no longer parses
-        Assert.EndsWith("（已截断，原文 " + big.Length + " 字符）", ApiSniffer.Calls[1].ResponseBody);
-        var candidate = Assert.Single(ApiSniffer.Detect(ApiSniffer.Calls));
-        Assert.Equal(("/list", 5), (candidate.Url, candidate.Items));
+        // a body past 16 KB is cut, unless it holds a product list, which Detect must still parse
+        Assert.EndsWith("（已截断，原文 " + page.Length + " 字符）", ApiSniffer.Calls[0].ResponseBody);
+        Assert.Equal(big, ApiSniffer.Calls[1].ResponseBody);
+        Assert.Equal([("/big", 300), ("/list", 5)], ApiSniffer.Detect(ApiSniffer.Calls).Select(candidate => (candidate.Url, candidate.Items)));
     }
 }
