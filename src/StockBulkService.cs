@@ -273,7 +273,7 @@ public static class StockBulkService
     }
 
     /// <summary>改饿了么商品状态，status 取 <see cref="ElemeOnSale"/> / <see cref="ElemeOffSale"/> / <see cref="ElemeDeleted"/>。
-    /// 经 mtop.ele.newretail.channel.item.update 提交；响应含 SUCCESS 时视为成功。</summary>
+    /// 经 mtop.ele.newretail.channel.item.update 提交；成功与否按 <see cref="StockService.IsElemeWriteAccepted"/> 判断。</summary>
     public static async Task<(bool Ok, string Message, string Raw)> ElemeSetStatusViaViewAsync(MerchantBrowserView view, string sellerId, string storeId, string itemId, int status)
     {
         var editDto = BuildElemeEditPayload(sellerId, storeId, itemId, status);
@@ -284,9 +284,7 @@ public static class StockBulkService
         {
             return (false, "接口调用失败：" + callError, response);
         }
-        // Success is a case-insensitive substring match, so any response text that merely contains
-        // SUCCESS counts as accepted.
-        var accepted = response.Contains("SUCCESS", StringComparison.OrdinalIgnoreCase);
+        var accepted = StockService.IsElemeWriteAccepted(response);
         return (accepted, accepted ? "ok" : StockService.Clip(response, 300), response);
     }
 

@@ -105,6 +105,22 @@ public static class StockService
     public static bool LooksLikeHtml(string text) =>
         !string.IsNullOrWhiteSpace(text) && text.TrimStart().StartsWith("<", StringComparison.Ordinal);
 
+    /// <summary>
+    /// An Eleme item write is accepted only when the ret envelope starts with SUCCESS, as
+    /// ElemeCopyService reads it, and data does not carry success=false.
+    /// </summary>
+    public static bool IsElemeWriteAccepted(string body)
+    {
+        if (!ElemeCopyService.IsSuccess(body)) return false;
+        try
+        {
+            using var doc = JsonDocument.Parse(body);
+            return !(doc.RootElement.TryGetProperty("data", out var data) && data.ValueKind == JsonValueKind.Object
+                && data.TryGetProperty("success", out var success) && success.ValueKind == JsonValueKind.False);
+        }
+        catch { return false; }
+    }
+
     public static async Task<string> PageFetchAsync(CoreWebView2 core, string path, string body, int timeoutSeconds = 30)
     {
         try { await core.ExecuteScriptAsync(ProductCapture.BuildStartScript(path, body)); }
@@ -887,10 +903,9 @@ $@"(async () => {{
         {
             return (false, "接口调用失败：" + response.message, response.raw);
         }
-        // Success is judged only by a case-insensitive "SUCCESS" anywhere in the raw response. Any
-        // other reply is returned as failure, with up to 300 characters of the reply as its
-        // message.
-        bool accepted = response.raw.Contains("SUCCESS", StringComparison.OrdinalIgnoreCase);
+        // Success is judged by IsElemeWriteAccepted. Any other reply is returned as failure, with
+        // up to 300 characters of the reply as its message.
+        bool accepted = IsElemeWriteAccepted(response.raw);
         return (accepted, accepted ? "ok" : Clip(response.raw, 300), response.raw);
     }
 
