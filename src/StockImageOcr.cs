@@ -187,14 +187,9 @@ public static class StockImageOcr
             // Only an override above 1 counts; the default 0 falls back to Upscale.
             var wantedScale = upscaleOverride > 1.0 ? upscaleOverride : Upscale;
             // Cap the scale so neither side passes MaxSide, e.g. 1920×1080 at 4× gives 7680×4320,
-            // which fits; a 3000-wide image is capped at about 3.33×.
+            // which fits; a 3000-wide image is capped at about 3.33×. An image already wider or
+            // taller than MaxSide gets a scale below 1, so it is shrunk to fit the engine's limit.
             var scale = Math.Min(wantedScale, Math.Min(MaxSide / (double)originalWidth, MaxSide / (double)originalHeight));
-            // An image already wider or taller than MaxSide would give a scale below 1; it is read
-            // at its own size instead of being shrunk.
-            if (scale < 1.0)
-            {
-                scale = 1.0;
-            }
 
             var transform = new BitmapTransform
             {
